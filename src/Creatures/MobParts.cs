@@ -168,7 +168,7 @@ internal static class MobParts
     /// <summary>A look-alike of the base item carrying the damage, with the look of the given
     /// Yuletide weapon when one is named.</summary>
     public static GameObject WeaponAttack(string mobName, string baseItem, HitData.DamageTypes damage,
-                                          string yuleWeaponPrefab)
+                                          string yuleWeaponPrefab = null)
     {
         var clone = new CustomItem(mobName + "_" + baseItem, baseItem);
         var shared = clone.ItemDrop.m_itemData.m_shared;
@@ -238,7 +238,7 @@ internal static class MobParts
     /// meshes are hidden, the handle's transform is reset and the model is placed at the given
     /// pose. False — the look stays vanilla — when the handle or the material can't be made,
     /// or the model fails to load (warned).</summary>
-    public static bool UseModelLook(GameObject item, string key, Vector3 localPos, Quaternion localRot)
+    public static bool UseModelLook(GameObject item, string key, Vector3 localPos = default, Quaternion? localRot = null)
     {
         var attach = FindAttach(item);
         if (attach == null) return false;
@@ -268,7 +268,7 @@ internal static class MobParts
                 { layer = attach.gameObject.layer };
             look.transform.SetParent(attach, false);
             look.transform.localPosition = localPos;
-            look.transform.localRotation = localRot;
+            look.transform.localRotation = localRot ?? Quaternion.identity;
             look.AddComponent<MeshFilter>().sharedMesh = mesh;
             look.AddComponent<MeshRenderer>().sharedMaterial = material;
             return true;
@@ -340,7 +340,7 @@ internal static class MobParts
     }
 
     /// <summary>A cached clone of a projectile, tweaked once with <paramref name="tweak"/>.</summary>
-    public static GameObject CloneProjectile(string name, string baseProjectile, Action<Projectile> tweak)
+    public static GameObject CloneProjectile(string name, string baseProjectile, Action<Projectile> tweak = null)
     {
         if (Projectiles.TryGetValue(name, out var made)) return made;
 

@@ -316,7 +316,7 @@ namespace Yuletide.Items
             // it is not laid over the new mesh.
             if (mat.HasProperty("_BumpMap") && Yuletide.Util.EmbeddedAssets.Exists(normalData))
             {
-                mat.SetTexture("_BumpMap", Yuletide.Util.EmbeddedAssets.LoadTexture(normalData, who + "_normal", isNormal: true));
+                mat.SetTexture("_BumpMap", Yuletide.Util.EmbeddedAssets.LoadTexture(normalData, who + "_normal", linear: true));
                 if (mat.HasProperty("_BumpScale"))
                 {
                     mat.SetFloat("_BumpScale", 1f);

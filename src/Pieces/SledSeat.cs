@@ -66,7 +66,7 @@ namespace Yuletide.Pieces
 
         // Ground y at point p: the zone-system height and anything solid,
         // ignoring the colliders under ignoreA and ignoreB
-        internal static float GroundAt(Vector3 p, Transform ignoreA, Transform ignoreB)
+        internal static float GroundAt(Vector3 p, Transform ignoreA, Transform ignoreB = null)
         {
             float height = p.y;
             // With no zone system, height keeps p.y, because only the call assigns the out

@@ -5,9 +5,6 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Yuletide.Config;
-using Yuletide.Status;
-using Yuletide.World;
 using UnityEngine;
 using Yuletide.Util;
 

@@ -1,0 +1,577 @@
+// Stand-in for UnityEngine's animation types: an Animator holds its parameters, controller and playing state; it does not pose bones.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum AnimatorCullingMode
+    {
+        AlwaysAnimate = 0,
+        CullUpdateTransforms = 1,
+        CullCompletely = 2
+    }
+
+    public enum AnimatorUpdateMode
+    {
+        Normal = 0,
+        Fixed = 1,
+        UnscaledTime = 2
+    }
+
+    public enum AnimatorControllerParameterType
+    {
+        Float = 1,
+        Int = 3,
+        Bool = 4,
+        Trigger = 9
+    }
+
+    public enum HumanBodyBones
+    {
+        Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
+        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
+        LeftToes, RightToes, LeftEye, RightEye, Jaw,
+        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
+        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
+        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
+        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
+        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
+        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
+        UpperChest, LastBone
+    }
+
+    [Serializable]
+    public class AnimationEvent
+    {
+        public float time;
+        public string functionName = "";
+        public string stringParameter = "";
+        public float floatParameter;
+        public int intParameter;
+        public Object objectReferenceParameter;
+    }
+
+    public class AnimationClip : Object
+    {
+        private readonly List<(string path, Type type, string property, AnimationCurve curve)> _curves = new List<(string, Type, string, AnimationCurve)>();
+        private readonly List<AnimationEvent> _events = new List<AnimationEvent>();
+
+        public float frameRate = 60f;
+        public bool legacy;
+
+        // As long as its longest curve (or its last event).
+        public float length
+        {
+            get
+            {
+                float end = 0f;
+                foreach (var c in _curves)
+                {
+                    if (c.curve != null && c.curve.length > 0)
+                    {
+                        end = Mathf.Max(end, c.curve[c.curve.length - 1].time);
+                    }
+                }
+                foreach (AnimationEvent e in _events)
+                {
+                    end = Mathf.Max(end, e.time);
+                }
+                return end;
+            }
+        }
+
+        public bool empty => _curves.Count == 0;
+
+        public AnimationEvent[] events
+        {
+            get { return _events.ToArray(); }
+            set
+            {
+                _events.Clear();
+                if (value != null) _events.AddRange(value);
+                _events.Sort((a, b) => a.time.CompareTo(b.time));
+            }
+        }
+
+        public void AddEvent(AnimationEvent evt)
+        {
+            _events.Add(evt);
+            _events.Sort((a, b) => a.time.CompareTo(b.time));
+        }
+
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            _curves.RemoveAll(c => c.path == relativePath && c.type == type && c.property == propertyName);
+            if (curve != null)
+            {
+                _curves.Add((relativePath, type, propertyName, curve));
+            }
+        }
+
+        public void ClearCurves()
+        {
+            _curves.Clear();
+        }
+    }
+
+    public class AnimatorControllerParameter
+    {
+        public string name = "";
+        public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
+        public float defaultFloat;
+        public int defaultInt;
+        public bool defaultBool;
+
+        public int nameHash => Animator.StringToHash(name);
+    }
+
+    // A controller with one layer whose states are its clips, named after them; the first is the default state.
+    public class RuntimeAnimatorController : Object
+    {
+        private readonly List<AnimationClip> _clips = new List<AnimationClip>();
+        private readonly List<AnimatorControllerParameter> _parameters = new List<AnimatorControllerParameter>();
+
+        public virtual AnimationClip[] animationClips => _clips.ToArray();
+
+        public void AddMotion(AnimationClip clip)
+        {
+            if (clip != null)
+            {
+                _clips.Add(clip);
+            }
+        }
+
+        public void AddParameter(string name, AnimatorControllerParameterType type)
+        {
+            _parameters.RemoveAll(p => p.name == name);
+            _parameters.Add(new AnimatorControllerParameter { name = name, type = type });
+        }
+
+        internal virtual List<AnimatorControllerParameter> Parameters => _parameters;
+
+        // The state names of the layer, in order.
+        internal virtual List<string> States => _clips.Where(c => c != null).Select(c => c.name).ToList();
+
+        // The clip a state plays.
+        internal virtual AnimationClip Resolve(string state) => _clips.FirstOrDefault(c => c != null && c.name == state);
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        private RuntimeAnimatorController _base;
+        // Original clip to the clip that plays in its place.
+        private readonly Dictionary<AnimationClip, AnimationClip> _overrides = new Dictionary<AnimationClip, AnimationClip>();
+
+        public AnimatorOverrideController()
+        {
+        }
+
+        public AnimatorOverrideController(RuntimeAnimatorController controller)
+        {
+            runtimeAnimatorController = controller;
+        }
+
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get { return _base; }
+            set { _base = value; _overrides.Clear(); }
+        }
+
+        public int overridesCount => Originals().Count;
+
+        private List<AnimationClip> Originals() => _base != null ? _base.animationClips.Where(c => c != null).Distinct().ToList() : new List<AnimationClip>();
+
+        public AnimationClip this[string name]
+        {
+            get
+            {
+                AnimationClip original = Originals().FirstOrDefault(c => c.name == name);
+                return original != null ? this[original] : null;
+            }
+            set
+            {
+                AnimationClip original = Originals().FirstOrDefault(c => c.name == name);
+                if (original != null) this[original] = value;
+            }
+        }
+
+        public AnimationClip this[AnimationClip clip]
+        {
+            get
+            {
+                if (clip == null) return null;
+                return _overrides.TryGetValue(clip, out AnimationClip o) && o != null ? o : clip;
+            }
+            set
+            {
+                if (clip == null || !Originals().Contains(clip)) return;
+                if (value == null) _overrides.Remove(clip); else _overrides[clip] = value;
+            }
+        }
+
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            overrides.Clear();
+            foreach (AnimationClip original in Originals())
+            {
+                overrides.Add(new KeyValuePair<AnimationClip, AnimationClip>(original, _overrides.TryGetValue(original, out AnimationClip o) ? o : null));
+            }
+        }
+
+        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            foreach (var pair in overrides)
+            {
+                this[pair.Key] = pair.Value;
+            }
+        }
+
+        public override AnimationClip[] animationClips => Originals().Select(c => this[c]).ToArray();
+
+        internal override List<AnimatorControllerParameter> Parameters => _base != null ? _base.Parameters : new List<AnimatorControllerParameter>();
+
+        internal override List<string> States => _base != null ? _base.States : new List<string>();
+
+        internal override AnimationClip Resolve(string state)
+        {
+            AnimationClip clip = _base != null ? _base.Resolve(state) : null;
+            return this[clip];
+        }
+    }
+
+    [Serializable]
+    public struct HumanBone
+    {
+        public string boneName;
+        public string humanName;
+    }
+
+    [Serializable]
+    public struct HumanDescription
+    {
+        public HumanBone[] human;
+    }
+
+    // A humanoid avatar maps the human bones to transforms of the rig by name.
+    public class Avatar : Object
+    {
+        internal readonly Dictionary<HumanBodyBones, string> Bones = new Dictionary<HumanBodyBones, string>();
+
+        public bool isHuman => Bones.Count > 0;
+
+        public bool isValid => true;
+    }
+
+    public static class AvatarBuilder
+    {
+        public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
+        {
+            var avatar = new Avatar { name = go != null ? go.name : "" };
+            foreach (HumanBone b in humanDescription.human ?? new HumanBone[0])
+            {
+                if (b.humanName != null && Enum.TryParse(b.humanName.Replace(" ", ""), out HumanBodyBones bone) && bone != HumanBodyBones.LastBone)
+                {
+                    avatar.Bones[bone] = b.boneName;
+                }
+            }
+            return avatar;
+        }
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal string m_Name;
+        internal float m_Time;
+        internal float m_Length;
+        internal float m_Speed;
+
+        public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
+        public float length => m_Length;
+        public float speed => m_Speed;
+        public int shortNameHash => Animator.StringToHash(m_Name ?? "");
+        public int fullPathHash => Animator.StringToHash("Base Layer." + m_Name);
+        public bool IsName(string name) => m_Name != null && (name == m_Name || name == "Base Layer." + m_Name);
+    }
+
+    public struct AnimatorClipInfo
+    {
+        internal AnimationClip m_Clip;
+        internal float m_Weight;
+
+        public AnimationClip clip => m_Clip;
+        public float weight => m_Weight;
+    }
+
+    public class Animator : Behaviour
+    {
+        public float speed = 1f;
+        public bool applyRootMotion;
+        public AnimatorCullingMode cullingMode = AnimatorCullingMode.AlwaysAnimate;
+        public AnimatorUpdateMode updateMode = AnimatorUpdateMode.Normal;
+        public Avatar avatar;
+
+        [SerializeField] private RuntimeAnimatorController m_Controller;
+
+        // Parameter values by name hash; the playing state, and the state it fades into.
+        [NonSerialized] private Dictionary<int, float> _floats = new Dictionary<int, float>();
+        [NonSerialized] private Dictionary<int, int> _ints = new Dictionary<int, int>();
+        [NonSerialized] private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        [NonSerialized] private string _state;
+        [NonSerialized] private float _time;
+        [NonSerialized] private string _next;
+        [NonSerialized] private float _nextTime;
+        [NonSerialized] private float _fade;
+        [NonSerialized] private float _faded;
+        [NonSerialized] private RuntimeAnimatorController _boundTo;
+
+        private static readonly List<Animator> All = new List<Animator>();
+
+        public Animator()
+        {
+            All.Add(this);
+        }
+
+        // Animators advance once a frame after Update (or with each fixed step in Fixed mode).
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Hook()
+        {
+            EngineLoop.FrameUpdate += () => Advance(AnimatorUpdateMode.Normal);
+            EngineLoop.FixedStep += () => Advance(AnimatorUpdateMode.Fixed);
+        }
+
+        private static void Advance(AnimatorUpdateMode phase)
+        {
+            All.RemoveAll(a => a == null);
+            foreach (Animator a in All.ToArray())
+            {
+                bool fixedMode = a.updateMode == AnimatorUpdateMode.Fixed;
+                if (a.isActiveAndEnabled && fixedMode == (phase == AnimatorUpdateMode.Fixed))
+                {
+                    a.Update(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+                }
+            }
+        }
+
+        public static int StringToHash(string name)
+        {
+            // CRC-32 of the name, as Unity hashes state and parameter names.
+            uint crc = 0xFFFFFFFFu;
+            foreach (char ch in name ?? "")
+            {
+                crc ^= (byte)ch;
+                for (int k = 0; k < 8; k++)
+                {
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+                }
+            }
+            return (int)~crc;
+        }
+
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get { return m_Controller; }
+            set { m_Controller = value; Bind(); }
+        }
+
+        public bool isHuman => avatar != null && avatar.isHuman;
+
+        public AnimatorControllerParameter[] parameters => m_Controller != null ? m_Controller.Parameters.ToArray() : new AnimatorControllerParameter[0];
+
+        // Takes up a controller newly given (or copied in): a state it does not have starts over from the default.
+        private void Bind()
+        {
+            if (ReferenceEquals(_boundTo, m_Controller))
+            {
+                return;
+            }
+            if (m_Controller == null || _state == null || !m_Controller.States.Contains(_state))
+            {
+                Rebind();
+            }
+            _boundTo = m_Controller;
+        }
+
+        private bool Bound()
+        {
+            Bind();
+            return true;
+        }
+
+        private void Awake()
+        {
+            Bind();
+        }
+
+        // Back to the default state with the controller's parameter defaults.
+        public void Rebind()
+        {
+            _boundTo = m_Controller;
+            _floats.Clear();
+            _ints.Clear();
+            _bools.Clear();
+            _state = m_Controller?.States.FirstOrDefault();
+            _time = 0f;
+            _next = null;
+            if (m_Controller == null) return;
+            foreach (AnimatorControllerParameter p in m_Controller.Parameters)
+            {
+                int h = p.nameHash;
+                switch (p.type)
+                {
+                    case AnimatorControllerParameterType.Float: _floats[h] = p.defaultFloat; break;
+                    case AnimatorControllerParameterType.Int: _ints[h] = p.defaultInt; break;
+                    default: _bools[h] = p.defaultBool; break;
+                }
+            }
+        }
+
+        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
+        public void SetFloat(int id, float value) { Bind(); _floats[id] = value; }
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public float GetFloat(int id) { Bind(); return _floats.TryGetValue(id, out float v) ? v : 0f; }
+
+        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
+        public void SetInteger(int id, int value) { Bind(); _ints[id] = value; }
+        public int GetInteger(string name) => GetInteger(StringToHash(name));
+        public int GetInteger(int id) { Bind(); return _ints.TryGetValue(id, out int v) ? v : 0; }
+
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public void SetBool(int id, bool value) { Bind(); _bools[id] = value; }
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public bool GetBool(int id) { Bind(); return _bools.TryGetValue(id, out bool v) && v; }
+
+        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        public void SetTrigger(int id) { Bind(); _bools[id] = true; }
+        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
+        public void ResetTrigger(int id) { Bind(); _bools[id] = false; }
+
+        private AnimationClip Clip(string state) => Bound() && state != null && m_Controller != null ? m_Controller.Resolve(state) : null;
+
+        private float Length(string state)
+        {
+            AnimationClip clip = Clip(state);
+            return clip != null ? clip.length : 0f;
+        }
+
+        private string Named(string stateName)
+        {
+            if (m_Controller == null || stateName == null) return null;
+            string s = stateName.StartsWith("Base Layer.") ? stateName.Substring("Base Layer.".Length) : stateName;
+            return m_Controller.States.Contains(s) ? s : null;
+        }
+
+        private string Hashed(int stateNameHash)
+        {
+            return m_Controller?.States.FirstOrDefault(s => StringToHash(s) == stateNameHash || StringToHash("Base Layer." + s) == stateNameHash);
+        }
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(Named(stateName), normalizedTime);
+
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(Hashed(stateNameHash), normalizedTime);
+
+        private void PlayState(string state, float normalizedTime)
+        {
+            if (state == null)
+            {
+                Debug.LogWarning("Animator.Play: state could not be found");
+                return;
+            }
+            _state = state;
+            _time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * Length(state);
+            _next = null;
+        }
+
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) =>
+            Fade(Named(stateName), normalizedTransitionDuration * Length(_state), normalizedTimeOffset);
+
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
+        {
+            string state = Named(stateName);
+            float len = Length(state);
+            Fade(state, fixedTransitionDuration, len > 0f ? fixedTimeOffset / len : 0f);
+        }
+
+        private void Fade(string state, float seconds, float offset)
+        {
+            if (state == null)
+            {
+                Debug.LogWarning("Animator.CrossFade: state could not be found");
+                return;
+            }
+            if (seconds <= 0f || _state == null)
+            {
+                PlayState(state, offset);
+                return;
+            }
+            _next = state;
+            _nextTime = offset * Length(state);
+            _fade = seconds;
+            _faded = 0f;
+        }
+
+        // Moves the playing states on by deltaTime, times the speed, and ends a finished fade.
+        public void Update(float deltaTime)
+        {
+            Bind();
+            float dt = deltaTime * speed;
+            _time += dt;
+            if (_next == null) return;
+            _nextTime += dt;
+            _faded += Mathf.Abs(dt);
+            if (_faded >= _fade)
+            {
+                _state = _next;
+                _time = _nextTime;
+                _next = null;
+            }
+        }
+
+        public bool IsInTransition(int layerIndex) => Bound() && _next != null;
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => !Bound() ? default :
+            new AnimatorStateInfo { m_Name = _state, m_Time = _time, m_Length = Length(_state), m_Speed = speed };
+
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) =>
+            !Bound() || _next == null ? default : new AnimatorStateInfo { m_Name = _next, m_Time = _nextTime, m_Length = Length(_next), m_Speed = speed };
+
+        private float FadeShare => _next != null && _fade > 0f ? Mathf.Clamp01(_faded / _fade) : 0f;
+
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
+        {
+            AnimationClip clip = Clip(_state);
+            return clip == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { m_Clip = clip, m_Weight = 1f - FadeShare } };
+        }
+
+        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips)
+        {
+            clips.Clear();
+            clips.AddRange(GetCurrentAnimatorClipInfo(layerIndex));
+        }
+
+        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex)
+        {
+            AnimationClip clip = Clip(_next);
+            return clip == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { m_Clip = clip, m_Weight = FadeShare } };
+        }
+
+        public void GetNextAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips)
+        {
+            clips.Clear();
+            clips.AddRange(GetNextAnimatorClipInfo(layerIndex));
+        }
+
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            if (!isHuman || !avatar.Bones.TryGetValue(humanBoneId, out string boneName))
+            {
+                return null;
+            }
+            foreach (Transform t in GetComponentsInChildren<Transform>(true))
+            {
+                if (t.name == boneName) return t;
+            }
+            return null;
+        }
+    }
+}

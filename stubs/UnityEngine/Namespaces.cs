@@ -1,0 +1,1 @@
+namespace UnityEngine { } namespace UnityEngine.Rendering { }
