@@ -188,9 +188,9 @@ namespace Yuletide.Creatures
                 {
                     if (!BaseDamage.TryGetValue(id, out HitData.DamageTypes b))
                         BaseDamage[id] = b = s.m_damages;
-                    HitData.DamageTypes d = b;
-                    d.Modify(weapon);
-                    s.m_damages = d;
+                    HitData.DamageTypes dmg = b;
+                    dmg.Modify(weapon);
+                    s.m_damages = dmg;
                     n++;
                 }
             }

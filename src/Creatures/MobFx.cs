@@ -311,7 +311,7 @@ namespace Yuletide.Creatures
         // Swap in our own recorded voice for hit/death/alert/idle/attack at the mob's pitch
         // (deeper < 1 < higher), with optional hit/death bursts and a single footstep prefab.
         public static void OwnVoice(GameObject prefab, string prefix, GameObject hitFx, GameObject deathFx,
-            GameObject step, float pitch = 1f)
+            GameObject step = null, float pitch = 1f)
         {
             // Clip names are "yule_vo_{prefix}_{what}"; the band is ±6% around pitch, e.g. pitch
             // 0.8 gives 0.752 to 0.848.

@@ -81,8 +81,6 @@ namespace UnityEngine
             }
         }
 
-        public bool empty => _curves.Count == 0;
-
         public AnimationEvent[] events
         {
             get { return _events.ToArray(); }
@@ -392,12 +390,6 @@ namespace UnityEngine
             _boundTo = m_Controller;
         }
 
-        private bool Bound()
-        {
-            Bind();
-            return true;
-        }
-
         private void Awake()
         {
             Bind();
@@ -446,7 +438,7 @@ namespace UnityEngine
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) { Bind(); _bools[id] = false; }
 
-        private AnimationClip Clip(string state) => Bound() && state != null && m_Controller != null ? m_Controller.Resolve(state) : null;
+        private AnimationClip Clip(string state) => state != null && m_Controller != null ? m_Controller.Resolve(state) : null;
 
         private float Length(string state)
         {
@@ -456,6 +448,7 @@ namespace UnityEngine
 
         private string Named(string stateName)
         {
+            Bind();
             if (m_Controller == null || stateName == null) return null;
             string s = stateName.StartsWith("Base Layer.") ? stateName.Substring("Base Layer.".Length) : stateName;
             return m_Controller.States.Contains(s) ? s : null;
@@ -463,6 +456,7 @@ namespace UnityEngine
 
         private string Hashed(int stateNameHash)
         {
+            Bind();
             return m_Controller?.States.FirstOrDefault(s => StringToHash(s) == stateNameHash || StringToHash("Base Layer." + s) == stateNameHash);
         }
 
@@ -484,13 +478,6 @@ namespace UnityEngine
 
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) =>
             Fade(Named(stateName), normalizedTransitionDuration * Length(_state), normalizedTimeOffset);
-
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-        {
-            string state = Named(stateName);
-            float len = Length(state);
-            Fade(state, fixedTransitionDuration, len > 0f ? fixedTimeOffset / len : 0f);
-        }
 
         private void Fade(string state, float seconds, float offset)
         {
@@ -527,18 +514,29 @@ namespace UnityEngine
             }
         }
 
-        public bool IsInTransition(int layerIndex) => Bound() && _next != null;
+        public bool IsInTransition(int layerIndex)
+        {
+            Bind();
+            return _next != null;
+        }
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => !Bound() ? default :
-            new AnimatorStateInfo { m_Name = _state, m_Time = _time, m_Length = Length(_state), m_Speed = speed };
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            Bind();
+            return new AnimatorStateInfo { m_Name = _state, m_Time = _time, m_Length = Length(_state), m_Speed = speed };
+        }
 
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) =>
-            !Bound() || _next == null ? default : new AnimatorStateInfo { m_Name = _next, m_Time = _nextTime, m_Length = Length(_next), m_Speed = speed };
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex)
+        {
+            Bind();
+            return _next == null ? default : new AnimatorStateInfo { m_Name = _next, m_Time = _nextTime, m_Length = Length(_next), m_Speed = speed };
+        }
 
         private float FadeShare => _next != null && _fade > 0f ? Mathf.Clamp01(_faded / _fade) : 0f;
 
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
         {
+            Bind();
             AnimationClip clip = Clip(_state);
             return clip == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { m_Clip = clip, m_Weight = 1f - FadeShare } };
         }
@@ -551,6 +549,7 @@ namespace UnityEngine
 
         public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex)
         {
+            Bind();
             AnimationClip clip = Clip(_next);
             return clip == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { m_Clip = clip, m_Weight = FadeShare } };
         }

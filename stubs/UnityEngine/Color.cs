@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Color and Color32: RGBA colours (floats and bytes), named colours, Lerp, HSV and conversions.
+// Stand-in for UnityEngine's Color, Color32 and ColorUtility: RGBA colours (floats and bytes), named colours, Lerp, HSV, hex strings.
 using System;
 using System.Globalization;
 
@@ -213,5 +213,20 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Color32 c && Equals(c);
         public override int GetHashCode() => (r << 24) | (g << 16) | (b << 8) | a;
         public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+        }
+
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
+        }
     }
 }

@@ -81,18 +81,27 @@ namespace UnityEngine
         public void Dispose() => Release();
     }
 
-    // Arrays held here are never changed in place, only replaced, so a member-wise copy of a mesh is a full copy.
+    // Arrays held here are never changed in place, only replaced, so a copy of a mesh may share them (see OnCloned).
     public sealed class Mesh : Object
     {
+        [NonSerialized]
         private Vector3[] _vertices = new Vector3[0];
+        [NonSerialized]
         private Vector3[] _normals = new Vector3[0];
+        [NonSerialized]
         private Vector4[] _tangents = new Vector4[0];
+        [NonSerialized]
         private Vector2[][] _uvs = { new Vector2[0], new Vector2[0], new Vector2[0], new Vector2[0], new Vector2[0], new Vector2[0], new Vector2[0], new Vector2[0] };
+        [NonSerialized]
         private BoneWeight[] _boneWeights = new BoneWeight[0];
+        [NonSerialized]
         private Matrix4x4[] _bindposes = new Matrix4x4[0];
+        [NonSerialized]
         private int[] _indices = new int[0];
+        [NonSerialized]
         private SubMeshDescriptor[] _subMeshes = { new SubMeshDescriptor(0, 0) };
         // Set by SetVertexBufferParams; null means the layout follows the channels in use.
+        [NonSerialized]
         private VertexAttributeDescriptor[] _layout;
         private IndexFormat _indexFormat = IndexFormat.UInt16;
         private Bounds _bounds;
@@ -518,8 +527,19 @@ namespace UnityEngine
             _indices = indices;
         }
 
+        // Instantiate skips the [NonSerialized] arrays; sharing them is a full copy, since neither mesh changes them in place.
         protected internal override void OnCloned(Object source)
         {
+            var m = (Mesh)source;
+            _vertices = m._vertices;
+            _normals = m._normals;
+            _tangents = m._tangents;
+            _uvs = m._uvs;
+            _boneWeights = m._boneWeights;
+            _bindposes = m._bindposes;
+            _indices = m._indices;
+            _subMeshes = m._subMeshes;
+            _layout = m._layout;
             InstanceOwner = null;
         }
 

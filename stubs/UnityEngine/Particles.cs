@@ -120,21 +120,9 @@ namespace UnityEngine
             get { CatchUp(); return _playing; }
         }
 
-        public bool isEmitting
-        {
-            get { CatchUp(); return _emitting; }
-        }
-
-        public bool isStopped => !isPlaying && particleCount == 0;
-
         public int particleCount
         {
             get { CatchUp(); return Particles.Count; }
-        }
-
-        public float time
-        {
-            get { CatchUp(); return _time; }
         }
 
         private List<ParticleSystem> Family(bool withChildren) =>
@@ -183,25 +171,6 @@ namespace UnityEngine
         {
             CatchUp();
             Spawn(count);
-        }
-
-        // Moves the system on by t seconds.
-        public void Simulate(float t, bool withChildren = true, bool restart = true)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-            {
-                if (restart)
-                {
-                    ps.Particles.Clear();
-                    ps._time = 0f;
-                    ps._carry = 0f;
-                    ps._playing = true;
-                    ps._emitting = true;
-                }
-                ps._lastClock = Time.time;
-                ps.Advance(t);
-                ps._playing = false;
-            }
         }
 
         private void OnEnable()

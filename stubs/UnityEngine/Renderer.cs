@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Renderer family: Renderer (materials, property block, world bounds), MeshRenderer, MeshFilter, SkinnedMeshRenderer (bones, bind poses, baking) and LineRenderer.
+// Stand-in for UnityEngine's Renderer family: Renderer (materials, property block, world bounds), MeshRenderer, MeshFilter, SkinnedMeshRenderer (bones, bind poses, baking), LineRenderer and LODGroup.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -315,5 +315,11 @@ namespace UnityEngine
             b.Expand(Mathf.Max(startWidth, endWidth));
             return b;
         }
+    }
+
+    // Nothing is drawn at a distance here, so a level-of-detail group only keeps its switch.
+    public class LODGroup : Component
+    {
+        public bool enabled { get; set; } = true;
     }
 }

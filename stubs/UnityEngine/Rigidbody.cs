@@ -56,18 +56,6 @@ namespace UnityEngine
             set { m_angularVelocity = value; WakeUp(); }
         }
 
-        public float linearDamping
-        {
-            get { return drag; }
-            set { drag = value; }
-        }
-
-        public float angularDamping
-        {
-            get { return angularDrag; }
-            set { angularDrag = value; }
-        }
-
         public Vector3 position
         {
             get { return transform.position; }
@@ -131,11 +119,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: _velocityChange += force; break;
             }
             WakeUp();
-        }
-
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(transform.TransformDirection(force), mode);
         }
 
         // The body turns as a unit sphere of its mass: torque over mass gives the angular acceleration.

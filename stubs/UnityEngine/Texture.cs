@@ -29,6 +29,7 @@ namespace UnityEngine
     public class Texture : Object
     {
         // Row by row from the bottom: pixel (x, y) is at y * width + x.
+        [NonSerialized]
         internal Color32[] Pixels;
         private int _width;
         private int _height;

@@ -1,0 +1,20 @@
+// Stand-in for Jotunn's CustomPrefab: a prefab the mod made, to be registered with the game's ZNetScene.
+using UnityEngine;
+
+namespace Jotunn.Entities
+{
+    public class CustomPrefab
+    {
+        public GameObject Prefab { get; }
+        // Whether the prefab still holds placeholder references to vanilla assets; this stand-in keeps none.
+        public bool FixReference { get; }
+
+        public CustomPrefab(GameObject prefab, bool fixReference)
+        {
+            Prefab = prefab;
+            FixReference = fixReference;
+        }
+
+        public bool IsValid() => Prefab != null && !string.IsNullOrEmpty(Prefab.name);
+    }
+}

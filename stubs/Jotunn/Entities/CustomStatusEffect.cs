@@ -1,0 +1,16 @@
+// Stand-in for Jotunn's CustomStatusEffect: a status effect the mod made, to be added to the game's ObjectDB.
+namespace Jotunn.Entities
+{
+    public class CustomStatusEffect
+    {
+        public StatusEffect StatusEffect { get; }
+        // Whether the effect still holds placeholder references to vanilla assets; this stand-in keeps none.
+        public bool FixReference { get; }
+
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
+        {
+            StatusEffect = statusEffect;
+            FixReference = fixReference;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for the game's Menu: the in-game pause menu and whether it is open.
+using UnityEngine;
+
+public class Menu : MonoBehaviour
+{
+    private static Menu s_instance;
+
+    private bool m_visible;
+
+    public static Menu instance => s_instance;
+
+    private void Awake()
+    {
+        s_instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (s_instance == this)
+        {
+            s_instance = null;
+        }
+    }
+
+    public void Show()
+    {
+        m_visible = true;
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+    }
+
+    public static bool IsVisible()
+    {
+        return s_instance != null && s_instance.m_visible;
+    }
+}
