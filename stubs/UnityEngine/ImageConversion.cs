@@ -100,18 +100,13 @@ namespace UnityEngine
 
         // Unity keeps this class in the UnityEngine.ImageConversionModule assembly and callers name it so
         // ("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule"). This stand-in has all
-        // modules in one assembly, so requests for a UnityEngine.*Module assembly are answered with it.
+        // modules in one assembly, so a request for that module is answered with it.
 #pragma warning disable CA2255
         [ModuleInitializer]
-        internal static void MapModuleAssemblies()
+        internal static void MapModule()
         {
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-            {
-                string requested = new AssemblyName(args.Name).Name;
-                return requested != null && requested.StartsWith("UnityEngine.") && requested.EndsWith("Module")
-                    ? typeof(ImageConversion).Assembly
-                    : null;
-            };
+                new AssemblyName(args.Name).Name == "UnityEngine.ImageConversionModule" ? typeof(ImageConversion).Assembly : null;
         }
 #pragma warning restore CA2255
     }

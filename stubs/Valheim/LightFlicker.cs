@@ -1,4 +1,5 @@
 // Stand-in for the game's LightFlicker: makes a light shimmer and sway like a flame, and fade out when its time is up.
+using System;
 using UnityEngine;
 
 public class LightFlicker : MonoBehaviour
@@ -10,10 +11,15 @@ public class LightFlicker : MonoBehaviour
     public float m_fadeDuration = 0.2f;
     public float m_fadeInDuration;
 
+    [NonSerialized]
     private Light m_light;
+    [NonSerialized]
     private float m_baseIntensity;
+    [NonSerialized]
     private Vector3 m_basePosition;
+    [NonSerialized]
     private float m_startTime;
+    [NonSerialized]
     private float m_offset;
 
     private void Awake()
@@ -21,7 +27,7 @@ public class LightFlicker : MonoBehaviour
         m_light = GetComponent<Light>();
         m_baseIntensity = m_light != null ? m_light.intensity : 1f;
         m_basePosition = transform.localPosition;
-        m_offset = Random.Range(0f, 100f);
+        m_offset = UnityEngine.Random.Range(0f, 100f);
     }
 
     private void OnEnable()

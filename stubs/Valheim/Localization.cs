@@ -36,8 +36,7 @@ public class Localization
 
     public void AddWord(string key, string text)
     {
-        m_translations.Remove(key);
-        m_translations.Add(key, text);
+        m_translations[key] = text;
     }
 
     public Dictionary<string, string> GetStrings()

@@ -1,6 +1,7 @@
 // Stand-in helper for the game's RPC method wrappers: holds one registered handler and calls it with converted arguments.
 using System;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 internal class RpcMethod
 {
@@ -34,6 +35,13 @@ internal class RpcMethod
                 call[i] = Convert.ChangeType(arg, type);
             }
         }
-        m_action.DynamicInvoke(call);
+        try
+        {
+            m_action.DynamicInvoke(call);
+        }
+        catch (TargetInvocationException e) when (e.InnerException != null)
+        {
+            ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
     }
 }

@@ -141,7 +141,8 @@ public class SpawnSystem : MonoBehaviour
                 return;
             }
         }
-        if (CountNear(data.m_prefab.name, center, SpawnRadiusMax + 20f) >= data.m_maxSpawned)
+        int alive = CountNear(data.m_prefab.name, center, SpawnRadiusMax + 20f);
+        if (alive >= data.m_maxSpawned)
         {
             return;
         }
@@ -150,6 +151,7 @@ public class SpawnSystem : MonoBehaviour
             return;
         }
         int groupSize = UnityEngine.Random.Range(data.m_groupSizeMin, Mathf.Max(data.m_groupSizeMin, data.m_groupSizeMax) + 1);
+        groupSize = Mathf.Min(groupSize, data.m_maxSpawned - alive);
         for (int i = 0; i < groupSize; i++)
         {
             Vector2 offset = i == 0 ? Vector2.zero : UnityEngine.Random.insideUnitCircle * data.m_groupRadius;

@@ -41,6 +41,8 @@ public class WearNTear : MonoBehaviour, IDestructible
     [NonSerialized]
     private Piece m_piece;
     [NonSerialized]
+    private Rigidbody m_body;
+    [NonSerialized]
     private float m_support;
     [NonSerialized]
     private float m_wearTimer;
@@ -49,6 +51,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        m_body = GetComponentInParent<Rigidbody>();
         m_support = GetMaxSupport();
         if (m_nview != null && m_nview.IsValid())
         {
@@ -164,9 +167,14 @@ public class WearNTear : MonoBehaviour, IDestructible
         return m_support;
     }
 
-    // Full support on the ground, else the best support a touching piece below passes on, less this material's loss.
+    // Full support on the ground or on its own body (carts, sleds), else the best support a touching piece below
+    // passes on, less this material's loss.
     private float ComputeSupport()
     {
+        if (m_body != null)
+        {
+            return GetMaxSupport();
+        }
         Bounds bounds = GetBounds();
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(bounds.center) : (Physics.GroundHeight != null ? Physics.GroundHeight(bounds.center) : 0f);
         if (bounds.min.y <= ground + 0.5f)

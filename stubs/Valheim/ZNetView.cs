@@ -10,7 +10,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent;
-    public bool m_distant;
     public bool m_syncInitialScale;
 
     [NonSerialized]

@@ -5,8 +5,8 @@ namespace Yuletide.Items.Armor
 {
     /// <summary>
     /// One loop of chain hanging on the hips: a RopeData strand of 25 nodes whose two ends are
-    /// fastened to the outfit. The inner nodes are verlet points under gravity, held at their rest
-    /// spacing and pushed off the thighs; the end nodes ride on the outfit, skinned with the
+    /// fastened to the outfit. The inner nodes are verlet points under gravity, pulled lightly back
+    /// to the modelled shape, held at their rest spacing and pushed off the thighs; the end nodes ride on the outfit, skinned with the
     /// strand's anchor bones and weights. Each of the strand's 24 link cards (YuleLink&lt;strand&gt;0
     /// to 23, all under Hips) is then turned and moved so its piece of the mesh spans its two
     /// nodes. Sits on the strand's first link card.
@@ -15,13 +15,14 @@ namespace Yuletide.Items.Armor
     {
         const float Gravity = 9.81f;
         const float Keep = 0.96f;               // share of the velocity kept over 1/60 s
-        const int Iters = 8;                    // spacing and push-off passes per frame
-        const float R0 = 0.125f, R1 = 0.095f;  // thigh capsule radius, hip to knee, in mesh metres
+        const float Pull = 0.05f;               // share of the way back to the modelled shape over 1/60 s
+        const int Iters = 16;                   // spacing and push-off passes per frame
+        const float R0 = 0.125f, R1 = 0.095f;  // thigh capsule radius, hip to knee, in metres at Unit 1
         static readonly string[] Strands = { "LA", "LB", "RA", "RB" };
 
         /// <summary>The strand index, in RopeData order; -1 before Setup.</summary>
         public int Loop { get; private set; } = -1;
-        /// <summary>World length of one metre of the outfit mesh.</summary>
+        /// <summary>The wearer's size: its root's scale, 1 for a player of normal size.</summary>
         public float Unit { get; private set; } = 1f;
         public bool Running => _ok && enabled && _smr != null && _hips != null;
 
@@ -35,7 +36,7 @@ namespace Yuletide.Items.Armor
         readonly float[][] _anchorW = new float[2][];
         readonly Vector3[] _anchorAt = new Vector3[2];  // mesh-space end nodes
         Transform _lu, _lk, _ru, _rk;
-        float[] _clearL, _clearR;               // per node, push-off radius in mesh metres
+        float[] _tL, _distL, _tR, _distR;       // per node, place along each thigh and rest distance (mesh space)
         Vector3[] _p, _prev;                    // nodes, world space
         Vector3 _lastHips;
         bool _init, _ok;
@@ -112,15 +113,17 @@ namespace Yuletide.Items.Armor
             _lk = legs ? bones[iLK] : null;
             _ru = legs ? bones[iRU] : null;
             _rk = legs ? bones[iRK] : null;
-            _clearL = new float[n];
-            _clearR = new float[n];
+            _tL = new float[n];
+            _distL = new float[n];
+            _tR = new float[n];
+            _distR = new float[n];
             if (legs)
             {
                 Vector3 Joint(int i) => bp[i].inverse.MultiplyPoint3x4(Vector3.zero);
                 for (int i = 0; i < n; i++)
                 {
-                    _clearL[i] = Clearance(nodes[i], Joint(iLU), Joint(iLK));
-                    _clearR[i] = Clearance(nodes[i], Joint(iRU), Joint(iRK));
+                    Along(nodes[i], Joint(iLU), Joint(iLK), out _tL[i], out _distL[i]);
+                    Along(nodes[i], Joint(iRU), Joint(iRK), out _tR[i], out _distR[i]);
                 }
             }
             _p = new Vector3[n];
@@ -134,15 +137,18 @@ namespace Yuletide.Items.Armor
             enabled = false;
         }
 
-        // The thigh's radius at the node's place along it, less than the node's rest distance by
-        // at least 3 mm.
-        static float Clearance(Vector3 x, Vector3 a, Vector3 b)
+        // A point's place along the segment from a to b (0 to 1) and its distance from it.
+        static void Along(Vector3 x, Vector3 a, Vector3 b, out float t, out float dist)
         {
             Vector3 d = b - a;
-            float t = Mathf.Clamp01(Vector3.Dot(x - a, d) / Mathf.Max(1e-6f, d.sqrMagnitude));
-            float dist = (x - (a + d * t)).magnitude;
-            return Mathf.Max(0f, Mathf.Min(R0 + (R1 - R0) * t, dist - 0.003f));
+            t = Mathf.Clamp01(Vector3.Dot(x - a, d) / Mathf.Max(1e-6f, d.sqrMagnitude));
+            dist = (x - (a + d * t)).magnitude;
         }
+
+        // The thigh's radius at place t, kept at least 3 mm inside the node's rest distance, so the
+        // loop at rest is left where it was made. meshScale turns mesh lengths into world ones.
+        float Clearance(float t, float dist, float meshScale) =>
+            Mathf.Max(0f, Mathf.Min((R0 + (R1 - R0) * t) * Unit, dist * meshScale - 0.003f * Unit));
 
         // Moves a point out of the capsule from a to b, of radius need (world).
         static Vector3 PushOff(Vector3 x, Transform a, Transform b, float need)
@@ -204,7 +210,8 @@ namespace Yuletide.Items.Armor
             int n = _p.Length;
             // dt is capped so a long frame cannot fling the nodes.
             float dt = Mathf.Min(Time.deltaTime, 0.033f);
-            Unit = Mathf.Max(1e-4f, (_hips.localToWorldMatrix * _hipsBind).MultiplyVector(Vector3.right).magnitude);
+            Unit = Mathf.Max(1e-4f, Mathf.Abs(_hips.root.lossyScale.y));
+            float meshScale = (_hips.localToWorldMatrix * _hipsBind).MultiplyVector(Vector3.right).magnitude;
 
             // The first frame and jumps of more than 2 m re-seat the loop at rest.
             Vector3 hipsNow = _hips.position;
@@ -218,12 +225,15 @@ namespace Yuletide.Items.Armor
             if (dt > 1e-5f)
             {
                 float keep = Mathf.Pow(Keep, dt * 60f);
+                float pull = 1f - Mathf.Pow(1f - Pull, dt * 60f);
                 Vector3 fall = Vector3.down * (Gravity * dt * dt);
                 for (int i = 1; i < n - 1; i++)
                 {
                     Vector3 v = (_p[i] - _prev[i]) * keep;
                     _prev[i] = _p[i];
                     _p[i] += v + fall;
+                    // A light pull back to the modelled shape, which already hangs.
+                    _p[i] = Vector3.Lerp(_p[i], _hips.TransformPoint(_rest[i]), pull);
                 }
             }
             // Both ends ride on the outfit.
@@ -232,9 +242,11 @@ namespace Yuletide.Items.Armor
 
             for (int it = 0; it < Iters; it++)
             {
-                // Each link keeps its rest length; a pinned end does not move.
-                for (int i = 0; i < n - 1; i++)
+                // Each link keeps its rest length; a pinned end does not move. The sweeps go
+                // back and forth, so both ends pull equally.
+                for (int s = 0; s < n - 1; s++)
                 {
+                    int i = (it & 1) == 0 ? s : n - 2 - s;
                     float len = _hips.TransformVector(_rest[i + 1] - _rest[i]).magnitude;
                     Vector3 d = _p[i + 1] - _p[i];
                     float dl = d.magnitude;
@@ -252,7 +264,8 @@ namespace Yuletide.Items.Armor
                 }
                 if (_lu == null) continue;
                 for (int i = 1; i < n - 1; i++)
-                    _p[i] += PushOff(_p[i], _lu, _lk, _clearL[i] * Unit) + PushOff(_p[i], _ru, _rk, _clearR[i] * Unit);
+                    _p[i] += PushOff(_p[i], _lu, _lk, Clearance(_tL[i], _distL[i], meshScale)) +
+                        PushOff(_p[i], _ru, _rk, Clearance(_tR[i], _distR[i], meshScale));
             }
 
             // Each card turns its rest segment onto the simulated one, about the segment's start.
