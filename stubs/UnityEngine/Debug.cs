@@ -65,13 +65,15 @@ namespace UnityEngine
             }
             lock (s_lock)
             {
-                string prefix = type == LogType.Log ? "" : "[" + type + "] ";
-                Console.WriteLine(prefix + text);
-                if (type == LogType.Exception)
+                // The player log is the console until something (BepInEx) listens for log messages.
+                if (!Application.Deliver(text, stack, type))
                 {
-                    Console.WriteLine(stack);
+                    Console.WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + text);
+                    if (type == LogType.Exception)
+                    {
+                        Console.WriteLine(stack);
+                    }
                 }
-                Application.Deliver(text, stack, type);
             }
         }
     }
@@ -88,12 +90,12 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
 
-        internal static void Deliver(string condition, string stackTrace, LogType type)
+        internal static bool Deliver(string condition, string stackTrace, LogType type)
         {
             LogCallback handlers = logMessageReceived;
             if (handlers == null)
             {
-                return;
+                return false;
             }
             foreach (LogCallback h in handlers.GetInvocationList())
             {
@@ -106,6 +108,7 @@ namespace UnityEngine
                     Console.WriteLine("[Exception] in a log handler: " + e);
                 }
             }
+            return true;
         }
 
         public static void Quit() => Quit(0);
