@@ -15,6 +15,7 @@ public class FejdStartup : MonoBehaviour
     private void Awake()
     {
         m_instance = this;
+        VanillaPrefabs.Load();
         SetupObjectDB();
     }
 

@@ -17,6 +17,7 @@ public class ObjectDB : MonoBehaviour
     private void Awake()
     {
         s_instance = this;
+        VanillaPrefabs.Load();
         if (m_items.Count == 0)
         {
             m_items.AddRange(MainScene.Items);

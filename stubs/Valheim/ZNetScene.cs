@@ -17,6 +17,7 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         s_instance = this;
+        VanillaPrefabs.Load();
         if (m_prefabs.Count == 0)
         {
             m_prefabs.AddRange(MainScene.Prefabs);

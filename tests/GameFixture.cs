@@ -1,0 +1,24 @@
+using System.IO;
+using Xunit;
+using Yuletide.Example;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Yuletide.Tests
+{
+    /// <summary>The plugin started once, through the example host's start, with a world loaded.</summary>
+    public sealed class GameFixture
+    {
+        public string Root { get; }
+
+        public GameFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "yuletide-tests-" + System.Guid.NewGuid().ToString("N"), "BepInEx");
+            Host.Start(Root);
+            Host.EnterWorld();
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+}
