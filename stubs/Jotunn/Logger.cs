@@ -5,10 +5,8 @@ namespace Jotunn
 {
     public static class Logger
     {
-        public static void LogDebug(object data) => LogSources.Jotunn.LogDebug(data);
         public static void LogInfo(object data) => LogSources.Jotunn.LogInfo(data);
         public static void LogWarning(object data) => LogSources.Jotunn.LogWarning(data);
         public static void LogError(object data) => LogSources.Jotunn.LogError(data);
-        public static void LogFatal(object data) => LogSources.Jotunn.LogFatal(data);
     }
 }

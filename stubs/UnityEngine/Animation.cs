@@ -8,8 +8,7 @@ namespace UnityEngine
     public enum AnimatorCullingMode
     {
         AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
+        CullUpdateTransforms = 1
     }
 
     public enum AnimatorUpdateMode
@@ -29,25 +28,14 @@ namespace UnityEngine
 
     public enum HumanBodyBones
     {
-        Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
-        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
-        UpperChest, LastBone
+        Hips = 0, Head = 10, RightHand = 18
     }
 
     [Serializable]
     public class AnimationEvent
     {
         public float time;
-        public string functionName = "";
         public string stringParameter = "";
-        public float floatParameter;
         public int intParameter;
         public Object objectReferenceParameter;
     }
@@ -56,9 +44,6 @@ namespace UnityEngine
     {
         private readonly List<(string path, Type type, string property, AnimationCurve curve)> _curves = new List<(string, Type, string, AnimationCurve)>();
         private readonly List<AnimationEvent> _events = new List<AnimationEvent>();
-
-        public float frameRate = 60f;
-        public bool legacy;
 
         // As long as its longest curve (or its last event).
         public float length
@@ -79,37 +64,6 @@ namespace UnityEngine
                 }
                 return end;
             }
-        }
-
-        public AnimationEvent[] events
-        {
-            get { return _events.ToArray(); }
-            set
-            {
-                _events.Clear();
-                if (value != null) _events.AddRange(value);
-                _events.Sort((a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public void AddEvent(AnimationEvent evt)
-        {
-            _events.Add(evt);
-            _events.Sort((a, b) => a.time.CompareTo(b.time));
-        }
-
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
-        {
-            _curves.RemoveAll(c => c.path == relativePath && c.type == type && c.property == propertyName);
-            if (curve != null)
-            {
-                _curves.Add((relativePath, type, propertyName, curve));
-            }
-        }
-
-        public void ClearCurves()
-        {
-            _curves.Clear();
         }
     }
 
@@ -176,8 +130,6 @@ namespace UnityEngine
             set { _base = value; _overrides.Clear(); }
         }
 
-        public int overridesCount => Originals().Count;
-
         private List<AnimationClip> Originals() => _base != null ? _base.animationClips.Where(c => c != null).Distinct().ToList() : new List<AnimationClip>();
 
         public AnimationClip this[string name]
@@ -238,43 +190,12 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
-    public struct HumanBone
-    {
-        public string boneName;
-        public string humanName;
-    }
-
-    [Serializable]
-    public struct HumanDescription
-    {
-        public HumanBone[] human;
-    }
-
     // A humanoid avatar maps the human bones to transforms of the rig by name.
     public class Avatar : Object
     {
         internal readonly Dictionary<HumanBodyBones, string> Bones = new Dictionary<HumanBodyBones, string>();
 
         public bool isHuman => Bones.Count > 0;
-
-        public bool isValid => true;
-    }
-
-    public static class AvatarBuilder
-    {
-        public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
-        {
-            var avatar = new Avatar { name = go != null ? go.name : "" };
-            foreach (HumanBone b in humanDescription.human ?? new HumanBone[0])
-            {
-                if (b.humanName != null && Enum.TryParse(b.humanName.Replace(" ", ""), out HumanBodyBones bone) && bone != HumanBodyBones.LastBone)
-                {
-                    avatar.Bones[bone] = b.boneName;
-                }
-            }
-            return avatar;
-        }
     }
 
     public struct AnimatorStateInfo
@@ -285,11 +206,6 @@ namespace UnityEngine
         internal float m_Speed;
 
         public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public int shortNameHash => Animator.StringToHash(m_Name ?? "");
-        public int fullPathHash => Animator.StringToHash("Base Layer." + m_Name);
-        public bool IsName(string name) => m_Name != null && (name == m_Name || name == "Base Layer." + m_Name);
     }
 
     public struct AnimatorClipInfo
@@ -420,23 +336,12 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) { Bind(); _floats[id] = value; }
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) { Bind(); return _floats.TryGetValue(id, out float v) ? v : 0f; }
-
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) { Bind(); _ints[id] = value; }
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) { Bind(); return _ints.TryGetValue(id, out int v) ? v : 0; }
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) { Bind(); _bools[id] = value; }
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) { Bind(); return _bools.TryGetValue(id, out bool v) && v; }
 
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) { Bind(); _bools[id] = true; }
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) { Bind(); _bools[id] = false; }
 
         private AnimationClip Clip(string state) => state != null && m_Controller != null ? m_Controller.Resolve(state) : null;
 
@@ -444,57 +349,6 @@ namespace UnityEngine
         {
             AnimationClip clip = Clip(state);
             return clip != null ? clip.length : 0f;
-        }
-
-        private string Named(string stateName)
-        {
-            Bind();
-            if (m_Controller == null || stateName == null) return null;
-            string s = stateName.StartsWith("Base Layer.") ? stateName.Substring("Base Layer.".Length) : stateName;
-            return m_Controller.States.Contains(s) ? s : null;
-        }
-
-        private string Hashed(int stateNameHash)
-        {
-            Bind();
-            return m_Controller?.States.FirstOrDefault(s => StringToHash(s) == stateNameHash || StringToHash("Base Layer." + s) == stateNameHash);
-        }
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(Named(stateName), normalizedTime);
-
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(Hashed(stateNameHash), normalizedTime);
-
-        private void PlayState(string state, float normalizedTime)
-        {
-            if (state == null)
-            {
-                Debug.LogWarning("Animator.Play: state could not be found");
-                return;
-            }
-            _state = state;
-            _time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * Length(state);
-            _next = null;
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) =>
-            Fade(Named(stateName), normalizedTransitionDuration * Length(_state), normalizedTimeOffset);
-
-        private void Fade(string state, float seconds, float offset)
-        {
-            if (state == null)
-            {
-                Debug.LogWarning("Animator.CrossFade: state could not be found");
-                return;
-            }
-            if (seconds <= 0f || _state == null)
-            {
-                PlayState(state, offset);
-                return;
-            }
-            _next = state;
-            _nextTime = offset * Length(state);
-            _fade = seconds;
-            _faded = 0f;
         }
 
         // Moves the playing states on by deltaTime, times the speed, and ends a finished fade.

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's AssetBundle: a named set of loaded assets. Unity's bundle files cannot be unpacked here, so loading one gives null, as Unity does for data it cannot read.
 using System.Collections.Generic;
-using System.IO;
 using System.Text;
 
 namespace UnityEngine
@@ -24,25 +23,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static AssetBundle LoadFromFile(string path)
-        {
-            if (!File.Exists(path))
-            {
-                Debug.LogError("Unable to open archive file: " + path);
-                return null;
-            }
-            return LoadFromMemory(File.ReadAllBytes(path));
-        }
-
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            using (var ms = new MemoryStream())
-            {
-                stream.CopyTo(ms);
-                return LoadFromMemory(ms.ToArray());
-            }
-        }
-
         public T[] LoadAllAssets<T>() where T : Object
         {
             var found = new List<T>();
@@ -54,46 +34,6 @@ namespace UnityEngine
                 }
             }
             return found.ToArray();
-        }
-
-        public T LoadAsset<T>(string name) where T : Object
-        {
-            foreach (T asset in LoadAllAssets<T>())
-            {
-                if (string.Equals(asset.name, Path.GetFileNameWithoutExtension(name), System.StringComparison.OrdinalIgnoreCase))
-                {
-                    return asset;
-                }
-            }
-            return null;
-        }
-
-        public string[] GetAllAssetNames()
-        {
-            var names = new List<string>();
-            foreach (Object asset in _assets)
-            {
-                if (asset != null)
-                {
-                    names.Add(asset.name.ToLowerInvariant());
-                }
-            }
-            return names.ToArray();
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (Object asset in _assets)
-                {
-                    if (asset != null)
-                    {
-                        Object.Destroy(asset);
-                    }
-                }
-            }
-            _assets.Clear();
         }
     }
 }

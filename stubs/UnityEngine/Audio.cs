@@ -6,13 +6,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode
-    {
-        Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
-    }
-
     public class AudioClip : Object
     {
         private float[] _data = new float[0];
@@ -27,14 +20,6 @@ namespace UnityEngine
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
                 new AssemblyName(args.Name).Name == "UnityEngine.AudioModule" ? typeof(AudioClip).Assembly : null;
         }
-
-        public int samples => _samples;
-
-        public int channels => _channels;
-
-        public int frequency => _frequency;
-
-        public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -63,18 +48,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= _samples)
-            {
-                return false;
-            }
-            int start = offsetSamples * _channels;
-            int n = Math.Min(data.Length, _data.Length - start);
-            Array.Copy(_data, start, data, 0, n);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -86,50 +59,12 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public bool mute;
         public float spatialBlend;
-        public float minDistance = 1f;
-        public float maxDistance = 500f;
-        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
 
         // When the clip started, on the unscaled clock, and the end times of one-shots still sounding.
         [NonSerialized] private bool _playing;
         [NonSerialized] private float _startedAt;
         [NonSerialized] private float _startTime;
         [NonSerialized] private List<float> _oneShotsEnd = new List<float>();
-
-        private float Played => (Time.unscaledTime - _startedAt) * Mathf.Abs(pitch);
-
-        public float time
-        {
-            get
-            {
-                if (!isPlaying || !_playing) return 0f;
-                float t = _startTime + Played;
-                float len = clip.length;
-                return loop && len > 0f ? t % len : Mathf.Min(t, len);
-            }
-            set
-            {
-                _startTime = value;
-                _startedAt = Time.unscaledTime;
-            }
-        }
-
-        public bool isPlaying
-        {
-            get
-            {
-                if (!isActiveAndEnabled)
-                {
-                    return false;
-                }
-                if (_playing && (clip == null || (!loop && _startTime + Played >= clip.length)))
-                {
-                    _playing = false;
-                }
-                _oneShotsEnd.RemoveAll(end => end <= Time.unscaledTime);
-                return _playing || _oneShotsEnd.Count > 0;
-            }
-        }
 
         public void Play()
         {
@@ -140,17 +75,6 @@ namespace UnityEngine
             _playing = true;
             _startTime = 0f;
             _startedAt = Time.unscaledTime;
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null || !isActiveAndEnabled)
-            {
-                return;
-            }
-            _oneShotsEnd.Add(Time.unscaledTime + clip.length / Mathf.Max(Mathf.Abs(pitch), 1e-4f));
         }
 
         public void Stop()

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Behaviour and MonoBehaviour: the enabled flag, coroutines and Invoke timers.
 using System;
 using System.Collections;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -55,43 +54,11 @@ namespace UnityEngine
             return EngineLoop.StartCoroutine(this, routine, null);
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = EngineLoop.Messages.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null)
-            {
-                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-                return null;
-            }
-            var routine = m.Invoke(this, value == null ? null : new[] { value }) as IEnumerator;
-            if (routine == null || m_gameObject == null || !m_gameObject.activeInHierarchy)
-            {
-                return null;
-            }
-            return EngineLoop.StartCoroutine(this, routine, methodName);
-        }
-
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, c => c.m_root == routine);
-
-        public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(this, c => c == routine);
-
-        public void StopCoroutine(string methodName) => EngineLoop.StopCoroutines(this, c => c.m_methodName == methodName);
-
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, c => true);
-
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             EngineLoop.AddInvoke(this, methodName, time, repeatRate);
 
-        public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
-
         public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
-
-        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
     }
 }

@@ -1,13 +1,10 @@
-// Stand-in for UnityEngine's Camera: view settings and projection maths; Render draws nothing but clears its target to the background colour.
+// Stand-in for UnityEngine's Camera: view settings; Render draws nothing but clears its target to the background colour.
 namespace UnityEngine
 {
     public enum CameraClearFlags
     {
         Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     public class Camera : Behaviour
@@ -101,35 +98,6 @@ namespace UnityEngine
             transform.position = other.transform.position;
             transform.rotation = other.transform.rotation;
             gameObject.layer = other.gameObject.layer;
-        }
-
-        // Screen x and y in pixels from the bottom left; z is the distance in front of the camera.
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 p = transform.InverseTransformPoint(position);
-            Vector2 half = HalfSize(p.z);
-            return new Vector3((p.x / half.x + 1f) * 0.5f * pixelWidth, (p.y / half.y + 1f) * 0.5f * pixelHeight, p.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            Vector2 half = HalfSize(position.z);
-            var local = new Vector3((position.x / pixelWidth * 2f - 1f) * half.x, (position.y / pixelHeight * 2f - 1f) * half.y, position.z);
-            return transform.TransformPoint(local);
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            Vector3 origin = ScreenToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
-            Vector3 direction = orthographic ? transform.forward : (origin - transform.position).normalized;
-            return new Ray(origin, direction);
-        }
-
-        // Half the view's width and height at a distance in front of the camera.
-        private Vector2 HalfSize(float distance)
-        {
-            float h = orthographic ? orthographicSize : distance * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            return new Vector2(h * aspect, h);
         }
     }
 }

@@ -80,15 +80,6 @@ namespace UnityEngine
             return result;
         }
 
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            Vector3 min = b.min, max = b.max;
-            return new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
-        }
-
-        public virtual Vector3 ClosestPoint(Vector3 position) => ClosestPointOnBounds(position);
-
         // Friction this collider's material gives against the ground's default material.
         internal float Friction()
         {
@@ -113,14 +104,6 @@ namespace UnityEngine
         public Vector3 size = Vector3.one;
 
         internal override Bounds LocalBounds() => new Bounds(center, size);
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformPoint(position) - center;
-            Vector3 h = size * 0.5f;
-            local = new Vector3(Mathf.Clamp(local.x, -h.x, h.x), Mathf.Clamp(local.y, -h.y, h.y), Mathf.Clamp(local.z, -h.z, h.z));
-            return transform.TransformPoint(local + center);
-        }
     }
 
     public class SphereCollider : Collider
@@ -135,14 +118,6 @@ namespace UnityEngine
             Vector3 s = m.lossyScale;
             float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
             return new Bounds(m.MultiplyPoint3x4(center), Vector3.one * r * 2f);
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Bounds b = WorldBounds(transform.localToWorldMatrix);
-            Vector3 d = position - b.center;
-            float r = b.extents.x;
-            return d.magnitude <= r ? position : b.center + d.normalized * r;
         }
     }
 
@@ -184,7 +159,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
 
         internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }

@@ -19,42 +19,14 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message, null);
 
-        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
-
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
 
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
-
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
-
         public static void LogError(object message) => Write(LogType.Error, message, null);
-
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
-
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
 
         public static void LogException(Exception exception) => LogException(exception, null);
 
         public static void LogException(Exception exception, Object context) =>
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.ToString());
-
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, "Assertion failed", null);
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, message, null);
-            }
-        }
 
         private static void Write(LogType type, object message, string stack)
         {
@@ -87,8 +59,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
 
         public static event Action quitting;
-
-        public static bool isPlaying => true;
 
         internal static bool Deliver(string condition, string stackTrace, LogType type)
         {

@@ -21,17 +21,7 @@ namespace UnityEngine
             EngineLoop.RegisterGameObject(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
-        }
-
         public Transform transform => m_transform;
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
@@ -130,12 +120,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public Component[] GetComponents(Type type)
         {
             var result = new List<Component>();
@@ -144,12 +128,6 @@ namespace UnityEngine
         }
 
         public T[] GetComponents<T>() => Cast<T>(GetComponents(typeof(T)));
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
 
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
@@ -170,14 +148,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             Cast<T>(GetComponentsInChildren(typeof(T), includeInactive));
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
 
         public Component GetComponentInParent(Type type, bool includeInactive = false)
         {
@@ -200,9 +170,6 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) =>
-            Cast<T>(GetComponentsInParent(typeof(T), includeInactive));
 
         // Depth-first: the object's own components, then each child's subtree in sibling order.
         private static bool Collect(GameObject go, Type type, bool children, bool includeInactive, bool firstOnly, List<Component> result)
@@ -243,36 +210,6 @@ namespace UnityEngine
                 result[i] = (T)(object)components[i];
             }
             return result;
-        }
-
-        // Finds an active object by name, or by a path of names ("a/b", "/root/b").
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name))
-            {
-                return null;
-            }
-            bool fromRoot = name.StartsWith("/");
-            string[] parts = name.Trim('/').Split('/');
-            foreach (GameObject go in EngineLoop.LiveGameObjects())
-            {
-                if (!go.activeInHierarchy || go.name != parts[parts.Length - 1])
-                {
-                    continue;
-                }
-                Transform t = go.transform;
-                bool match = true;
-                for (int i = parts.Length - 2; i >= 0 && match; i--)
-                {
-                    t = t.parent;
-                    match = t != null && t.name == parts[i];
-                }
-                if (match && (!fromRoot || t.parent == null))
-                {
-                    return go;
-                }
-            }
-            return null;
         }
 
         internal override void DestroyNow()

@@ -64,8 +64,6 @@ namespace UnityEngine
             }
         }
 
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-
         public static byte[] EncodeToJPG(this Texture2D tex, int quality)
         {
             byte[] rows = TopDown(tex, false);

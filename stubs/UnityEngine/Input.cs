@@ -6,77 +6,48 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
         Tab = 9,
-        Return = 13,
-        Pause = 19,
-        Escape = 27,
         Space = 32,
-        Comma = 44,
-        Minus = 45,
-        Period = 46,
-        Slash = 47,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Semicolon = 59,
-        Equals = 61,
-        LeftBracket = 91,
-        Backslash = 92,
-        RightBracket = 93,
-        BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+        A = 97, D = 100, E = 101, M = 109, Q = 113, R = 114, S = 115, W = 119, X = 120, Y = 121,
+        LeftShift = 304, LeftControl = 306,
+        Mouse0 = 323, Mouse1, Mouse2
     }
 
     public static class Input
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_pressed = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_released = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-
-        // The host's keyboard: a press shows as GetKeyDown during the next frame, a release as GetKeyUp.
+        // The host presses and releases keys between frames; a press shows in GetKeyDown for the next frame.
         public static void SetKey(KeyCode key, bool pressed)
         {
             if (pressed && s_held.Add(key))
             {
                 s_pressed.Add(key);
             }
-            else if (!pressed && s_held.Remove(key))
+            else if (!pressed)
             {
-                s_released.Add(key);
+                s_held.Remove(key);
             }
         }
 
         internal static void BeginFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             s_down.UnionWith(s_pressed);
-            s_up.UnionWith(s_released);
             s_pressed.Clear();
-            s_released.Clear();
         }
 
         internal static void ResetKeys()
         {
             s_held.Clear();
             s_pressed.Clear();
-            s_released.Clear();
             s_down.Clear();
-            s_up.Clear();
         }
     }
 }

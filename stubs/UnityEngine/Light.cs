@@ -3,18 +3,13 @@ namespace UnityEngine
 {
     public enum LightType
     {
-        Spot = 0,
         Directional = 1,
-        Point = 2,
-        Rectangle = 3,
-        Disc = 4
+        Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public class Light : Behaviour
@@ -26,8 +21,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
 
         public float range { get; set; } = 10f;
-
-        public float spotAngle { get; set; } = 30f;
 
         public LightShadows shadows { get; set; } = LightShadows.None;
     }

@@ -30,7 +30,6 @@ namespace MagicaCloth2
         public static readonly VertexAttribute Move = new VertexAttribute(Flag_Move);
 
         public bool IsInvalid() => (Value & (Flag_Fixed | Flag_Move)) == 0;
-        public bool IsFixed() => (Value & Flag_Fixed) != 0;
         public bool IsMove() => (Value & Flag_Move) != 0;
 
         public bool Equals(VertexAttribute other) => Value == other.Value;
@@ -53,15 +52,12 @@ namespace MagicaCloth2
             SerializeData_InvalidPaintMaps,
             RenderMesh_NotReadable,
             Selection_InvalidData,
-            Selection_NoMovingPoint,
-            Build_AlreadyBuilt
+            Selection_NoMovingPoint
         }
 
         public Code Result;
 
         public void SetResult(Code code) => Result = code;
-        public bool IsNone() => Result == Code.None;
-        public bool IsProcess() => Result == Code.Process;
         public bool IsSuccess() => Result == Code.Success;
         public bool IsFaild() => Result != Code.None && Result != Code.Process && Result != Code.Success;
         public string GetResultString() => Result.ToString();
@@ -82,8 +78,6 @@ namespace MagicaCloth2
         {
             this.value = value;
         }
-
-        public float Evaluate(float time) => useCurve && curve != null ? value * curve.Evaluate(time) : value;
     }
 
     [Serializable]
@@ -177,8 +171,7 @@ namespace MagicaCloth2
     {
         public enum SelfCollisionMode
         {
-            None = 0,
-            FullMesh = 2
+            None = 0
         }
 
         [Serializable]
@@ -205,9 +198,7 @@ namespace MagicaCloth2
     {
         public enum PaintMode
         {
-            Manual = 0,
-            Texture_Fixed_Move = 1,
-            Texture_Fixed_Move_Limit = 2
+            Manual = 0
         }
 
         public ClothProcess.ClothType clothType = ClothProcess.ClothType.MeshCloth;
@@ -380,15 +371,12 @@ namespace MagicaCloth2
         public float maxConnectionDistance;
         public bool userEdit;
 
-        public int Count => positions != null ? positions.Length : 0;
-
         public bool IsValid() => positions != null && attributes != null && positions.Length > 0 && positions.Length == attributes.Length;
     }
 
     [Serializable]
     public class PreBuildSerializeData
     {
-        public bool enabled;
     }
 
     // What the cloth was set up from when it was initialised.
@@ -494,9 +482,7 @@ namespace MagicaCloth2
     {
         public enum ClothType
         {
-            MeshCloth = 0,
-            BoneCloth = 1,
-            BoneSpring = 2
+            MeshCloth = 0
         }
 
         private readonly MagicaCloth cloth;
@@ -512,8 +498,6 @@ namespace MagicaCloth2
         }
 
         public bool IsValid() => Result.IsSuccess() && (cloth.SerializeData.clothType != ClothType.MeshCloth || renderDataList.Count > 0);
-
-        public int RenderDataCount => renderDataList.Count;
 
         // Records what the cloth is set up from.
         public void Init()
@@ -683,8 +667,6 @@ namespace MagicaCloth2
         [NonSerialized] internal Vector3 usedCenter;
         [NonSerialized] internal Vector3 usedSize;
 
-        public Vector3 GetSize() => size;
-
         public virtual void UpdateParameters()
         {
             usedCenter = center;
@@ -702,8 +684,7 @@ namespace MagicaCloth2
         public enum Direction
         {
             X = 0,
-            Y = 1,
-            Z = 2
+            Y = 1
         }
 
         public Direction direction = Direction.X;

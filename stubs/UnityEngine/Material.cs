@@ -8,8 +8,6 @@ namespace UnityEngine
     {
         None = 0,
         RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        AnyEmissive = 3,
         EmissiveIsBlack = 4
     }
 
@@ -41,12 +39,6 @@ namespace UnityEngine
         internal Renderer InstanceOwner;
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
 
         public Texture mainTexture
         {
@@ -141,15 +133,9 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
 
-        public bool isEmpty => _colors.Count == 0;
-
-        public void Clear() => _colors.Clear();
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out Color c) ? c : default;
 

@@ -10,11 +10,7 @@ namespace UnityEngine
 {
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     public struct BoneWeight
@@ -36,11 +32,7 @@ namespace UnityEngine
         public enum Target
         {
             Vertex = 1,
-            Index = 2,
-            Structured = 16,
-            Raw = 32,
-            CopySource = 64,
-            CopyDestination = 128
+            Index = 2
         }
 
         private byte[] _data;
@@ -62,18 +54,10 @@ namespace UnityEngine
         public int count { get; }
         public int stride { get; }
 
-        public bool IsValid() => _data != null;
-
         public void GetData(Array data)
         {
             if (_data == null) throw new ObjectDisposedException(nameof(GraphicsBuffer));
             Buffer.BlockCopy(_data, 0, data, 0, Math.Min(_data.Length, Buffer.ByteLength(data)));
-        }
-
-        public void SetData(Array data)
-        {
-            if (_data == null) throw new ObjectDisposedException(nameof(GraphicsBuffer));
-            Buffer.BlockCopy(data, 0, _data, 0, Math.Min(_data.Length, Buffer.ByteLength(data)));
         }
 
         public void Release() => _data = null;
@@ -541,55 +525,6 @@ namespace UnityEngine
             _subMeshes = m._subMeshes;
             _layout = m._layout;
             InstanceOwner = null;
-        }
-
-        // Bone-weighted positions in the space of the given matrices (bone localToWorld times bind pose).
-        internal Vector3[] Skin(Matrix4x4[] boneMatrices, out Vector3[] skinnedNormals)
-        {
-            var pos = new Vector3[_vertices.Length];
-            skinnedNormals = new Vector3[_normals.Length];
-            bool skinned = _boneWeights.Length == _vertices.Length;
-            for (int i = 0; i < pos.Length; i++)
-            {
-                if (!skinned)
-                {
-                    pos[i] = _vertices[i];
-                    if (i < _normals.Length) skinnedNormals[i] = _normals[i];
-                    continue;
-                }
-                BoneWeight w = _boneWeights[i];
-                Vector3 p = Vector3.zero;
-                Vector3 n = Vector3.zero;
-                void Add(int bone, float weight)
-                {
-                    if (weight <= 0f || bone < 0 || bone >= boneMatrices.Length) return;
-                    p += boneMatrices[bone].MultiplyPoint3x4(_vertices[i]) * weight;
-                    if (i < _normals.Length) n += boneMatrices[bone].MultiplyVector(_normals[i]) * weight;
-                }
-                Add(w.boneIndex0, w.weight0);
-                Add(w.boneIndex1, w.weight1);
-                Add(w.boneIndex2, w.weight2);
-                Add(w.boneIndex3, w.weight3);
-                pos[i] = p;
-                if (i < _normals.Length) skinnedNormals[i] = n.normalized;
-            }
-            return pos;
-        }
-
-        // Fills target with this mesh's surface at the given (skinned) positions and normals, without skin data.
-        internal void BakeInto(Mesh target, Vector3[] positions, Vector3[] normals)
-        {
-            target._vertices = positions;
-            target._normals = normals;
-            target._tangents = _tangents;
-            target._uvs = (Vector2[][])_uvs.Clone();
-            target._boneWeights = new BoneWeight[0];
-            target._bindposes = new Matrix4x4[0];
-            target._indexFormat = _indexFormat;
-            target._indices = _indices;
-            target._subMeshes = _subMeshes;
-            target._layout = null;
-            target.RecalculateBounds();
         }
 
         private void SetUv(int channel, Vector2[] value)

@@ -128,12 +128,6 @@ namespace UnityEngine
             }
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>(false);
-            return all.Length > 0 ? all[0] : null;
-        }
-
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
@@ -145,8 +139,6 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-
-        public static Object[] FindObjectsOfType(Type type) => FindLive(type, false).ToArray();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -187,20 +179,6 @@ namespace UnityEngine
             return result;
         }
 
-        public static Object Instantiate(Object original) => ObjectCloner.Clone(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) =>
-            ObjectCloner.Clone(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            ObjectCloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            ObjectCloner.Clone(original, null, true, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            ObjectCloner.Clone(original, parent, true, position, rotation);
-
         public static T Instantiate<T>(T original) where T : Object =>
             (T)ObjectCloner.Clone(original, null, false, null, null);
 
@@ -212,9 +190,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)ObjectCloner.Clone(original, null, true, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)ObjectCloner.Clone(original, parent, true, position, rotation);
     }
 
     // Stand-in for UnityEngine.ScriptableObject: a data object that gets Awake/OnEnable when created.

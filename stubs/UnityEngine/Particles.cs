@@ -7,34 +7,26 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode
     {
         Hierarchy = 0,
-        Local = 1,
-        Shape = 2
+        Local = 1
     }
 
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        Hemisphere = 2,
-        Cone = 4,
-        Box = 5,
-        Mesh = 6,
-        Circle = 10
+        Cone = 4
     }
 
     public enum ParticleSystemGradientMode
     {
         Color = 0,
         Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3,
-        RandomColor = 4
+        TwoColors = 2
     }
 
     public enum ParticleSystemCurveMode
@@ -47,18 +39,7 @@ namespace UnityEngine
 
     public enum ParticleSystemRenderMode
     {
-        Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
-    }
-
-    public enum ParticleSystemStopBehavior
-    {
-        StopEmittingAndClear = 0,
-        StopEmitting = 1
+        Billboard = 0
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -88,7 +69,6 @@ namespace UnityEngine
             public bool emissionEnabled = true;
             public MinMaxCurve rateOverTime = 10f;
             public Burst[] bursts = new Burst[0];
-            public bool shapeEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float shapeRadius = 1f;
             public bool colorOverLifetimeEnabled;
@@ -120,11 +100,6 @@ namespace UnityEngine
             get { CatchUp(); return _playing; }
         }
 
-        public int particleCount
-        {
-            get { CatchUp(); return Particles.Count; }
-        }
-
         private List<ParticleSystem> Family(bool withChildren) =>
             withChildren ? new List<ParticleSystem>(GetComponentsInChildren<ParticleSystem>(true)) : new List<ParticleSystem> { this };
 
@@ -142,35 +117,6 @@ namespace UnityEngine
                 ps._emitting = true;
                 ps._lastClock = Time.time;
             }
-        }
-
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-            {
-                ps.CatchUp();
-                ps._emitting = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-                {
-                    ps.Particles.Clear();
-                    ps._playing = false;
-                }
-            }
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-            {
-                ps.CatchUp();
-                ps.Particles.Clear();
-            }
-        }
-
-        public void Emit(int count)
-        {
-            CatchUp();
-            Spawn(count);
         }
 
         private void OnEnable()
@@ -284,15 +230,7 @@ namespace UnityEngine
                 m_CurveMultiplier = multiplier;
                 m_CurveMax = curve;
             }
-
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-            public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
@@ -317,7 +255,6 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] private ParticleSystemGradientMode m_Mode;
-            [SerializeField] private Gradient m_GradientMin;
             [SerializeField] private Gradient m_GradientMax;
             [SerializeField] private Color m_ColorMin;
             [SerializeField] private Color m_ColorMax;
@@ -344,21 +281,10 @@ namespace UnityEngine
                 m_GradientMax = gradient;
             }
 
-            public MinMaxGradient(Gradient min, Gradient max)
-            {
-                this = default;
-                m_Mode = ParticleSystemGradientMode.TwoGradients;
-                m_GradientMin = min;
-                m_GradientMax = max;
-            }
-
             public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
             public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
             public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
             public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
 
@@ -420,18 +346,10 @@ namespace UnityEngine
 
             public bool enabled { get => S.emissionEnabled; set => S.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => S.rateOverTime; set => S.rateOverTime = value; }
-            public int burstCount => S.bursts.Length;
 
             public void SetBursts(Burst[] bursts)
             {
                 S.bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
-            }
-
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, S.bursts.Length);
-                Array.Copy(S.bursts, bursts, n);
-                return n;
             }
         }
 
@@ -445,8 +363,6 @@ namespace UnityEngine
             }
 
             private Settings S => m_ParticleSystem.m_Settings;
-
-            public bool enabled { get => S.shapeEnabled; set => S.shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => S.shapeType; set => S.shapeType = value; }
             public float radius { get => S.shapeRadius; set => S.shapeRadius = value; }
         }

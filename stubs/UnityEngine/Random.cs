@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Random: a seedable xorshift128 generator with Unity's ranges (int max exclusive, float max inclusive).
+// Stand-in for UnityEngine.Random: a seedable xorshift128 generator (seeded from the clock until InitState), with Unity's ranges (int max exclusive, float max inclusive).
 using System;
 
 namespace UnityEngine
@@ -29,12 +29,6 @@ namespace UnityEngine
         public static void InitState(int seed)
         {
             s_State = Seeded(seed);
-        }
-
-        public static State state
-        {
-            get => s_State;
-            set => s_State = value;
         }
 
         private static uint Next()

@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum RenderTextureReadWrite
     {
         Default = 0,
-        Linear = 1,
         sRGB = 2
     }
 
@@ -45,8 +44,6 @@ namespace UnityEngine
 
         public RenderTextureReadWrite readWrite { get; }
 
-        public bool IsCreated() => Pixels != null;
-
         public bool Create()
         {
             if (Pixels == null)
@@ -54,11 +51,6 @@ namespace UnityEngine
                 Allocate(width, height, new Color32(0, 0, 0, 0));
             }
             return true;
-        }
-
-        public void Release()
-        {
-            Pixels = null;
         }
 
         // Made on first use, as Unity creates a render texture's surface lazily.

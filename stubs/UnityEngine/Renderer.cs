@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Renderer family: Renderer (materials, property block, world bounds), MeshRenderer, MeshFilter, SkinnedMeshRenderer (bones, bind poses, baking), LineRenderer and LODGroup.
+// Stand-in for UnityEngine's Renderer family: Renderer (materials, property block, world bounds), MeshRenderer, MeshFilter, SkinnedMeshRenderer (bones, bind poses), LineRenderer and LODGroup.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -6,10 +6,7 @@ namespace UnityEngine
     public enum LineTextureMode
     {
         Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3,
-        Static = 4
+        Tile = 1
     }
 
     public class Renderer : Component
@@ -51,16 +48,6 @@ namespace UnityEngine
                 return sharedMaterial;
             }
             set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                MakeInstances();
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
         }
 
         public Bounds bounds => WorldBounds();
@@ -123,23 +110,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        // The first read gives this filter its own copy of the mesh, as Unity does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && sharedMesh.InstanceOwner != this)
-                {
-                    Mesh copy = Object.Instantiate(sharedMesh);
-                    copy.name = sharedMesh.name + " Instance";
-                    copy.InstanceOwner = this;
-                    sharedMesh = copy;
-                }
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -169,30 +139,6 @@ namespace UnityEngine
                 _localBounds = value;
                 _hasLocalBounds = true;
             }
-        }
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-
-        // Linear-blend skinning: each vertex is moved by its bones' localToWorld times bind pose, weighted, into this renderer's space.
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null || sharedMesh == null)
-            {
-                return;
-            }
-            Matrix4x4 toLocal = useScale
-                ? transform.worldToLocalMatrix
-                : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            Matrix4x4[] binds = sharedMesh.bindposes;
-            var matrices = new Matrix4x4[_bones.Length];
-            for (int i = 0; i < matrices.Length; i++)
-            {
-                matrices[i] = _bones[i] != null && i < binds.Length
-                    ? toLocal * _bones[i].localToWorldMatrix * binds[i]
-                    : Matrix4x4.identity;
-            }
-            Vector3[] positions = sharedMesh.Skin(matrices, out Vector3[] normals);
-            sharedMesh.BakeInto(mesh, positions, normals);
         }
 
         protected override Bounds WorldBounds()
@@ -239,8 +185,6 @@ namespace UnityEngine
             }
             _positions[index] = position;
         }
-
-        public Vector3 GetPosition(int index) => _positions[index];
 
         public void SetPositions(Vector3[] positions)
         {

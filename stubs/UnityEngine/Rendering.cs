@@ -4,9 +4,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum IndexFormat
@@ -17,8 +15,6 @@ namespace UnityEngine.Rendering
 
     public enum CullMode
     {
-        Off = 0,
-        Front = 1,
         Back = 2
     }
 
@@ -60,9 +56,6 @@ namespace UnityEngine.Rendering
     public enum MeshUpdateFlags
     {
         Default = 0,
-        DontValidateIndices = 1,
-        DontResetBoneBounds = 2,
-        DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8
     }
 

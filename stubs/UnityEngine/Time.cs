@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static float fixedTime => (float)s_fixedTime;
-
         public static float unscaledTime => (float)s_unscaledTime;
 
         public static float unscaledDeltaTime => s_unscaledDeltaTime;

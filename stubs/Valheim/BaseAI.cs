@@ -45,11 +45,6 @@ public class BaseAI : MonoBehaviour
         s_instances.Remove(this);
     }
 
-    public static List<BaseAI> GetAllInstances()
-    {
-        return s_instances;
-    }
-
     protected virtual void FixedUpdate()
     {
         if (m_character == null || m_character.IsDead())

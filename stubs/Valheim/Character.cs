@@ -485,11 +485,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         return mods;
     }
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Character;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {

@@ -3,19 +3,4 @@ using UnityEngine;
 
 public class CharacterAnimEvent : MonoBehaviour
 {
-    private Character m_character;
-
-    private void Awake()
-    {
-        m_character = GetComponentInParent<Character>();
-    }
-
-    private void OnAttackTrigger()
-    {
-        Humanoid humanoid = m_character as Humanoid;
-        if (humanoid != null)
-        {
-            humanoid.OnAttackTrigger();
-        }
-    }
 }

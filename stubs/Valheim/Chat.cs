@@ -42,11 +42,6 @@ public class Chat : MonoBehaviour
         return m_focused;
     }
 
-    public void SetFocus(bool focus)
-    {
-        m_focused = focus;
-    }
-
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
         m_npcTexts.RemoveAll(t => t.m_talker == talker);
@@ -57,11 +52,5 @@ public class Chat : MonoBehaviour
             m_text = Localization.instance.Localize(text),
             m_timeout = Time.time + ttl
         });
-    }
-
-    public string GetNpcText(GameObject talker)
-    {
-        NpcText found = m_npcTexts.Find(t => t.m_talker == talker);
-        return found != null ? found.m_text : null;
     }
 }

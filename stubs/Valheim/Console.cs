@@ -7,8 +7,6 @@ public class Console : MonoBehaviour
 
     private bool m_visible;
 
-    public static Console instance => s_instance;
-
     private void Awake()
     {
         s_instance = this;
@@ -20,11 +18,6 @@ public class Console : MonoBehaviour
         {
             s_instance = null;
         }
-    }
-
-    public void SetVisible(bool visible)
-    {
-        m_visible = visible;
     }
 
     public static bool IsVisible()

@@ -53,11 +53,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return m_inventory;
     }
 
-    public bool IsInUse()
-    {
-        return m_inUse;
-    }
-
     public void SetInUse(bool inUse)
     {
         if (m_inUse != inUse)

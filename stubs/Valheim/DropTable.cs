@@ -21,11 +21,6 @@ public class DropTable
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
 
-    public bool IsEmpty()
-    {
-        return m_drops.Count == 0;
-    }
-
     // Each entry drawn, with its stack size.
     public List<KeyValuePair<GameObject, int>> GetDropStacks()
     {
@@ -67,26 +62,5 @@ public class DropTable
             result.Add(new KeyValuePair<GameObject, int>(data.m_item, stack));
         }
         return result;
-    }
-
-    // One prefab per dropped item.
-    public List<GameObject> GetDropList()
-    {
-        List<GameObject> result = new List<GameObject>();
-        foreach (KeyValuePair<GameObject, int> stack in GetDropStacks())
-        {
-            for (int i = 0; i < stack.Value; i++)
-            {
-                result.Add(stack.Key);
-            }
-        }
-        return result;
-    }
-
-    public DropTable Clone()
-    {
-        DropTable copy = (DropTable)MemberwiseClone();
-        copy.m_drops = new List<DropData>(m_drops);
-        return copy;
     }
 }

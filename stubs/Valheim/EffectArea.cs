@@ -37,16 +37,6 @@ public class EffectArea : MonoBehaviour
         s_allAreas.Remove(this);
     }
 
-    public Type GetEffectType()
-    {
-        return m_type;
-    }
-
-    public static List<EffectArea> GetAllAreas()
-    {
-        return s_allAreas;
-    }
-
     private bool Contains(Vector3 point, float radius)
     {
         Collider c = m_collider != null ? m_collider : GetComponent<Collider>();

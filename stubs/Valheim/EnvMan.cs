@@ -109,30 +109,6 @@ public class EnvMan : MonoBehaviour
         return !IsNight();
     }
 
-    public static bool IsDaylight()
-    {
-        EnvSetup env = s_instance != null ? s_instance.GetCurrentEnvironment() : null;
-        return IsDay() && (env == null || !env.m_alwaysDark);
-    }
-
-    public static bool IsWet()
-    {
-        EnvSetup env = s_instance != null ? s_instance.GetCurrentEnvironment() : null;
-        return env != null && env.m_isWet;
-    }
-
-    public static bool IsCold()
-    {
-        EnvSetup env = s_instance != null ? s_instance.GetCurrentEnvironment() : null;
-        return env != null && (env.m_isCold || (env.m_isColdAtNight && IsNight()));
-    }
-
-    public static bool IsFreezing()
-    {
-        EnvSetup env = s_instance != null ? s_instance.GetCurrentEnvironment() : null;
-        return env != null && (env.m_isFreezing || (env.m_isFreezingAtNight && IsNight()));
-    }
-
     public EnvSetup GetEnv(string name)
     {
         return m_environments.Find(e => e.m_name == name);

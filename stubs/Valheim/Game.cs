@@ -12,8 +12,6 @@ public class Game : MonoBehaviour
     private bool m_haveSpawnPoint;
     private Vector3 m_spawnPoint;
 
-    public static Game instance => s_instance;
-
     private void Awake()
     {
         s_instance = this;
@@ -34,11 +32,6 @@ public class Game : MonoBehaviour
     public static void SetProfile(PlayerProfile profile)
     {
         m_profile = profile;
-    }
-
-    public PlayerProfile GetPlayerProfile()
-    {
-        return m_profile;
     }
 
     private void Update()

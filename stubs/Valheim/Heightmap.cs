@@ -52,16 +52,6 @@ public class Heightmap : MonoBehaviour
         return s_heightmaps.Count > 0 ? s_heightmaps[0] : null;
     }
 
-    public Biome GetBiome(Vector3 point)
-    {
-        return FindBiome(point);
-    }
-
-    public float GetHeight(Vector3 point)
-    {
-        return ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(point) : (Physics.GroundHeight != null ? Physics.GroundHeight(point) : 0f);
-    }
-
     public bool IsCultivated(Vector3 worldPos)
     {
         return TerrainModifier.GetPaint(worldPos) == TerrainModifier.PaintType.Cultivate;

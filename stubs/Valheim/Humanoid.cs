@@ -9,7 +9,6 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
@@ -436,14 +435,6 @@ public class Humanoid : Character
             m_zanim.SetTrigger("eat");
         }
         return true;
-    }
-
-    internal void OnAttackTrigger()
-    {
-        if (m_currentAttack != null)
-        {
-            m_currentAttack.OnAttackTrigger();
-        }
     }
 
     public override bool InAttack()

@@ -19,11 +19,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
     public List<ItemDrop.ItemData> GetAllItems()
     {
         return m_inventory;

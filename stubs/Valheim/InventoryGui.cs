@@ -58,16 +58,6 @@ public class InventoryGui : MonoBehaviour
         m_visible = false;
     }
 
-    public Container GetCurrentContainer()
-    {
-        return m_currentContainer;
-    }
-
-    public bool IsContainerOpen()
-    {
-        return m_currentContainer != null;
-    }
-
     public static bool IsVisible()
     {
         return s_instance != null && s_instance.m_visible;

@@ -53,11 +53,6 @@ public class Localization
         return m_translations.TryGetValue(word, out string text) ? text : "[" + word + "]";
     }
 
-    public string TranslateSingleId(string id)
-    {
-        return id.StartsWith("$") ? Translate(id.Substring(1)) : id;
-    }
-
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text))

@@ -56,10 +56,4 @@ public class MessageHud : MonoBehaviour
         }
         Debug.Log("Message (" + type + "): " + msg.m_text + (amount > 1 ? " x" + amount : ""));
     }
-
-    // The centre message on screen, shown for four seconds.
-    public string GetCenterMessage()
-    {
-        return m_centerMessage != null && Time.time - m_centerMessage.m_time < 4f ? m_centerMessage.m_text : "";
-    }
 }

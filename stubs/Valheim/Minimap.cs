@@ -14,8 +14,6 @@ public class Minimap : MonoBehaviour
 
     private MapMode m_mode = MapMode.Small;
 
-    public static Minimap instance => s_instance;
-
     private void Awake()
     {
         s_instance = this;
@@ -27,11 +25,6 @@ public class Minimap : MonoBehaviour
         {
             s_instance = null;
         }
-    }
-
-    public void SetMapMode(MapMode mode)
-    {
-        m_mode = mode;
     }
 
     public static bool IsOpen()

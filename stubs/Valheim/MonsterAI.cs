@@ -38,15 +38,6 @@ public class MonsterAI : BaseAI
         return m_targetCreature;
     }
 
-    public void SetTarget(Character target)
-    {
-        m_targetCreature = target;
-        if (target != null)
-        {
-            SetAlerted(true);
-        }
-    }
-
     public void SetHuntPlayer(bool hunt)
     {
         m_huntPlayer = hunt;

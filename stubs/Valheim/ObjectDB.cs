@@ -76,19 +76,6 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && item != null
-                && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_StatusEffects)
@@ -99,19 +86,5 @@ public class ObjectDB : MonoBehaviour
             }
         }
         return null;
-    }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        List<ItemDrop> found = new List<ItemDrop>();
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && item.name.StartsWith(startWith))
-            {
-                found.Add(drop);
-            }
-        }
-        return found;
     }
 }

@@ -28,11 +28,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public bool GetPicked()
-    {
-        return m_picked;
-    }
-
     public string GetHoverName()
     {
         if (!string.IsNullOrEmpty(m_overrideName))

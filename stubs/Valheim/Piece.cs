@@ -37,11 +37,6 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel)
-        {
-            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
-        }
     }
 
     public static readonly List<Piece> s_allPieces = new List<Piece>();
@@ -49,7 +44,6 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
-    public bool m_enabled = true;
     public PieceCategory m_category;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
@@ -58,14 +52,10 @@ public class Piece : MonoBehaviour
     public bool m_groundPiece;
     public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
-    public bool m_waterPiece;
-    public bool m_noInWater;
-    public bool m_notOnFloor;
     public bool m_canBeRemoved = true;
     public bool m_repairPiece;
     public bool m_primaryTarget;
     public bool m_randomTarget = true;
-    public Heightmap.Biome m_onlyInBiome;
     public EffectList m_placeEffect = new EffectList();
 
     [NonSerialized]
@@ -102,26 +92,9 @@ public class Piece : MonoBehaviour
         return m_creator;
     }
 
-    public bool IsCreator()
-    {
-        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
-        return profile != null && GetCreator() == profile.GetPlayerID();
-    }
-
     public bool IsPlacedByPlayer()
     {
         return GetCreator() != 0L;
-    }
-
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
-    {
-        foreach (Piece piece in s_allPieces)
-        {
-            if (piece != null && piece.gameObject.activeInHierarchy && Vector3.Distance(p, piece.transform.position) < radius)
-            {
-                pieces.Add(piece);
-            }
-        }
     }
 
     public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)

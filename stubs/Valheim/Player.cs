@@ -116,11 +116,6 @@ public class Player : Humanoid
         return m_playerID;
     }
 
-    public string GetPlayerName()
-    {
-        return m_playerName;
-    }
-
     public int GetPlayerModel()
     {
         return m_modelIndex;
@@ -169,22 +164,12 @@ public class Player : Humanoid
         return m_ghostMode;
     }
 
-    public bool NoCostCheat()
-    {
-        return m_noPlacementCost;
-    }
-
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (this == m_localPlayer && MessageHud.instance != null)
         {
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
         }
-    }
-
-    public bool IsMaterialKnown(string name)
-    {
-        return m_knownMaterial.Contains(name);
     }
 
     public void AddKnownItem(ItemDrop.ItemData item)

@@ -17,16 +17,6 @@ public class PlayerProfile
         return m_playerName;
     }
 
-    public void SetName(string name)
-    {
-        m_playerName = name;
-    }
-
-    public long GetPlayerID()
-    {
-        return m_playerID;
-    }
-
     public string GetPath()
     {
         return Path.Combine(SaveSystem.CharactersFolder, m_playerName + ".fch");

@@ -61,11 +61,6 @@ public class Projectile : MonoBehaviour, IProjectile
         }
     }
 
-    public Vector3 GetVelocity()
-    {
-        return m_vel;
-    }
-
     private bool IsOwner()
     {
         return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();

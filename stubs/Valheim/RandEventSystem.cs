@@ -164,36 +164,14 @@ public class RandEventSystem : MonoBehaviour
         }
     }
 
-    public void SetRandomEventByName(string name, Vector3 pos)
-    {
-        SetRandomEvent(m_events.Find(e => e.m_name == name), pos);
-    }
-
-    public void ResetRandomEvent()
-    {
-        EndRandomEvent(false);
-    }
-
     public RandomEvent GetCurrentRandomEvent()
     {
         return m_randomEvent;
-    }
-
-    // The running event, when the local player is inside its area.
-    public RandomEvent GetActiveEvent()
-    {
-        Player player = Player.m_localPlayer;
-        return m_randomEvent != null && player != null && IsInsideRandomEventArea(m_randomEvent, player.transform.position) ? m_randomEvent : null;
     }
 
     public bool IsInsideRandomEventArea(RandomEvent re, Vector3 position)
     {
         float range = re.m_eventRange > 0f ? re.m_eventRange : m_randomEventRange;
         return Utils.DistanceXZ(position, re.m_pos) < range;
-    }
-
-    public static bool HaveActiveEvent()
-    {
-        return s_instance != null && s_instance.m_randomEvent != null;
     }
 }

@@ -95,11 +95,6 @@ public class SEMan
         return null;
     }
 
-    public List<StatusEffect> GetStatusEffects()
-    {
-        return m_statusEffects;
-    }
-
     public void Update(float dt)
     {
         m_removeStatusEffects.Clear();
@@ -162,14 +157,6 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects)
         {
             se.ModifyRunStaminaDrain(baseDrain, ref drain);
-        }
-    }
-
-    public void ModifySkillLevel(Skills.SkillType skill, ref float level)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifySkillLevel(skill, ref level);
         }
     }
 

@@ -47,14 +47,6 @@ public class SE_Stats : StatusEffect
         drain += baseDrain * m_runStaminaDrainModifier;
     }
 
-    public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
-    {
-        if (m_skillLevel != Skills.SkillType.None && (skill == m_skillLevel || m_skillLevel == Skills.SkillType.All))
-        {
-            level += m_skillLevelModifier;
-        }
-    }
-
     public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
     {
         modifiers.Apply(m_mods);

@@ -29,7 +29,6 @@ public class SpawnSystem : MonoBehaviour
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
         public float m_minTilt;
-        public float m_maxTilt = 35f;
         public bool m_inForest = true;
         public bool m_outsideForest = true;
         public bool m_huntPlayer;

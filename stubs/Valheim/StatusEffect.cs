@@ -14,7 +14,6 @@ public class StatusEffect : ScriptableObject
     }
 
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public string m_tooltip = "";
     public StatusAttribute m_attributes;
@@ -127,10 +126,6 @@ public class StatusEffect : ScriptableObject
     }
 
     public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain)
-    {
-    }
-
-    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
     }
 

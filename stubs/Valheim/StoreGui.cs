@@ -5,8 +5,6 @@ public class StoreGui : MonoBehaviour
 {
     private static StoreGui s_instance;
 
-    public string m_coinPrefab = "Coins";
-
     private Trader m_trader;
 
     public static StoreGui instance => s_instance;
@@ -42,43 +40,6 @@ public class StoreGui : MonoBehaviour
     public void Hide()
     {
         m_trader = null;
-    }
-
-    public Trader GetTrader()
-    {
-        return m_trader;
-    }
-
-    public int GetPlayerCoins()
-    {
-        Player player = Player.m_localPlayer;
-        ItemDrop coin = CoinItem();
-        return player != null && coin != null ? player.GetInventory().CountItems(coin.m_itemData.m_shared.m_name) : 0;
-    }
-
-    public bool BuyItem(Trader.TradeItem item)
-    {
-        Player player = Player.m_localPlayer;
-        ItemDrop coin = CoinItem();
-        if (m_trader == null || player == null || coin == null || item == null || item.m_prefab == null
-            || !m_trader.GetAvailableItems().Contains(item) || GetPlayerCoins() < item.m_price)
-        {
-            return false;
-        }
-        Inventory inventory = player.GetInventory();
-        if (!inventory.AddItem(item.m_prefab.gameObject, item.m_stack))
-        {
-            return false;
-        }
-        inventory.RemoveItem(coin.m_itemData.m_shared.m_name, item.m_price);
-        m_trader.OnBought(item);
-        return true;
-    }
-
-    private ItemDrop CoinItem()
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(m_coinPrefab) : null;
-        return prefab != null ? prefab.GetComponent<ItemDrop>() : null;
     }
 
     public static bool IsVisible()

@@ -7,8 +7,6 @@ public class TextInput : MonoBehaviour
 
     private bool m_visible;
 
-    public static TextInput instance => s_instance;
-
     private void Awake()
     {
         s_instance = this;
@@ -20,16 +18,6 @@ public class TextInput : MonoBehaviour
         {
             s_instance = null;
         }
-    }
-
-    public void Show()
-    {
-        m_visible = true;
-    }
-
-    public void Hide()
-    {
-        m_visible = false;
     }
 
     public static bool IsVisible()

@@ -115,20 +115,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public List<TradeItem> GetAvailableItems()
-    {
-        List<TradeItem> available = new List<TradeItem>();
-        foreach (TradeItem item in m_items)
-        {
-            if (item != null && item.m_prefab != null && (string.IsNullOrEmpty(item.m_requiredGlobalKey)
-                || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey))))
-            {
-                available.Add(item);
-            }
-        }
-        return available;
-    }
-
     public string GetHoverName()
     {
         return m_name;
@@ -157,17 +143,5 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         return false;
-    }
-
-    public void OnBought(TradeItem item)
-    {
-        Say(m_randomBuy, "Buy");
-        m_randomBuyFX.Create(transform.position, Quaternion.identity);
-    }
-
-    public void OnSold()
-    {
-        Say(m_randomSell, "Sell");
-        m_randomSellFX.Create(transform.position, Quaternion.identity);
     }
 }

@@ -31,11 +31,6 @@ public class TreeBase : MonoBehaviour, IDestructible
         }
     }
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Tree;
-    }
-
     public void Damage(HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid() || hit.m_toolTier < m_minToolTier)

@@ -131,11 +131,6 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         return character != null && m_attachedObject != null && m_attachedObject == character.gameObject;
     }
 
-    public bool InUse()
-    {
-        return m_attachedObject != null;
-    }
-
     public string GetHoverName()
     {
         return m_name;

@@ -68,11 +68,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         s_allInstances.Remove(this);
     }
 
-    public static List<WearNTear> GetAllInstances()
-    {
-        return s_allInstances;
-    }
-
     private void Update()
     {
         if (m_nview == null || !m_nview.IsValid())
@@ -263,11 +258,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         ApplyDamage(copy.GetTotalDamage(), copy);
     }
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Default;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool ApplyDamage(float damage, HitData hitData)
     {
@@ -283,17 +273,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         {
             Destroy(hitData, false);
         }
-        return true;
-    }
-
-    public bool Repair()
-    {
-        if (m_nview == null || !m_nview.IsValid() || GetHealth() >= m_health)
-        {
-            return false;
-        }
-        m_nview.GetZDO().Set("health", m_health);
-        UpdateVisual();
         return true;
     }
 

@@ -23,11 +23,6 @@ public class WorldGenerator
         m_instance = new WorldGenerator(world);
     }
 
-    public static void Deinitialize()
-    {
-        m_instance = null;
-    }
-
     public int GetSeed()
     {
         return m_seed;

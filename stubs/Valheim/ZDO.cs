@@ -16,8 +16,6 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID uid, Vector3 position, int prefab)
     {
@@ -36,24 +34,9 @@ public class ZDO
         m_valid = false;
     }
 
-    public int GetPrefab()
-    {
-        return m_prefab;
-    }
-
-    public void SetPrefab(int prefab)
-    {
-        m_prefab = prefab;
-    }
-
     public long GetOwner()
     {
         return m_owner;
-    }
-
-    public bool HasOwner()
-    {
-        return m_owner != 0L;
     }
 
     public bool IsOwner()
@@ -66,19 +49,9 @@ public class ZDO
         m_owner = uid;
     }
 
-    public Vector3 GetPosition()
-    {
-        return m_position;
-    }
-
     public void SetPosition(Vector3 pos)
     {
         m_position = pos;
-    }
-
-    public Quaternion GetRotation()
-    {
-        return m_rotation;
     }
 
     public void SetRotation(Quaternion rot)
@@ -92,9 +65,6 @@ public class ZDO
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
 
     public void Set(int hash, int value) => m_ints[hash] = value;
     public void Set(int hash, float value) => m_floats[hash] = value;
@@ -102,38 +72,16 @@ public class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value;
     public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
-    public void Set(int hash, byte[] value) => m_byteArrays[hash] = value;
-
-    public void Set(int hash, ZDOID value)
-    {
-        m_longs[hash] = value.UserID;
-        m_longs[hash + 1] = value.ID;
-    }
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-
-    public ZDOID GetZDOID(int hash)
-    {
-        long user = GetLong(hash, 0L);
-        long id = GetLong(hash + 1, 0L);
-        return user == 0L && id == 0L ? ZDOID.None : new ZDOID(user, (uint)id);
-    }
 }

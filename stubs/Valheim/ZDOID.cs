@@ -14,10 +14,6 @@ public struct ZDOID : IEquatable<ZDOID>
         m_id = id;
     }
 
-    public long UserID => m_userID;
-
-    public uint ID => m_id;
-
     public bool IsNone()
     {
         return m_userID == 0L && m_id == 0u;

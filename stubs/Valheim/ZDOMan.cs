@@ -46,11 +46,6 @@ public class ZDOMan
         zdo.Invalidate();
     }
 
-    public int NrOfObjects()
-    {
-        return m_objectsByID.Count;
-    }
-
     internal void Shutdown()
     {
         if (s_instance == this)

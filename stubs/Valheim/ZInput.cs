@@ -49,9 +49,4 @@ public class ZInput
     {
         return instance.m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
     }
-
-    public static bool GetButtonUp(string name)
-    {
-        return instance.m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
-    }
 }

@@ -11,7 +11,6 @@ public class ZNet : MonoBehaviour
     private Vector3 m_referencePosition;
     private long m_uid;
     private ZDOMan m_zdoMan;
-    private ZRoutedRpc m_routedRpc;
 
     public static ZNet instance => s_instance;
 
@@ -20,7 +19,6 @@ public class ZNet : MonoBehaviour
         s_instance = this;
         m_uid = Utils.GenerateUID();
         m_zdoMan = new ZDOMan(m_uid);
-        m_routedRpc = new ZRoutedRpc();
     }
 
     private void Update()
@@ -30,7 +28,6 @@ public class ZNet : MonoBehaviour
 
     private void OnDestroy()
     {
-        m_routedRpc.Shutdown();
         m_zdoMan.Shutdown();
         if (s_instance == this)
         {
@@ -41,31 +38,6 @@ public class ZNet : MonoBehaviour
     public static void SetWorld(World world)
     {
         s_world = world;
-    }
-
-    public static World GetWorld()
-    {
-        return s_world;
-    }
-
-    public string GetWorldName()
-    {
-        return s_world != null ? s_world.m_name : "";
-    }
-
-    public bool IsServer()
-    {
-        return true;
-    }
-
-    public bool IsDedicated()
-    {
-        return false;
-    }
-
-    public long GetUID()
-    {
-        return m_uid;
     }
 
     public double GetTimeSeconds()

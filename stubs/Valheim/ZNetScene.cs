@@ -60,24 +60,6 @@ public class ZNetScene : MonoBehaviour
         return m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null ? prefab : null;
     }
 
-    public int GetPrefabHash(GameObject go)
-    {
-        return Utils.GetPrefabName(go).GetStableHashCode();
-    }
-
-    public List<string> GetPrefabNames()
-    {
-        List<string> names = new List<string>();
-        foreach (GameObject prefab in m_namedPrefabs.Values)
-        {
-            if (prefab != null)
-            {
-                names.Add(prefab.name);
-            }
-        }
-        return names;
-    }
-
     internal void AddInstance(ZDO zdo, ZNetView nview)
     {
         m_instances[zdo] = nview;

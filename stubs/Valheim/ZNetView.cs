@@ -59,11 +59,6 @@ public class ZNetView : MonoBehaviour
         return IsValid() && m_zdo.IsOwner();
     }
 
-    public bool HasOwner()
-    {
-        return IsValid() && m_zdo.HasOwner();
-    }
-
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner())
@@ -85,21 +80,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f)
     {
         m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    }
-
-    public void Register<T, U>(string name, Action<long, T, U> f)
-    {
-        m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    }
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-    {
-        m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    }
-
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
     }
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)

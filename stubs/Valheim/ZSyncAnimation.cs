@@ -45,13 +45,4 @@ public class ZSyncAnimation : MonoBehaviour
             animator.SetFloat(name, value);
         }
     }
-
-    public void SetInt(string name, int value)
-    {
-        Animator animator = GetAnimator();
-        if (animator != null)
-        {
-            animator.SetInteger(name, value);
-        }
-    }
 }

@@ -24,15 +24,11 @@ public class ZoneSystem : MonoBehaviour
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_quantity;
         public bool m_prioritized;
-        public bool m_centerFirst;
         public bool m_unique;
         public string m_group = "";
         public float m_minDistanceFromSimilar;
-        public bool m_iconAlways;
-        public bool m_iconPlaced;
         public bool m_randomRotation = true;
         public bool m_slopeRotation;
-        public bool m_snapToWater;
         public float m_minTerrainDelta;
         public float m_maxTerrainDelta = 2f;
         public bool m_inForest;
@@ -45,11 +41,6 @@ public class ZoneSystem : MonoBehaviour
         public float m_interiorRadius = 10f;
         public float m_exteriorRadius = 10f;
         public bool m_clearArea = true;
-
-        public ZoneLocation Clone()
-        {
-            return (ZoneLocation)MemberwiseClone();
-        }
     }
 
     [Serializable]
@@ -60,7 +51,6 @@ public class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public float m_min;
         public float m_max = 10f;
-        public bool m_forcePlacement;
         public float m_scaleMin = 1f;
         public float m_scaleMax = 1f;
         public float m_randTilt;
@@ -83,11 +73,6 @@ public class ZoneSystem : MonoBehaviour
         public bool m_inForest;
         public float m_forestTresholdMin;
         public float m_forestTresholdMax = 1f;
-
-        public ZoneVegetation Clone()
-        {
-            return (ZoneVegetation)MemberwiseClone();
-        }
     }
 
     public class LocationInstance
@@ -155,16 +140,6 @@ public class ZoneSystem : MonoBehaviour
             location.m_hash = location.m_prefabName.GetStableHashCode();
             m_locationsByHash[location.m_hash] = location;
         }
-    }
-
-    public ZoneLocation GetLocation(int hash)
-    {
-        return m_locationsByHash.TryGetValue(hash, out ZoneLocation location) ? location : null;
-    }
-
-    public ZoneLocation GetLocation(string name)
-    {
-        return m_locations.Find(l => l.m_prefabName == name);
     }
 
     private void Update()
@@ -419,11 +394,6 @@ public class ZoneSystem : MonoBehaviour
         return false;
     }
 
-    public List<LocationInstance> GetLocationList()
-    {
-        return new List<LocationInstance>(m_locationInstances.Values);
-    }
-
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool skipClearArea)
     {
         location.m_prefab.Load();
@@ -517,20 +487,5 @@ public class ZoneSystem : MonoBehaviour
         {
             m_globalKeys.Add(key);
         }
-    }
-
-    public void RemoveGlobalKey(string name)
-    {
-        m_globalKeys.Remove(name.ToLowerInvariant());
-    }
-
-    public List<string> GetGlobalKeys()
-    {
-        return new List<string>(m_globalKeys);
-    }
-
-    public void ResetGlobalKeys()
-    {
-        m_globalKeys.Clear();
     }
 }

@@ -108,7 +108,7 @@ namespace BepInEx.Bootstrap
             visiting.Remove(guid);
 
             Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
-            var info = new PluginInfo { Metadata = meta, Location = type.Assembly.Location };
+            var info = new PluginInfo();
             PluginInfos[guid] = info;
             try
             {

@@ -15,8 +15,6 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        public event EventHandler SettingChanged;
-
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
             object defaultValue, ConfigDescription configDescription)
         {
@@ -52,10 +50,9 @@ namespace BepInEx.Configuration
             return Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         }
 
-        protected void OnSettingChanged(object sender)
+        protected void OnSettingChanged()
         {
             ConfigFile.OnSettingChanged(this);
-            SettingChanged?.Invoke(sender, EventArgs.Empty);
         }
 
         // "## description", the type, the default and the acceptable values, then "key = value".
@@ -103,7 +100,7 @@ namespace BepInEx.Configuration
                     return;
                 }
                 _typedValue = value;
-                OnSettingChanged(this);
+                OnSettingChanged();
             }
         }
 

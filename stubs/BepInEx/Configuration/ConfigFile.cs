@@ -18,11 +18,6 @@ namespace BepInEx.Configuration
         private bool _loading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -64,10 +59,7 @@ namespace BepInEx.Configuration
                     entry.SetSerializedValue(stored);
                     _orphanedEntries.Remove(definition);
                 }
-                if (SaveOnConfigSet)
-                {
-                    Save();
-                }
+                Save();
                 return entry;
             }
         }
@@ -161,7 +153,7 @@ namespace BepInEx.Configuration
         // A bound setting's change is written at once; values taken from the file itself are not.
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            if (SaveOnConfigSet && !_loading && _entries.ContainsKey(entry.Definition))
+            if (!_loading && _entries.ContainsKey(entry.Definition))
             {
                 Save();
             }

@@ -12,11 +12,6 @@ namespace BepInEx.Logging
         {
             Console.Out.WriteLine(eventArgs.ToString());
         }
-
-        public void Dispose()
-        {
-            Console.Out.Flush();
-        }
     }
 
     public class DiskLogListener : ILogListener
@@ -35,12 +30,6 @@ namespace BepInEx.Logging
         public void LogEvent(object sender, LogEventArgs eventArgs)
         {
             LogWriter?.WriteLine(eventArgs.ToString());
-        }
-
-        public void Dispose()
-        {
-            LogWriter?.Dispose();
-            LogWriter = null;
         }
     }
 
@@ -70,12 +59,6 @@ namespace BepInEx.Logging
                     break;
             }
             Log(level, type == LogType.Exception && !string.IsNullOrEmpty(stackTrace) ? message + "\n" + stackTrace : message);
-        }
-
-        public override void Dispose()
-        {
-            Application.logMessageReceived -= OnUnityLog;
-            base.Dispose();
         }
     }
 }

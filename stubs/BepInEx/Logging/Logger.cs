@@ -1,11 +1,10 @@
 // Stand-in for BepInEx's Logger: the registered log sources and the listeners every message goes to.
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace BepInEx.Logging
 {
-    public interface ILogListener : IDisposable
+    public interface ILogListener
     {
         void LogEvent(object sender, LogEventArgs eventArgs);
     }
@@ -38,35 +37,13 @@ namespace BepInEx.Logging
             }
         }
 
-        // A source reaches the listeners from the moment it is added until it is removed.
+        // A source reaches the listeners from the moment it is added.
         private class SourceCollection : Collection<ManualLogSource>
         {
             protected override void InsertItem(int index, ManualLogSource item)
             {
                 item.LogEvent += Dispatch;
                 base.InsertItem(index, item);
-            }
-
-            protected override void RemoveItem(int index)
-            {
-                this[index].LogEvent -= Dispatch;
-                base.RemoveItem(index);
-            }
-
-            protected override void SetItem(int index, ManualLogSource item)
-            {
-                this[index].LogEvent -= Dispatch;
-                item.LogEvent += Dispatch;
-                base.SetItem(index, item);
-            }
-
-            protected override void ClearItems()
-            {
-                foreach (ManualLogSource source in this)
-                {
-                    source.LogEvent -= Dispatch;
-                }
-                base.ClearItems();
             }
         }
     }

@@ -6,14 +6,10 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
     }
 
     public class LogEventArgs : EventArgs
@@ -33,7 +29,7 @@ namespace BepInEx.Logging
         public override string ToString() => $"[{Level,-7}:{Source.SourceName,10}] {Data}";
     }
 
-    public class ManualLogSource : IDisposable
+    public class ManualLogSource
     {
         public string SourceName { get; }
         public event EventHandler<LogEventArgs> LogEvent;
@@ -48,16 +44,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-
-        public virtual void Dispose()
-        {
-            Logger.Sources.Remove(this);
-        }
     }
 }

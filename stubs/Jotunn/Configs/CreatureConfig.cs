@@ -38,7 +38,6 @@ namespace Jotunn.Configs
         public float MinAltitude { get; set; } = -1000f;
         public float MaxAltitude { get; set; } = 1000f;
         public float MinTilt { get; set; }
-        public float MaxTilt { get; set; } = 35f;
         public int MinLevel { get; set; } = 1;
         public int MaxLevel { get; set; } = 1;
         public List<string> RequiredEnvironments { get; set; } = new List<string>();

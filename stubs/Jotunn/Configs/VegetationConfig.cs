@@ -4,7 +4,6 @@ namespace Jotunn.Configs
     public class VegetationConfig
     {
         public Heightmap.Biome Biome { get; set; }
-        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
         public bool InForest { get; set; }
         public float ForestThresholdMin { get; set; }
         public float ForestThresholdMax { get; set; } = 1f;
@@ -14,7 +13,6 @@ namespace Jotunn.Configs
         public int GroupSizeMax { get; set; } = 1;
         public float GroupRadius { get; set; }
         public float MinAltitude { get; set; } = -1000f;
-        public float MaxAltitude { get; set; } = 1000f;
         public float MaxTilt { get; set; } = 90f;
         public bool BlockCheck { get; set; } = true;
         public float ScaleMin { get; set; } = 1f;
@@ -28,7 +26,6 @@ namespace Jotunn.Configs
                 m_prefab = prefab,
                 m_enable = true,
                 m_biome = Biome,
-                m_biomeArea = BiomeArea,
                 m_inForest = InForest,
                 m_forestTresholdMin = ForestThresholdMin,
                 m_forestTresholdMax = ForestThresholdMax,
@@ -38,7 +35,6 @@ namespace Jotunn.Configs
                 m_groupSizeMax = GroupSizeMax,
                 m_groupRadius = GroupRadius,
                 m_minAltitude = MinAltitude,
-                m_maxAltitude = MaxAltitude,
                 m_maxTilt = MaxTilt,
                 m_blockCheck = BlockCheck,
                 m_scaleMin = ScaleMin,

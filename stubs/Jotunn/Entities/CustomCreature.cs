@@ -94,7 +94,6 @@ namespace Jotunn.Entities
                 m_minAltitude = config.MinAltitude,
                 m_maxAltitude = config.MaxAltitude,
                 m_minTilt = config.MinTilt,
-                m_maxTilt = config.MaxTilt,
                 m_minLevel = config.MinLevel,
                 m_maxLevel = config.MaxLevel,
                 m_requiredEnvironments = new List<string>(config.RequiredEnvironments ?? new List<string>()),

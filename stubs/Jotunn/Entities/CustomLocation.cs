@@ -13,13 +13,10 @@ namespace Jotunn.Entities
         public Location Location { get; }
         public ZoneSystem.ZoneLocation ZoneLocation { get; }
         public string Name => Prefab.name;
-        // Whether the prefab still holds placeholder references to vanilla assets; this stand-in keeps none.
-        public bool FixReference { get; }
 
         public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
         {
             Prefab = exteriorPrefab;
-            FixReference = fixReference;
             Location = exteriorPrefab.GetOrAddComponent<Location>();
             Location.m_exteriorRadius = locationConfig.ExteriorRadius;
             Location.m_clearArea = locationConfig.ClearArea;

@@ -6,13 +6,10 @@ namespace Jotunn.Entities
     public class CustomPrefab
     {
         public GameObject Prefab { get; }
-        // Whether the prefab still holds placeholder references to vanilla assets; this stand-in keeps none.
-        public bool FixReference { get; }
 
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
 
         public bool IsValid() => Prefab != null && !string.IsNullOrEmpty(Prefab.name);

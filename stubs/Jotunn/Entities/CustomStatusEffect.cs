@@ -4,13 +4,10 @@ namespace Jotunn.Entities
     public class CustomStatusEffect
     {
         public StatusEffect StatusEffect { get; }
-        // Whether the effect still holds placeholder references to vanilla assets; this stand-in keeps none.
-        public bool FixReference { get; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
     }
 }

@@ -9,13 +9,10 @@ namespace Jotunn.Entities
         public GameObject Prefab { get; }
         public ZoneSystem.ZoneVegetation Vegetation { get; }
         public string Name => Prefab.name;
-        // Whether the prefab still holds placeholder references to vanilla assets; this stand-in keeps none.
-        public bool FixReference { get; }
 
         public CustomVegetation(GameObject prefab, bool fixReference, VegetationConfig vegetationConfig)
         {
             Prefab = prefab;
-            FixReference = fixReference;
             Vegetation = vegetationConfig.GetZoneVegetation(prefab);
         }
     }

@@ -14,8 +14,6 @@ namespace Jotunn.Managers
 
         // Once, when the game's prefabs first become available for cloning.
         public static event Action OnVanillaPrefabsAvailable;
-        // After each ZNetScene has taken in the custom prefabs.
-        public static event Action OnPrefabsRegistered;
 
         private readonly Dictionary<string, CustomPrefab> _prefabs = new Dictionary<string, CustomPrefab>();
         private readonly List<CustomPrefab> _order = new List<CustomPrefab>();
@@ -146,7 +144,6 @@ namespace Jotunn.Managers
             {
                 RegisterToZNetScene(prefab.Prefab);
             }
-            Main.SafeInvoke(OnPrefabsRegistered, nameof(OnPrefabsRegistered));
         }
 
         // Stand-in for Jotunn's prefab cache: the game's loaded prefabs by name, whether or not its ZNetScene and
