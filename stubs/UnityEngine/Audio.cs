@@ -1,8 +1,6 @@
 // Stand-in for UnityEngine's audio: clips that hold their samples, and sources that play them for the clip's length (no sound is made).
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -12,14 +10,6 @@ namespace UnityEngine
         private int _samples;
         private int _channels = 1;
         private int _frequency = 44100;
-
-        // In Unity the clip lives in UnityEngine.AudioModule; names of that module find it here.
-        [ModuleInitializer]
-        internal static void MapModule()
-        {
-            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-                new AssemblyName(args.Name).Name == "UnityEngine.AudioModule" ? typeof(AudioClip).Assembly : null;
-        }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {

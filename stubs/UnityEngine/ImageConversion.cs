@@ -96,15 +96,19 @@ namespace UnityEngine
             return bytes;
         }
 
-        // Unity keeps this class in the UnityEngine.ImageConversionModule assembly and callers name it so
-        // ("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule"). This stand-in has all
-        // modules in one assembly, so a request for that module is answered with it.
+        // Unity splits its classes over module assemblies and callers name them so (e.g.
+        // "UnityEngine.ImageConversion, UnityEngine.ImageConversionModule", "UnityEngine.AudioClip,
+        // UnityEngine.AudioModule"). This stand-in has all modules in one assembly, so a request for
+        // any UnityEngine module is answered with it.
 #pragma warning disable CA2255
         [ModuleInitializer]
-        internal static void MapModule()
+        internal static void MapModules()
         {
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-                new AssemblyName(args.Name).Name == "UnityEngine.ImageConversionModule" ? typeof(ImageConversion).Assembly : null;
+            {
+                string name = new AssemblyName(args.Name).Name;
+                return name.StartsWith("UnityEngine.") && name.EndsWith("Module") ? typeof(ImageConversion).Assembly : null;
+            };
         }
 #pragma warning restore CA2255
     }
