@@ -394,6 +394,11 @@ public class Humanoid : Character
         hit.ApplyArmor(GetBodyArmor());
     }
 
+    public virtual GameObject GetHoverObject()
+    {
+        return null;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
@@ -402,6 +407,13 @@ public class Humanoid : Character
             inventory = m_inventory;
         }
         if (item == null || !inventory.ContainsItem(item))
+        {
+            return;
+        }
+        // The item goes first to what the character looks at, unless used from the inventory screen.
+        GameObject hover = GetHoverObject();
+        Interactable interactable = hover != null && !fromInventoryGui ? hover.GetComponentInParent<Interactable>() : null;
+        if (interactable != null && interactable.UseItem(this, item))
         {
             return;
         }

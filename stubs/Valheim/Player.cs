@@ -547,7 +547,7 @@ public class Player : Humanoid
         }
     }
 
-    public GameObject GetHoverObject()
+    public override GameObject GetHoverObject()
     {
         GameObject best = null;
         float bestDist = m_maxInteractDistance;
