@@ -99,7 +99,7 @@ public class FejdStartup : MonoBehaviour
         gui.AddComponent<Menu>();
         gui.AddComponent<Minimap>();
         gui.AddComponent<InventoryGui>();
-        gui.AddComponent<StoreGui>();
+        gui.AddComponent<StoreGui>().m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
         gui.AddComponent<TextInput>();
         gui.AddComponent<Console>();
 

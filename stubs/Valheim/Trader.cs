@@ -144,4 +144,21 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     {
         return false;
     }
+
+    public List<TradeItem> GetAvailableItems()
+    {
+        return m_items.FindAll(item => string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey));
+    }
+
+    public void OnBought()
+    {
+        Say(m_randomBuy, "Buy");
+        m_randomBuyFX.Create(transform.position, Quaternion.identity);
+    }
+
+    public void OnSold()
+    {
+        Say(m_randomSell, "Sell");
+        m_randomSellFX.Create(transform.position, Quaternion.identity);
+    }
 }
