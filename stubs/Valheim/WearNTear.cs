@@ -162,8 +162,8 @@ public class WearNTear : MonoBehaviour, IDestructible
         return m_support;
     }
 
-    // Full support on the ground or on its own body (carts, sleds), else the best support a touching piece below
-    // passes on, less this material's loss.
+    // Full support on the ground or on its own body (carts, sleds), else the best support a touching supporting
+    // piece passes on, less this material's loss.
     private float ComputeSupport()
     {
         if (m_body != null)
@@ -186,7 +186,7 @@ public class WearNTear : MonoBehaviour, IDestructible
                 continue;
             }
             Bounds ob = other.GetBounds();
-            if (ob.center.y < bounds.center.y && ob.Intersects(touch))
+            if (ob.Intersects(touch))
             {
                 best = Mathf.Max(best, Mathf.Min(other.m_support, GetMaxSupport()) - GetSupportLoss());
             }
