@@ -833,7 +833,8 @@ public static class VanillaPrefabs
             case "chair":
                 Chair chair = go.AddComponent<Chair>();
                 chair.m_name = piece.m_name;
-                chair.m_attachPoint = Child(go, "attachpoint", top / 2f).transform;
+                // The seat top is about 0.5 m up; a chair seats the sitter's root about 0.47 m below it.
+                chair.m_attachPoint = Child(go, "attachpoint", new Vector3(0f, 0.5f - 0.47f, 0f)).transform;
                 break;
             case "door":
                 // The leaf swings on its own hinge child.
