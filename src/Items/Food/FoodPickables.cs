@@ -116,6 +116,7 @@ namespace Yuletide.Items.Food
             // ginger model.
             if (!FoodBody.SetWorldModel(crop, crop.transform, "food_gingerplant", .8f, FoodBody.MaterialSource("Raspberry"), null, crop.transform))
                 return;
+            PrefabManager.Instance.AddPrefab(crop);
 
             // The sapling reuses the ginger root's first icon.
             var icon = gingerItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];

@@ -119,6 +119,7 @@ namespace Yuletide.Items.Food
                 // chestnuts.
                 fallenPick.m_extraDrops = new DropTable { m_drops = new List<DropTable.DropData>(), m_dropMin = 0, m_dropMax = 0, m_dropChance = 1f };
                 FoodBody.SetWorldModel(fallen, fallen.transform, "food_chestnutpatch", 0.75f, FoodBody.MaterialSource("Raspberry"), null, fallen.transform);
+                PrefabManager.Instance.AddPrefab(fallen);
             }
 
             var treeProto = PrefabManager.Instance.CreateClonedPrefab(ChestnutTree, "Beech1");
@@ -173,6 +174,7 @@ namespace Yuletide.Items.Food
             {
                 treeProto.AddComponent<ChestnutBurrFall>();
             }
+            PrefabManager.Instance.AddPrefab(treeProto);
 
             const string SaplingName = ChestnutSapling;
             const string clone = "Beech_Sapling";
@@ -253,6 +255,7 @@ namespace Yuletide.Items.Food
             {
                 return null;
             }
+            PrefabManager.Instance.AddPrefab(crop);
             return crop;
         }
 
