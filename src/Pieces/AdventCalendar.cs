@@ -142,6 +142,7 @@ namespace Yuletide.Pieces
                     "YuleSugar", "Coins", "YuleGingerbread" };
                 int[] amounts   = { 3,               2,                        2,                     3,       20,      2 };
                 int seed = zdo.GetInt("yule_advent_seed", Random.Range(0, 1000));
+                zdo.Set("yule_advent_seed", seed);
                 // Because 7 % 6 == 1, the index equals (door + seed) % 6, so successive doors step
                 // through the list in order.
                 int idx = (door * 7 + seed) % treats.Length;
