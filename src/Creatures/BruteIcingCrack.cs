@@ -91,7 +91,7 @@ namespace Yuletide.Creatures
             private static void Prefix(Character __instance, HitData hit)
             {
                 BruteIcingCrack behaviour;
-                if (hit != null && __instance.TryGetComponent(out behaviour))
+                if (hit != null && hit.GetAttacker() != null && hit.GetAttacker().TryGetComponent(out behaviour))
                 {
                     behaviour.ModifyHit(hit);
                 }
