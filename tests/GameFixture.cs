@@ -16,6 +16,8 @@ namespace Yuletide.Tests
             Root = Path.Combine(Path.GetTempPath(), "yuletide-tests-" + System.Guid.NewGuid().ToString("N"), "BepInEx");
             Host.Start(Root);
             Host.EnterWorld();
+            // The creatures the tests bring in must not kill or stagger the one player they share.
+            Player.m_localPlayer.SetGodMode(true);
         }
     }
 
