@@ -979,7 +979,10 @@ public static class VanillaPrefabs
         go.AddComponent<ZNetView>();
         TreeBase tree = go.AddComponent<TreeBase>();
         tree.m_health = s.Num("hp", 60f);
-        tree.m_trunk = Box(go, "trunk", new Vector3(0.5f, 8f, 0.5f), new Vector3(0f, 4f, 0f), Mat("Custom/Creature", "bark"), false);
+        // The trunk stands on the tree's base: its child sits at the root, its mesh rises from there.
+        tree.m_trunk = Child(go, "trunk", Vector3.zero);
+        tree.m_trunk.AddComponent<MeshFilter>().sharedMesh = CubeMesh("trunk_mesh", new Vector3(0.5f, 8f, 0.5f), new Vector3(0f, 4f, 0f));
+        tree.m_trunk.AddComponent<MeshRenderer>().sharedMaterial = Mat("Custom/Creature", "bark");
         tree.m_trunk.AddComponent<MeshCollider>().sharedMesh = tree.m_trunk.GetComponent<MeshFilter>().sharedMesh;
         Box(go, "leaves", Vector3.one * 4f, new Vector3(0f, 9f, 0f), Mat("Custom/Creature", "leaves"), false);
         tree.m_logSpawnPoint = Child(go, "log_spawnp", new Vector3(0f, 4f, 0f)).transform;
