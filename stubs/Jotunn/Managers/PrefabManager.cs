@@ -146,8 +146,8 @@ namespace Jotunn.Managers
             }
         }
 
-        // Stand-in for Jotunn's prefab cache: the game's loaded prefabs by name, whether or not its ZNetScene and
-        // ObjectDB are awake yet.
+        // Stand-in for Jotunn's prefab cache: the loaded prefabs by name, the game's (whether or not its ZNetScene and
+        // ObjectDB are awake yet) and the clones kept in Jotunn's container.
         public static class Cache
         {
             public static T GetPrefab<T>(string name) where T : Object
@@ -166,6 +166,10 @@ namespace Jotunn.Managers
                     found = MainScene.Prefabs.Find(p => p != null && p.name == name)
                         ?? MainScene.NonNetViewPrefabs.Find(p => p != null && p.name == name)
                         ?? MainScene.Items.Find(p => p != null && p.name == name);
+                }
+                if (found == null && Instance._container != null)
+                {
+                    found = Instance._container.transform.Find(name)?.gameObject;
                 }
                 if (found == null)
                 {
