@@ -240,19 +240,25 @@ public class VisEquipment : MonoBehaviour
             {
                 continue;
             }
-            GameObject go = UnityEngine.Object.Instantiate(child.gameObject, transform, false);
-            go.SetActive(true);
-            if (m_bodyModel != null)
-            {
-                foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-                {
-                    smr.rootBone = m_bodyModel.rootBone;
-                    smr.bones = m_bodyModel.bones;
-                }
-            }
-            made.Add(go);
+            made.Add(Wear(child.gameObject));
         }
         return made;
+    }
+
+    // Worn gear: a copy of an item's attach_skin on the character, its skinned meshes on the body's skeleton.
+    private GameObject Wear(GameObject skin)
+    {
+        GameObject go = UnityEngine.Object.Instantiate(skin, transform, false);
+        go.SetActive(true);
+        if (m_bodyModel != null)
+        {
+            foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                smr.rootBone = m_bodyModel.rootBone;
+                smr.bones = m_bodyModel.bones;
+            }
+        }
+        return go;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -264,12 +270,21 @@ public class VisEquipment : MonoBehaviour
         {
             return null;
         }
-        Transform attach = prefab.transform.Find("attach");
+        // The item's first child named attach (held on the joint) or attach_skin (worn on the body's skeleton).
+        Transform attach = null;
+        foreach (Transform child in prefab.transform)
+        {
+            if (child.name == "attach" || child.name == "attach_skin")
+            {
+                attach = child;
+                break;
+            }
+        }
         if (attach == null)
         {
             return null;
         }
-        GameObject go = UnityEngine.Object.Instantiate(attach.gameObject, joint, false);
+        GameObject go = attach.name == "attach_skin" ? Wear(attach.gameObject) : UnityEngine.Object.Instantiate(attach.gameObject, joint, false);
         go.SetActive(true);
         foreach (Collider c in go.GetComponentsInChildren<Collider>(true))
         {
