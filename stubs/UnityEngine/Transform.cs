@@ -161,6 +161,12 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => m_children[index];
 
+        public void SetAsFirstSibling()
+        {
+            m_parent?.m_children.Remove(this);
+            m_parent?.m_children.Insert(0, this);
+        }
+
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent)

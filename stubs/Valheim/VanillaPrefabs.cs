@@ -670,6 +670,11 @@ public static class VanillaPrefabs
             Transform[] bones = Bones(skin.transform, 1.8f);
             Skinned(skin, name.ToLowerInvariant(), bones, new Vector3(0.55f, 1.1f, 0.35f), Mat("Custom/Player", "armor")).rootBone = bones[0];
             skin.SetActive(false);
+            if (s.Has("skin"))
+            {
+                // A skinned weapon is worn: its attach_skin comes before the held attach.
+                skin.transform.SetAsFirstSibling();
+            }
         }
         if (s.Has("craft"))
         {
