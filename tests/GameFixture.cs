@@ -14,6 +14,9 @@ namespace Yuletide.Tests
         public GameFixture()
         {
             Root = Path.Combine(Path.GetTempPath(), "yuletide-tests-" + System.Guid.NewGuid().ToString("N"), "BepInEx");
+            // A player's own setting, read at the start: bosses get twice their health.
+            Directory.CreateDirectory(Path.Combine(Root, "config"));
+            File.WriteAllText(Path.Combine(Root, "config", "elridor.yuletide.cfg"), "[Mob balance]\nVanilla: boss health multiplier = 2\n");
             Host.Start(Root);
             Host.EnterWorld();
             // The creatures the tests bring in must not kill or stagger the one player they share.

@@ -1,0 +1,91 @@
+using UnityEngine;
+using Xunit;
+using static Yuletide.Tests.Play;
+
+namespace Yuletide.Tests
+{
+    [Collection("game")]
+    public class CreatureTests
+    {
+        public CreatureTests(GameFixture game) { }
+
+        private static HitData Blow(Character attacker, float blunt)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = blunt;
+            hit.SetAttacker(attacker);
+            return hit;
+        }
+
+        [Fact]
+        public void GingerbreadMansDeathEnragesOnlyTheWarriorsNearby()
+        {
+            GameObject man = Spawn("YuleGingerbreadMan", 10f, 0f), near = Spawn("YuleGingerbreadWarrior", 10f, 10f),
+                far = Spawn("YuleGingerbreadWarrior", 10f, 30f);
+            try
+            {
+                man.GetComponent<Character>().Damage(Blow(Me, 1000f));
+                Assert.True(near.GetComponent<Character>().GetSEMan().HaveStatusEffect("SE_YuleGingerRage".GetStableHashCode()));
+                Assert.False(far.GetComponent<Character>().GetSEMan().HaveStatusEffect("SE_YuleGingerRage".GetStableHashCode()));
+            }
+            finally { Clean(man, near, far); }
+        }
+
+        [Fact]
+        public void RogueElfStealsFoodByItsHitsAndDropsItWhenKilled()
+        {
+            GameObject elf = Spawn("YuleRogueElfScout", 8f, 0f);
+            try
+            {
+                Character e = elf.GetComponent<Character>();
+                Give("CookedMeat", 5);
+                Give("Wood", 5);
+                for (int i = 0; i < 300 && Count("CookedMeat") == 5; i++) Me.Damage(Blow(e, 0f));
+                Assert.Equal((4, 5), (Count("CookedMeat"), Count("Wood")));
+                e.Damage(Blow(Me, 10000f));
+                Run(0.1f);
+                Assert.Single(Drops("CookedMeat"));
+            }
+            finally { Clean(elf); }
+        }
+
+        [Fact]
+        public void SnowmanMeltsNextToALitFire()
+        {
+            GameObject fire = Spawn("fire_pit", 10f, 0f), snowman = Spawn("YuleLivingSnowman", 10f, 1f);
+            try
+            {
+                Character s = snowman.GetComponent<Character>();
+                Run(2.5f);
+                Assert.True(s.GetHealth() < s.GetMaxHealth());
+            }
+            finally { Clean(fire, snowman); }
+        }
+
+        [Fact]
+        public void GrinchsBlowTakesRestedAndHealsHimOnce()
+        {
+            GameObject go = Spawn("YuleGrinch", 10f, 0f);
+            try
+            {
+                Character grinch = go.GetComponent<Character>();
+                grinch.SetHealth(1000f);
+                Me.GetSEMan().AddStatusEffect(SEMan.s_statusEffectRested, true);
+                Me.Damage(Blow(grinch, 5f));
+                Assert.False(Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectRested));
+                Assert.Equal(1000f + grinch.GetMaxHealth() * 0.05f, grinch.GetHealth(), 0.01f);
+                Me.Damage(Blow(grinch, 5f));
+                Assert.Equal(1000f + grinch.GetMaxHealth() * 0.05f, grinch.GetHealth(), 0.01f);
+            }
+            finally { Clean(go); }
+        }
+
+        [Fact]
+        public void BossHealthMultiplierFromTheConfigScalesTheGrinch()
+        {
+            GameObject go = Spawn("YuleGrinch", 10f, 0f);
+            try { Assert.Equal(2 * 2000f, go.GetComponent<Character>().GetMaxHealth()); }
+            finally { Clean(go); }
+        }
+    }
+}
