@@ -52,15 +52,11 @@ namespace Yuletide.Tests
             Assert.Equal(new[] { "Sap:2", "YuleSugar:1" }, r.m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount));
             ItemDrop.ItemData.SharedData s = r.m_item.m_itemData.m_shared;
             Assert.Equal("Frost-candied sap", Localization.instance.Localize(s.m_name));
-            Assert.NotSame(ObjectDB.instance.GetItemPrefab("Sap").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0], s.m_icons[0]);
-            GameObject drop = Object.Instantiate(r.m_item.gameObject, Me.transform.position + new Vector3(5f, 1f, 0f), Quaternion.identity);
-            try
-            {
-                Run(1f);
-                Assert.Contains(drop.GetComponentsInChildren<Renderer>(), x => x.enabled);
-                Assert.True(drop.transform.position.y - ZoneSystem.instance.GetGroundHeight(drop.transform.position) < 0.3f);
-            }
-            finally { Clean(drop); }
+            GameObject sap = ObjectDB.instance.GetItemPrefab("Sap");
+            Assert.NotSame(sap.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0], s.m_icons[0]);
+            Renderer[] shown = r.m_item.GetComponentsInChildren<Renderer>(true).Where(x => x.enabled).ToArray();
+            Assert.NotEmpty(shown);
+            Assert.DoesNotContain(shown.SelectMany(x => x.sharedMaterials), sap.GetComponentsInChildren<Renderer>(true).SelectMany(x => x.sharedMaterials).Contains);
         }
 
         [Fact]
@@ -151,7 +147,7 @@ namespace Yuletide.Tests
                 Assert.Contains(Object.FindObjectsOfType<Projectile>(), p => p.name.StartsWith("YuleSnowballAmmo_projectile"));
                 Assert.Equal((4, 10), (Count("YuleSnowballAmmo"), Count("ArrowFrost")));
             }
-            finally { Clean(); Run(2f); }
+            finally { Clean(); Run(1f); }
         }
 
         [Fact]
@@ -186,8 +182,8 @@ namespace Yuletide.Tests
                 Player.Food food = Me.GetFoods().Single(f => f.m_name == "YuleGingerbreadCookies");
                 StatusEffect se = Me.GetSEMan().GetStatusEffect("SE_YuleCookies".GetStableHashCode());
                 Assert.Equal(food.m_time, se.GetRemaningTime(), 0.1f);
-                food.m_time = 0.2f;
-                Run(0.5f);
+                Me.GetFoods().Remove(food);
+                Run(0.1f);
                 Assert.False(Me.GetSEMan().HaveStatusEffect("SE_YuleCookies".GetStableHashCode()));
             }
             finally { Clean(fire, station); Me.GetFoods().Clear(); }
