@@ -173,7 +173,7 @@ namespace Yuletide
     /// </summary>
     [BepInPlugin(YuletidePlugin.PluginGUID, YuletidePlugin.PluginName, YuletidePlugin.PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("examplemodder.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MobBalance.PovGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     internal class YuletidePlugin : BaseUnityPlugin
     {
