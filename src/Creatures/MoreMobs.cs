@@ -369,6 +369,7 @@ namespace Yuletide.Creatures
             h.m_defaultItems = MobParts.MeleeOnlyAttacks(Nutcracker, h.m_defaultItems, new HitData.DamageTypes { m_slash = 45f });
             h.m_damageModifiers.m_fire = HitData.DamageModifier.Weak;
             h.m_damageModifiers.m_slash = HitData.DamageModifier.Resistant; // padded
+            h.m_group = ""; // not kin to the greydwarfs he was carved from
 
             MobDressing.Toy(prefab);
 
