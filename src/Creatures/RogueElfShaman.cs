@@ -209,6 +209,7 @@ internal static class RogueElfShaman
 
         // Heals wounded rogue elves nearby, with the first of these effects that exists.
         prefab.AddComponent<ElfHealer>().HealEffects = MobParts.FirstOf("vfx_Potion_health_medium", "vfx_HealthUpgrade", "vfx_Potion_stamina_medium");
+        prefab.AddComponent<ShamanCastPose>();
 
         MobDressing.Shaman(prefab);
 

@@ -351,6 +351,16 @@ public static class VanillaPrefabs
         ("LeftToeBase", "LeftFoot", 0f, -0.06f, 0.13f),
     };
 
+    // The Fuling's own bone names (the goblin rig), each beside the bone it stands for.
+    private static readonly (string Bone, string Of)[] FulingBones =
+    {
+        ("spine2", "Spine1"), ("Spine3", "Spine2"), ("spine3", "Spine2"), ("neck", "Neck"), ("head", "Head"),
+        ("L.Uarm", "LeftArm"), ("l_upperarm", "LeftArm"), ("L.Larm", "LeftForeArm"), ("l_lowerarm", "LeftForeArm"),
+        ("L_Hand", "LeftHand"), ("l_hand", "LeftHand"), ("l_middle1", "LeftHandMiddle1"),
+        ("R.Uarm", "RightArm"), ("r_upperarm", "RightArm"), ("R.Larm", "RightForeArm"), ("r_lowerarm", "RightForeArm"),
+        ("R_Hand", "RightHand"), ("r_hand", "RightHand"), ("R.Middle1", "RightHandMiddle1"), ("r_middle1", "RightHandMiddle1"),
+    };
+
     private static readonly string[] BoneOrder =
     {
         "Hips", "Spine", "Spine1", "Spine2", "Neck", "Head", "Jaw",
@@ -1146,6 +1156,11 @@ public static class VanillaPrefabs
         visual.AddComponent<Animator>().runtimeAnimatorController = controller;
         visual.AddComponent<CharacterAnimEvent>();
         Transform[] bones = Bones(visual.transform, height, rig == "cultist");
+        if (rig == "goblin")
+        {
+            Child(Find(visual.transform, "LeftHand").gameObject, "LeftHand_Attach", Vector3.zero);
+            Link(visual.transform, FulingBones);
+        }
         body = Skinned(visual, "body", bones, new Vector3(height * 0.3f, height * 0.95f, height * 0.2f), look);
         body.rootBone = bones[0];
         if (walks)
@@ -1232,6 +1247,21 @@ public static class VanillaPrefabs
         IEnumerable<string> order = bentLegs ? BoneOrder.SelectMany(b => b.EndsWith("Leg") && !b.EndsWith("UpLeg")
             ? new[] { b.Replace("Leg", "midleg"), b.Replace("Leg", "LowLeg") } : new[] { b }) : BoneOrder;
         return order.Select(b => made[b]).ToArray();
+    }
+
+    // Links a bone of each name into the chain at the bone it stands for, with no length of its own:
+    // what hung below that bone hangs below the link, so turning the link turns them.
+    private static void Link(Transform root, (string Bone, string Of)[] links)
+    {
+        foreach ((string bone, string of) in links)
+        {
+            Transform at = Find(root, of);
+            Transform link = Child(at.gameObject, bone, Vector3.zero).transform;
+            foreach (Transform below in at.Cast<Transform>().Where(t => t != link).ToList())
+            {
+                below.SetParent(link, false);
+            }
+        }
     }
 
     // A box skinned to the first bone, with the bind poses of all bones, under a child of the given name.
