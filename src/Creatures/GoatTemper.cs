@@ -47,8 +47,8 @@ namespace Yuletide.Creatures
                 // This only turns hostility off. Pairs the game already treats as friendly are
                 // left alone.
                 if (!__result) return;
-                // Both directions are checked, so the player and a calm goat ignore each other.
-                if (CalmTowards(a, b) || CalmTowards(b, a)) __result = false;
+                // Only the goat's side is checked, so a calm goat leaves the player alone until hit.
+                if (CalmTowards(a, b)) __result = false;
             }
         }
         private static bool CalmTowards(Character goat, Character other)
