@@ -173,7 +173,7 @@ internal class SledRide : MonoBehaviour
             d.Dir = dir;
             d.Go = fwd > 0.1f && !holding;
             d.Turn = Mathf.Abs(_turn) > 0.05f || holding;
-            d.Walk = ZInput.GetButton("Run");
+            d.Walk = !ZInput.GetButton("Run");
             d.Time = Time.time;
             d.Hold = false;
         }
