@@ -241,6 +241,7 @@ namespace Yuletide.Pieces
             // The animal is set 5 cm above the ground found under the point.
             pos.y = SledUtil.GroundAt(pos, transform, deer.transform) + 0.05f;
             deer.transform.SetPositionAndRotation(pos, rot);
+            deer.SetLookDir(fwd); // and looks that way, or it turns back to where it looked
             Rigidbody body = deer.GetComponent<Rigidbody>();
             if (body != null)
             {
