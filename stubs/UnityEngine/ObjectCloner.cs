@@ -130,7 +130,9 @@ namespace UnityEngine
             return RuntimeHelpers.GetUninitializedObject(type);
         }
 
-        // Instance fields declared below the engine's own base classes, except [NonSerialized] ones and delegates.
+        // Instance fields declared below the engine's own base classes that Unity serializes: all but [NonSerialized] ones
+        // and delegates in the engine's own types; in scripts, the writable public or [SerializeField] ones of a type it
+        // serializes. A copy's other fields keep the values a new instance starts with.
         private static FieldInfo[] FieldsOf(Type type)
         {
             lock (s_fields)
@@ -147,7 +149,8 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(flags))
                 {
-                    if (!f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                    if (!f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType) && (t.Assembly == typeof(Object).Assembly
+                        || (!f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serialized(f.FieldType, true))))
                     {
                         list.Add(f);
                     }
@@ -159,6 +162,19 @@ namespace UnityEngine
                 s_fields[type] = result;
             }
             return result;
+        }
+
+        // Primitives, enums, strings, engine objects and [Serializable] types of the scripts or the engine, or (outermost)
+        // an array or List<> of them.
+        private static bool Serialized(Type type, bool outer)
+        {
+            if (type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)))
+            {
+                return outer && (!type.IsArray || type.GetArrayRank() == 1)
+                    && Serialized(type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0], false);
+            }
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type)
+                || ((type.Attributes & TypeAttributes.Serializable) != 0 && !type.IsAbstract && !(type.Namespace ?? "").StartsWith("System", StringComparison.Ordinal));
         }
 
         private static void CopyFields(object source, object target, Dictionary<object, object> map)
