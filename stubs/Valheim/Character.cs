@@ -73,6 +73,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     private float m_staggerTimer;
     private bool m_tamed;
     private bool m_dead;
+    // Set by ForceJump: the character is off the ground until it comes down onto it again.
+    private bool m_jumped;
     [NonSerialized]
     private bool m_rpcRegistered;
 
@@ -303,6 +305,11 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public bool IsOnGround()
     {
+        return !m_jumped && TouchesGround();
+    }
+
+    private bool TouchesGround()
+    {
         Vector3 pos = transform.position;
         float ground = Physics.GroundHeight != null ? Physics.GroundHeight(pos) : 0f;
         float feet = m_collider != null && m_collider.enabled ? m_collider.bounds.min.y : pos.y;
@@ -399,6 +406,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
             return;
         }
         m_body.velocity = vel;
+        m_jumped = true;
     }
 
     public virtual float GetStamina()
@@ -445,10 +453,18 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         }
         Vector3 horizontal = move * GetMoveSpeed() + m_pushForce;
         m_pushForce *= Mathf.Exp(-10f * dt);
+        if (m_jumped && m_body.velocity.y <= 0f && TouchesGround())
+        {
+            m_jumped = false;
+        }
         if (m_body != null && !m_body.isKinematic)
         {
-            Vector3 v = m_body.velocity;
-            m_body.velocity = new Vector3(horizontal.x, v.y, horizontal.z);
+            // In the air it keeps its velocity until it lands.
+            if (IsOnGround())
+            {
+                Vector3 v = m_body.velocity;
+                m_body.velocity = new Vector3(horizontal.x, v.y, horizontal.z);
+            }
         }
         else if (!IsAttached())
         {
