@@ -524,17 +524,17 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         {
             return;
         }
-        if (IsPlayer() && ((Player)this).InGodMode())
-        {
-            return;
-        }
         Character attacker = hit.GetAttacker();
         hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier _);
         ApplyArmorTo(hit);
         float damage = hit.GetTotalDamage();
         if (damage > 0f)
         {
-            SetHealth(GetHealth() - damage);
+            // God mode spares the player's health only.
+            if (!IsPlayer() || !((Player)this).InGodMode())
+            {
+                SetHealth(GetHealth() - damage);
+            }
             m_hitEffects.Create(hit.m_point, Quaternion.identity, transform, 1f);
         }
         if (hit.m_statusEffectHash != 0)
