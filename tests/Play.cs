@@ -39,7 +39,8 @@ namespace Yuletide.Tests
             Me.UnequipAllItems();
             Me.GetInventory().RemoveAll();
             Me.GetSEMan().RemoveAllStatusEffects(true);
-            Run(0.1f);
+            // God mode spares only health: a blow or burst near the player may still stagger it.
+            do Run(0.1f); while (Me.IsStaggering());
         }
     }
 }
