@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using static Yuletide.Tests.Play;
@@ -78,6 +79,42 @@ namespace Yuletide.Tests
                 Assert.Equal(1000f + grinch.GetMaxHealth() * 0.05f, grinch.GetHealth(), 0.01f);
             }
             finally { Clean(go); }
+        }
+
+        [Fact]
+        public void NaughtyListUsedFromTheHotbarAtTheAltarSummonsKrampus()
+        {
+            GameObject altar = Spawn("YuleKrampusAltar", 0f, 2f);
+            try
+            {
+                Run(0.1f);
+                Me.UseItem(null, Give("YuleNaughtyList"), false);
+                Assert.Equal(0, Count("YuleNaughtyList"));
+                Run(6.5f);
+                Assert.Single(Character.GetAllCharacters(), c => c.name.StartsWith("YuleKrampus("));
+            }
+            finally { Clean(Character.GetAllCharacters().Where(c => c != Me).Select(c => c.gameObject).Append(altar).ToArray()); }
+        }
+
+        [Fact]
+        public void SantaSellsAWareForItsPriceNotOneCoinShortAndBuysAGoldenTicket()
+        {
+            GameObject santa = Spawn("YuleSanta", 0f, 3f);
+            try
+            {
+                Assert.True(Me.Interact(santa, false, false));
+                // his first ware, the Santa hat, costs 300
+                Give("Coins", 299);
+                StoreGui.instance.OnBuyItem();
+                Assert.Equal((0, 299), (Count("YuleSantaHat"), Count("Coins")));
+                Give("Coins", 1);
+                StoreGui.instance.OnBuyItem();
+                Assert.Equal((1, 0), (Count("YuleSantaHat"), Count("Coins")));
+                Give("YuleGoldenTicket");
+                StoreGui.instance.OnSellItem();
+                Assert.Equal((0, 1500), (Count("YuleGoldenTicket"), Count("Coins")));
+            }
+            finally { StoreGui.instance.Hide(); Clean(santa); }
         }
 
         [Fact]

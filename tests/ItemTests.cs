@@ -166,6 +166,30 @@ namespace Yuletide.Tests
         }
 
         [Fact]
+        public void MittenFistsAreWornOnTheBodyAndSwingWithTheSantaHatAsTheWearerMoves()
+        {
+            try
+            {
+                Me.EquipItem(Give("YuleMittenFists"));
+                Me.EquipItem(Give("YuleSantaHat"));
+                Run(0.1f);
+                Transform[] body = Me.GetComponent<VisEquipment>().m_bodyModel.bones;
+                SkinnedMeshRenderer fists = Me.GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.sharedMesh.name == "YuleMittenFists_skin");
+                Assert.Equal(body, fists.bones.Take(body.Length));
+                // the fists' top hangs on the first bone beyond the body's skeleton: a skirt spring under the hips
+                Transform top = fists.bones[fists.sharedMesh.boneWeights.Max(w => w.boneIndex0)];
+                Assert.Equal(("YuleSkirtFL", "Hips"), (top.name, top.parent.name));
+                Mesh hat = Me.GetComponentInChildren<Yuletide.Items.Armor.HatSway>().GetComponent<MeshFilter>().sharedMesh;
+                Vector3[] still = hat.vertices;
+                Me.transform.position += Vector3.right * 0.3f;
+                Run(0.02f);
+                Assert.True(Quaternion.Angle(top.localRotation, Quaternion.identity) > 5f);
+                Assert.True(still.Zip(hat.vertices, Vector3.Distance).Max() > 0.02f);
+            }
+            finally { Clean(); }
+        }
+
+        [Fact]
         public void GoatMeatCooksOnAFireAndCookiesBuffForTheFoodsTime()
         {
             GameObject fire = Spawn("fire_pit", 5f, 0f), station = Spawn("piece_cookingstation", 5f, 0f);
