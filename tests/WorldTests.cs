@@ -57,6 +57,55 @@ namespace Yuletide.Tests
         }
 
         [Fact]
+        public void HungUnderABeamMistletoeAndLanternStayUpAndSwayTheTreeTwinklesAndTheNutcrackerGlows()
+        {
+            GameObject beam = Spawn("wood_beam", 0f, 6f), tree = Spawn("YuleTree", -3f, 6f), nut = Spawn("YuleNutcrackerViking", 3f, 6f);
+            beam.transform.position += Vector3.up * 2f;
+            GameObject[] hung = { Spawn("YuleMistletoe", -0.4f, 6f), Spawn("YuleLanternHang", 0.4f, 6f) };
+            GameObject[] all = hung.Concat(new[] { beam, tree, nut, Spawn("wood_pole2", -0.9f, 6f), Spawn("wood_pole2", 0.9f, 6f) }).ToArray();
+            try
+            {
+                foreach (GameObject h in hung)
+                {
+                    h.transform.position += Vector3.up * 2f;
+                    h.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+                }
+                Renderer[] bulbs = tree.GetComponentsInChildren<Renderer>().Where(r => r.name.StartsWith("yule_tree_light")).ToArray();
+                int emission = Shader.PropertyToID("_EmissionColor");
+                Color[] Glow() => bulbs.Select(r => { var b = new MaterialPropertyBlock(); r.GetPropertyBlock(b); return b.GetColor(emission); }).ToArray();
+                Run(0.5f);
+                Color[] before = Glow();
+                Run(2.5f);
+                Assert.NotEqual(before, Glow());
+                // a light blow sets each swinging
+                foreach (GameObject h in hung.Where(h => h != null))
+                {
+                    HitData knock = new HitData();
+                    knock.m_damage.m_blunt = 1f;
+                    h.GetComponent<WearNTear>().Damage(knock);
+                }
+                Run(0.1f);
+                Assert.All(hung, h => Assert.True(h != null && Quaternion.Angle(h.transform.Find("yule_mistletoe_pivot").localRotation, Quaternion.identity) > 5f));
+                Assert.True(nut.transform.Find("YulePieceBody_nutcracker_viking_glow").GetComponent<Renderer>().sharedMaterial.GetColor(emission).r > 1f);
+            }
+            finally { Clean(all); }
+        }
+
+        [Fact]
+        public void GrinchsLairHoardsFestiveLootAndSantasCampHasHisSleigh()
+        {
+            GameObject Location(string name)
+            {
+                ZoneSystem.ZoneLocation l = ZoneSystem.instance.m_locations.Single(x => x.m_prefabName == name);
+                l.m_prefab.Load();
+                return l.m_prefab.Asset;
+            }
+            DropTable hoard = Location("YuleGrinchLair").GetComponentInChildren<Container>(true).m_defaultItems;
+            Assert.Subset(hoard.m_drops.Select(d => d.m_item.name).ToHashSet(), new HashSet<string> { "YulePresent", "YuleCandyCane", "YuleSugar", "YuleElfBell" });
+            Assert.NotNull(Location("YuleSantaCamp").transform.Find("YuleCamp_Sleigh/YuleSleighModel").GetComponent<MeshFilter>().sharedMesh);
+        }
+
+        [Fact]
         public void RaidsAreOfferedAtABaseWithTheirBossKeyAndNightRaidsOnlyAtNight()
         {
             GameObject bench = Spawn("piece_workbench", 6f, 0f);
