@@ -67,7 +67,7 @@ public static class VanillaPrefabs
         ("SpearWolfFang_projectile", Kind.Projectile, "dmg=pierce:35 grav=6 size=0.1,0.1,1.8 hit=vfx_arrowhit,sfx_arrow_hit stay respawn"),
         ("SpearChitin_projectile", Kind.Projectile, "dmg=pierce:45 grav=4 size=0.1,0.1,1.8 hit=vfx_Harpooned,sfx_arrow_hit respawn"),
         ("DvergerStaffFire_fire_aoe", Kind.Aoe, "dmg=fire:12 radius=3 ttl=4 interval=1 hit=vfx_HitSparks"),
-        ("Fenring_attack_flames_aoe", Kind.Aoe, "dmg=fire:15 radius=2 ttl=2 interval=0.5 hit=vfx_HitSparks"),
+        ("Fenring_attack_flames_aoe", Kind.Aoe, "dmg=fire:15 radius=2 box=2,2,5 ttl=2 interval=0.5 hit=vfx_HitSparks"),
 
         // ---- status effects (ObjectDB.m_StatusEffects)
         ("Rested", Kind.Status, "SE_Rested ttl=300 regen=1.5"), ("Burning", Kind.Status, "SE_Stats ttl=5"),
@@ -175,7 +175,7 @@ public static class VanillaPrefabs
         ("Fenring_attack_claw", Kind.Item, "OneHandedWeapon dmg=slash:40 anim=attack_claw ai=2.5,0,2 mob"),
         ("Fenring_attack_fireclaw", Kind.Item, "OneHandedWeapon dmg=slash:30,fire:20 anim=attack_claw ai=2.5,0,3 mob"),
         ("Fenring_attack_fireclaw_double", Kind.Item, "OneHandedWeapon dmg=slash:30,fire:20 anim=attack_double ai=2.5,0,5 mob"),
-        ("Fenring_attack_flames", Kind.Item, "OneHandedWeapon dmg=fire:30 anim=attack_flames atk=Area spawn=Fenring_attack_flames_aoe ai=6,0,8 mob"),
+        ("Fenring_attack_flames", Kind.Item, "OneHandedWeapon dmg=fire:30 anim=attack_flames proj=Fenring_attack_flames_aoe ai=6,0,8 mob"),
         ("Fenring_taunt", Kind.Item, "OneHandedWeapon anim=taunt atk=None ai=20,0,15 mob"),
         ("PlayerUnarmed", Kind.Item, "OneHandedWeapon dmg=blunt:6 skill=Unarmed anim=punch ai=1.5,0,1"),
         ("Deer_kick", Kind.Item, "OneHandedWeapon dmg=blunt:5 anim=attack ai=1.5,0,3 mob"),
@@ -574,6 +574,14 @@ public static class VanillaPrefabs
         aoe.m_hitOwner = false;
         aoe.m_hitFriendly = false;
         aoe.m_hitEffects = Effects(s.List("hit"));
+        // A box reaching ahead of the area, where it has one ("box=width,height,length").
+        if (s.Has("box"))
+        {
+            BoxCollider box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = s.Vec("box", Vector3.one);
+            box.center = new Vector3(0f, 0f, box.size.z / 2f);
+        }
         Emitter(Child(go, "flames", Vector3.zero), new Color(1f, 0.5f, 0.1f), 60);
         Lamp(go, new Color(1f, 0.5f, 0.1f), 6f);
         Loop(go);
