@@ -65,6 +65,11 @@ namespace UnityEngine
                 return end;
             }
         }
+
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            _curves.Add((relativePath, type, propertyName, curve));
+        }
     }
 
     public class AnimatorControllerParameter
@@ -79,10 +84,12 @@ namespace UnityEngine
     }
 
     // A controller with one layer whose states are its clips, named after them; the first is the default state.
+    // A trigger parameter may start a state, which goes back to the default state once its clip has played.
     public class RuntimeAnimatorController : Object
     {
         private readonly List<AnimationClip> _clips = new List<AnimationClip>();
         private readonly List<AnimatorControllerParameter> _parameters = new List<AnimatorControllerParameter>();
+        private readonly Dictionary<int, string> _triggers = new Dictionary<int, string>();
 
         public virtual AnimationClip[] animationClips => _clips.ToArray();
 
@@ -100,7 +107,16 @@ namespace UnityEngine
             _parameters.Add(new AnimatorControllerParameter { name = name, type = type });
         }
 
+        public void AddTrigger(string trigger, string state)
+        {
+            _triggers[Animator.StringToHash(trigger)] = state;
+        }
+
         internal virtual List<AnimatorControllerParameter> Parameters => _parameters;
+
+        // The state a trigger parameter starts, if any.
+        internal virtual string StateFor(int trigger) =>
+            _triggers.TryGetValue(trigger, out string state) && _parameters.Any(p => p.nameHash == trigger) ? state : null;
 
         // The state names of the layer, in order.
         internal virtual List<string> States => _clips.Where(c => c != null).Select(c => c.name).ToList();
@@ -183,6 +199,8 @@ namespace UnityEngine
 
         internal override List<string> States => _base != null ? _base.States : new List<string>();
 
+        internal override string StateFor(int trigger) => _base != null ? _base.StateFor(trigger) : null;
+
         internal override AnimationClip Resolve(string state)
         {
             AnimationClip clip = _base != null ? _base.Resolve(state) : null;
@@ -238,6 +256,8 @@ namespace UnityEngine
         [NonSerialized] private float _fade;
         [NonSerialized] private float _faded;
         [NonSerialized] private RuntimeAnimatorController _boundTo;
+        // The playing state was started by a trigger.
+        [NonSerialized] private bool _triggered;
 
         private static readonly List<Animator> All = new List<Animator>();
 
@@ -341,7 +361,19 @@ namespace UnityEngine
         public void SetBool(int id, bool value) { Bind(); _bools[id] = value; }
 
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) { Bind(); _bools[id] = true; }
+        public void SetTrigger(int id)
+        {
+            Bind();
+            _bools[id] = true;
+            string state = m_Controller != null ? m_Controller.StateFor(id) : null;
+            if (state != null)
+            {
+                _triggered = true;
+                _state = state;
+                _time = 0f;
+                _next = null;
+            }
+        }
 
         private AnimationClip Clip(string state) => state != null && m_Controller != null ? m_Controller.Resolve(state) : null;
 
@@ -357,6 +389,12 @@ namespace UnityEngine
             Bind();
             float dt = deltaTime * speed;
             _time += dt;
+            if (_triggered && _next == null && _time >= Length(_state))
+            {
+                _triggered = false;
+                _state = m_Controller?.States.FirstOrDefault();
+                _time = 0f;
+            }
             if (_next == null) return;
             _nextTime += dt;
             _faded += Mathf.Abs(dt);

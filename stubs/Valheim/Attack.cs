@@ -18,7 +18,6 @@ public class Attack
     }
 
     private const float TriggerTime = 0.4f;
-    private const float Duration = 1f;
 
     public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "";
@@ -61,6 +60,8 @@ public class Attack
     private float m_attackDrawPercentage = 1f;
     [NonSerialized]
     private float m_time;
+    [NonSerialized]
+    private float m_duration;
     [NonSerialized]
     private bool m_triggered;
     [NonSerialized]
@@ -115,6 +116,9 @@ public class Attack
         {
             zanim.SetTrigger(m_attackAnimation);
         }
+        // The attack lasts as long as the clip its animation plays (a second where it plays none).
+        AnimatorClipInfo[] clips = zanim != null ? zanim.GetComponentInChildren<Animator>(true)?.GetCurrentAnimatorClipInfo(0) : null;
+        m_duration = clips != null && clips.Length > 0 && clips[0].clip.length > 0f ? clips[0].clip.length : 1f;
         Transform t = character.transform;
         m_startEffect.Create(t.position, t.rotation, t, 1f);
         m_trailStartEffect.Create(t.position, t.rotation, t, 1f);
@@ -162,7 +166,7 @@ public class Attack
             m_nextBurst = m_time + m_burstInterval;
             FireProjectileBurst();
         }
-        if (m_time >= Duration && m_burstsLeft <= 0)
+        if (m_time >= m_duration && m_burstsLeft <= 0)
         {
             m_stopped = true;
         }

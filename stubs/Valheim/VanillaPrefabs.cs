@@ -320,6 +320,18 @@ public static class VanillaPrefabs
         ["trader"] = new[] { "Idle", "Talk", "Greet" },
     };
 
+    // The attack clips of a creature's controller (else of its rig's): "trigger=clip:seconds", the trigger that plays
+    // the clip and the clip's length.
+    private static readonly Dictionary<string, string> AttackClips = new Dictionary<string, string>
+    {
+        ["greydwarf"] = "attack=Zombie Attack:1.3,throw=Throw:1.5",
+        ["Greydwarf_Elite"] = "attack=Standing Melee Attack Downward:1.6",
+        ["troll"] = "attack=Punch:1.6,attack_slam=Ground Slam:2.2,throw=Throw:2,log_swing=Log Swing:2.2",
+        ["goblin"] = "swing_club=Sword And Shield Slash:1.6,spear_throw=SpearThrow:1.5,bow_fire=Bow Shoot:1.3,staff_fireball=Cast:1.6",
+        ["cultist"] = "attack_claw=Claw Attack:1.3,attack_double=DoubleClawAttackCultist:1.8,attack_flames=Flame Spell Attack:2.4,taunt=TauntCultist:2.6",
+        ["wolf"] = "attack_bite=C_Attack_Bite_Left:1,attack_claws=C_Attack_Claws:1.3",
+    };
+
     // The game's skeleton (the player's and most humanoids'): bone, parent, local position for a 1.8 m body.
     // "Left" bones are mirrored into "Right" ones.
     private static readonly (string Bone, string Parent, float X, float Y, float Z)[] Skeleton =
@@ -1143,6 +1155,13 @@ public static class VanillaPrefabs
         foreach (string clip in Clips.TryGetValue(rig, out string[] clips) ? clips : Clips["humanoid"])
         {
             controller.AddMotion(new AnimationClip { name = clip });
+        }
+        foreach (string[] e in Spec.Entries(AttackClips.TryGetValue(name, out string own) ? own : AttackClips.GetValueOrDefault(rig, "")))
+        {
+            string[] trigger = e[0].Split('=');
+            controller.animationClips.First(c => c.name == trigger[1]).SetCurve("", typeof(Transform), "localPosition.y",
+                new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(float.Parse(e[1], CultureInfo.InvariantCulture), 0f)));
+            controller.AddTrigger(trigger[0], trigger[1]);
         }
         foreach ((string names, AnimatorControllerParameterType type) in Parameters)
         {
