@@ -421,6 +421,9 @@ namespace Yuletide
                 ZNetScene.instance.Destroy(go);
                 yield return new WaitForSeconds(0.5f);
             }
+            // What the mobs summoned (the Mouse King's soldiers) goes too, so it can't set on the goat.
+            foreach (var c in Character.GetAllCharacters().ToList())
+                if (c != null && !c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
         }
 
         private IEnumerator TestGoat(Player p)
