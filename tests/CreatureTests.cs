@@ -33,6 +33,24 @@ namespace Yuletide.Tests
         }
 
         [Fact]
+        public void CrackedBruteHitsTwiceAsHardButTakesNormalDamage()
+        {
+            GameObject cracked = Spawn("YuleGingerbreadBrute", 10f, 0f), whole = Spawn("YuleGingerbreadBrute", 10f, 6f);
+            try
+            {
+                Character c = cracked.GetComponent<Character>(), w = whole.GetComponent<Character>();
+                c.SetHealth(c.GetMaxHealth() * 0.4f);
+                float before = c.GetHealth();
+                c.Damage(Blow(w, 20f));
+                float taken = before - c.GetHealth();
+                w.Damage(Blow(c, 20f));
+                Assert.True(taken > 0f);
+                Assert.Equal(2f * taken, w.GetMaxHealth() - w.GetHealth(), 0.01f);
+            }
+            finally { Clean(cracked, whole); }
+        }
+
+        [Fact]
         public void RogueElfStealsFoodByItsHitsAndDropsItWhenKilled()
         {
             GameObject elf = Spawn("YuleRogueElfScout", 8f, 0f);
@@ -115,6 +133,70 @@ namespace Yuletide.Tests
                 Assert.Equal((0, 1500), (Count("YuleGoldenTicket"), Count("Coins")));
             }
             finally { StoreGui.instance.Hide(); Clean(santa); }
+        }
+
+        [Fact]
+        public void HarnessTamesAReindeerCloseByAndShearsShearACalmGoatOnceADayWhileABlowAngersIt()
+        {
+            Vector3 ahead = Me.transform.forward * 1.2f;
+            GameObject deer = Spawn("YuleReindeer", 3f, 0f), goat = Spawn("YuleGoat", ahead.x, ahead.z);
+            try
+            {
+                Me.UseItem(null, Give("YuleReindeerHarness"), false);
+                Assert.True(deer.GetComponent<Character>().IsTamed());
+                Assert.Equal(0, Count("YuleReindeerHarness"));
+
+                Character g = goat.GetComponent<Character>();
+                Assert.False(BaseAI.IsEnemy(g, Me));
+                Me.EquipItem(Give("YuleShears"));
+                for (int cut = 0; cut < 2; cut++)
+                {
+                    Assert.True(Me.StartAttack(g, false));
+                    Run(1.1f);
+                    Assert.Equal(2, Count("YuleWool"));
+                }
+                Assert.Equal(g.GetMaxHealth(), g.GetHealth());
+                Assert.False(BaseAI.IsEnemy(g, Me));
+                Me.EquipItem(Give("Club"));
+                Assert.True(Me.StartAttack(g, false));
+                Run(1.1f);
+                Assert.True(BaseAI.IsEnemy(g, Me));
+            }
+            finally { Clean(deer, goat); }
+        }
+
+        [Fact]
+        public void NutcrackerFightsAGreydwarf()
+        {
+            GameObject nut = Spawn("YuleNutcrackerSoldier", 8f, 0f), grey = Spawn("Greydwarf", 10f, 0f);
+            try
+            {
+                Character g = grey.GetComponent<Character>();
+                for (int i = 0; i < 30 && g.GetHealth() == g.GetMaxHealth(); i++) Run(0.5f);
+                Assert.True(g.GetHealth() < g.GetMaxHealth());
+            }
+            finally { Clean(nut, grey); }
+        }
+
+        [Fact]
+        public void SnowmansShieldBashThrowsThePlayerBack()
+        {
+            Vector3 start = Me.transform.position, ahead = Me.transform.forward * 1.6f;
+            GameObject go = Spawn("YuleLivingSnowman", ahead.x, ahead.z);
+            try
+            {
+                Humanoid snowman = go.GetComponent<Humanoid>();
+                go.GetComponent<BaseAI>().enabled = false;
+                go.transform.rotation = Quaternion.LookRotation(-ahead);
+                snowman.SetLookDir(-ahead);
+                Run(0.1f); // it is given its weapons as it starts
+                snowman.EquipItem(snowman.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "YuleLivingSnowman_shieldbash"));
+                Assert.True(snowman.StartAttack(Me, false));
+                Run(2f);
+                Vector3 moved = Me.transform.position - start;
+                Assert.True(Vector3.Dot(moved, -ahead.normalized) > 2f, moved.ToString());
+            }
+            finally { Clean(go); Me.transform.position = start; }
         }
 
         [Fact]

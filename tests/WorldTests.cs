@@ -39,21 +39,86 @@ namespace Yuletide.Tests
         }
 
         [Fact]
-        public void AdventCalendarGivesOneTreatADay()
+        public void AdventCalendarGivesOneTreatADayThroughItsListInOrder()
         {
+            string[] list = { "YuleCandyCane", "YuleGingerbreadCookies", "YuleRoastChestnuts", "YuleSugar", "Coins", "YuleGingerbread" };
             GameObject calendar = Spawn("YuleAdventCalendar", 8f, 0f);
             try
             {
                 Run(0.1f);
-                int Treats() => ItemDrop.GetAllInstances().Count(d => d != null && Vector3.Distance(d.transform.position, calendar.transform.position) < 2f);
-                Assert.True(Me.Interact(calendar, false, false));
-                Run(0.1f);
-                Assert.Equal(1, Treats());
-                Assert.False(Me.Interact(calendar, false, false));
-                Run(0.1f);
-                Assert.Equal(1, Treats());
+                var given = new List<int>();
+                for (int day = 0; day < 4; day++)
+                {
+                    Assert.True(Me.Interact(calendar, false, false));
+                    Assert.False(Me.Interact(calendar, false, false));
+                    Run(0.1f);
+                    ItemDrop treat = Assert.Single(ItemDrop.GetAllInstances(), d => d != null && Vector3.Distance(d.transform.position, calendar.transform.position) < 2f);
+                    given.Add(System.Array.IndexOf(list, Utils.GetPrefabName(treat.gameObject)));
+                    Clean();
+                    ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec);
+                }
+                Assert.Equal(Enumerable.Range(given[0], 4).Select(i => i % list.Length), given);
             }
             finally { Clean(calendar); }
+        }
+
+        [Fact]
+        public void WildChestnutsArePickedAndAGingerSaplingGrowsIntoACropTheGameKnows()
+        {
+            GameObject wild = Spawn("YulePickable_Chestnut", 6f, 0f), field = Spawn("cultivate", -6f, 0f), sapling = Spawn("sapling_yuleginger", -6f, 0f), crop = null;
+            try
+            {
+                Assert.True(Me.Interact(wild, false, false));
+                Assert.Equal(2, Drops("YuleChestnut").Sum(d => d.m_itemData.m_stack));
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 5 * EnvMan.instance.m_dayLengthSec);
+                Run(2.5f);
+                crop = Object.FindObjectsOfType<Pickable>().Single(p => Utils.GetPrefabName(p.gameObject) == "YulePickable_GingerCrop").gameObject;
+                Assert.NotNull(ZNetScene.instance.GetPrefab(Utils.GetPrefabName(crop)));
+                Assert.True(Me.Interact(crop, false, false));
+                Assert.Equal(2, Drops("YuleGingerRoot").Sum(d => d.m_itemData.m_stack));
+            }
+            finally { Clean(wild, field, sapling, crop); }
+        }
+
+        [Fact]
+        public void TamedReindeerHitchedToASledPullsItForwardWalkingOnWAndRunningWithRun()
+        {
+            Vector3 start = Me.transform.position;
+            GameObject sled = Spawn("YuleSledReinforced", 0f, 4f), deer = Spawn("YuleReindeer", 0f, 14f);
+            Vector3 from = sled.transform.position;
+            try
+            {
+                // the reindeer looks back at the player as it comes up
+                deer.transform.rotation = Quaternion.LookRotation(Vector3.back);
+                deer.GetComponent<Character>().SetLookDir(Vector3.back);
+                deer.GetComponent<Character>().SetTamed(true);
+                Run(1f);
+                Assert.True(Me.Interact(sled.GetComponentInChildren<Yuletide.Pieces.SledHitchZone>().gameObject, false, false));
+                Run(0.5f);
+                Chair seat = sled.GetComponentsInChildren<Yuletide.Pieces.SledSeat>().Single(s => s.Driver).GetComponent<Chair>();
+                Me.transform.position = seat.transform.position + Vector3.left;
+                Assert.True(Me.Interact(seat.gameObject, false, false));
+                float Ahead() => Vector3.Dot(sled.transform.position - from, Vector3.forward);
+                Input.SetKey(KeyCode.W, true);
+                Run(2f);
+                float walk0 = Ahead();
+                Run(2f);
+                float walked = Ahead() - walk0;
+                Input.SetKey(KeyCode.LeftShift, true);
+                Run(1f);
+                float run0 = Ahead();
+                Run(2f);
+                float ran = Ahead() - run0;
+                Assert.True(walked > 2f && ran > walked * 1.4f, $"walked {walked:0.0} m, ran {ran:0.0} m in 2 s");
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.W, false);
+                Input.SetKey(KeyCode.LeftShift, false);
+                Me.AttachStop();
+                Clean(sled, deer);
+                Me.transform.position = start;
+            }
         }
 
         [Fact]
