@@ -147,6 +147,8 @@ namespace Yuletide.Tests
                 Assert.Equal(0, Count("YuleReindeerHarness"));
 
                 Character g = goat.GetComponent<Character>();
+                // it stays where it was put, ahead of the player, instead of wandering off
+                goat.GetComponent<BaseAI>().enabled = false;
                 Assert.False(BaseAI.IsEnemy(g, Me));
                 Me.EquipItem(Give("YuleShears"));
                 for (int cut = 0; cut < 2; cut++)

@@ -31,16 +31,18 @@ namespace Yuletide.Tests
         public static List<ItemDrop> Drops(string prefab) =>
             ItemDrop.GetAllInstances().Where(d => d != null && Utils.GetPrefabName(d.gameObject) == prefab).ToList();
 
-        // Removes what a test spawned and every item lying about, and empties the player's hands and bags.
+        // Removes what a test spawned, every item lying about and every projectile or burning area still about (a fire
+        // breathed just before the end would stagger the player in the next test), and empties the player's hands and bags.
         public static void Clean(params GameObject[] spawned)
         {
-            foreach (GameObject go in spawned.Concat(ItemDrop.GetAllInstances().Where(d => d != null).Select(d => d.gameObject)))
+            IEnumerable<Component> about = ItemDrop.GetAllInstances().Cast<Component>().Concat(Object.FindObjectsOfType<Projectile>()).Concat(Object.FindObjectsOfType<Aoe>());
+            foreach (GameObject go in spawned.Concat(about.Where(c => c != null).Select(c => c.gameObject)))
                 if (go != null) ZNetScene.instance.Destroy(go);
             Me.UnequipAllItems();
             Me.GetInventory().RemoveAll();
             Me.GetSEMan().RemoveAllStatusEffects(true);
-            // God mode spares only health: a blow or burst near the player may still stagger it.
-            do Run(0.1f); while (Me.IsStaggering());
+            // God mode spares only health: a blow or burst near the player may still stagger it, or throw it.
+            do Run(0.1f); while (Me.IsStaggering() || !Me.IsOnGround());
         }
     }
 }

@@ -124,6 +124,9 @@ namespace Yuletide.Tests
         [Fact]
         public void HungUnderABeamMistletoeAndLanternStayUpAndSwayTheTreeTwinklesAndTheNutcrackerGlows()
         {
+            // Clear weather and no wind: the bunches hang still until knocked (rain wears the pieces, and each wear knocks them).
+            EnvMan.instance.SetForceEnvironment("Clear");
+            EnvMan.instance.SetDebugWind(0f, 0f);
             GameObject beam = Spawn("wood_beam", 0f, 6f), tree = Spawn("YuleTree", -3f, 6f), nut = Spawn("YuleNutcrackerViking", 3f, 6f);
             beam.transform.position += Vector3.up * 2f;
             GameObject[] hung = { Spawn("YuleMistletoe", -0.4f, 6f), Spawn("YuleLanternHang", 0.4f, 6f) };
@@ -153,7 +156,7 @@ namespace Yuletide.Tests
                 Assert.All(hung, h => Assert.True(h != null && Quaternion.Angle(h.transform.Find("yule_mistletoe_pivot").localRotation, Quaternion.identity) > 5f));
                 Assert.True(nut.transform.Find("YulePieceBody_nutcracker_viking_glow").GetComponent<Renderer>().sharedMaterial.GetColor(emission).r > 1f);
             }
-            finally { Clean(all); }
+            finally { EnvMan.instance.SetForceEnvironment(""); EnvMan.instance.ResetDebugWind(); Clean(all); }
         }
 
         [Fact]
