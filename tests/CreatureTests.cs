@@ -176,6 +176,9 @@ namespace Yuletide.Tests
                 Character g = grey.GetComponent<Character>();
                 for (int i = 0; i < 30 && g.GetHealth() == g.GetMaxHealth(); i++) Run(0.5f);
                 Assert.True(g.GetHealth() < g.GetMaxHealth());
+                // its spear arm goes through the thrust without a jump
+                float[] shoulder = Enumerable.Range(0, 601).Select(i => Yuletide.Creatures.NutSpearArm.Angles(i * 0.002f).x).ToArray();
+                Assert.True(shoulder.Zip(shoulder.Skip(1), (a, b) => Mathf.Abs(b - a)).Max() < 10f);
             }
             finally { Clean(nut, grey); }
         }

@@ -70,7 +70,7 @@ internal class NutSpearArm : MonoBehaviour
         float p = Mathf.Clamp((l1 * l1 + d * d - l2 * l2) / (2f * l1 * d), -1f, 1f),
             q = Mathf.Sqrt(Mathf.Max(0f, 1f - p * p));
         Vector2 P = du * (l1 * p) + n * (l1 * q), Q = du * (l1 * p) - n * (l1 * q),
-            u = P.x - P.y > Q.x - Q.y ? P : Q; // elbow bends the same way on every turn
+            u = (s.x + c.x) * s.y - (s.y + c.y) * s.x > 0f ? P : Q; // elbow bends the same way on every turn
         // Angles are measured from each link's rest direction. DeltaAngle keeps them in -180..180.
         float a1 = Mathf.DeltaAngle(Ang(Upper), Ang(u)), a2 = Mathf.DeltaAngle(Ang(Fore), Ang(du * d - u));
         // The wrist turns against the forearm toward Level. All three scale by blend, so they
