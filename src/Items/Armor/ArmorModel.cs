@@ -54,6 +54,7 @@ internal static class ArmorModel
     private static bool SkinnedHelmet(CustomItem item, string key, float emission)
     {
         var prefab = item.ItemPrefab;
+        GameObject skin = null;
         try
         {
             var chest = PrefabManager.Cache.GetPrefab<GameObject>("ArmorIronChest");
@@ -66,9 +67,16 @@ internal static class ArmorModel
             // in place to be found by name.
             if (old != null) Object.DestroyImmediate(old.gameObject);
             // Passing false keeps the rig's local placement relative to the prefab.
-            var skin = Object.Instantiate(rig.gameObject, prefab.transform, false);
+            skin = Object.Instantiate(rig.gameObject, prefab.transform, false);
             skin.name = "attach_skin";
             skin.SetActive(false);
+
+            var applied = ApplySkinned(prefab, item, "arm_" + key, emission);
+            if (!applied)
+            {
+                Object.DestroyImmediate(skin);
+                return false;
+            }
 
             var attach = prefab.transform.Find("attach");
             var dropColliders = new List<GameObject>();
@@ -87,8 +95,6 @@ internal static class ArmorModel
                 // would go with it.
                 Object.DestroyImmediate(attach.gameObject);
             }
-
-            var applied = ApplySkinned(prefab, item, "arm_" + key, emission);
 
             var ground = prefab.transform.Find("YuleArmorGround");
             var filter = ground == null ? null : ground.GetComponent<MeshFilter>();
@@ -114,6 +120,7 @@ internal static class ArmorModel
         }
         catch (Exception e)
         {
+            if (skin != null) Object.DestroyImmediate(skin);
             Jotunn.Logger.LogWarning($"Yuletide: {prefab.name}: skinned helmet failed, using the rigid one: {e.Message}");
             return false;
         }
