@@ -92,7 +92,10 @@ namespace Yuletide.Tests
                 deer.transform.rotation = Quaternion.LookRotation(Vector3.back);
                 deer.GetComponent<Character>().SetLookDir(Vector3.back);
                 deer.GetComponent<Character>().SetTamed(true);
+                // a sled knocked to a height that is not a number comes back onto the ground, wheels and all
+                sled.transform.position = new Vector3(from.x, float.NaN, from.z);
                 Run(1f);
+                Assert.All(sled.GetComponentsInChildren<Rigidbody>(), rb => Assert.False(float.IsNaN(rb.position.y), rb.name));
                 Assert.True(Me.Interact(sled.GetComponentInChildren<Yuletide.Pieces.SledHitchZone>().gameObject, false, false));
                 Run(0.5f);
                 Chair seat = sled.GetComponentsInChildren<Yuletide.Pieces.SledSeat>().Single(s => s.Driver).GetComponent<Chair>();

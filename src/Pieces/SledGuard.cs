@@ -41,9 +41,13 @@ internal class SledGuard : MonoBehaviour
         Jotunn.Logger.LogWarning($"Yuletide: {name} was {ground - p.y:0.00} m under the terrain: lifted back onto it");
 
         // Every body under the sled comes back with it.
+        Vector3 offset = target - p;
+        if (float.IsNaN(offset.y)) offset.y = 0f;
         foreach (Rigidbody rb in GetComponentsInChildren<Rigidbody>())
         {
-            rb.position += target - p;
+            Vector3 q = rb.position + offset;
+            if (float.IsNaN(q.y)) q.y = target.y;
+            rb.position = q;
             if (!rb.isKinematic) { rb.velocity = Vector3.zero; rb.angularVelocity = Vector3.zero; }
         }
         transform.position = target;
