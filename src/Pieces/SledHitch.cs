@@ -473,9 +473,9 @@ namespace Yuletide.Pieces
                 if (f == null) continue;
                 MonsterAI ai = f.GetComponent<MonsterAI>();
                 if (ai == null) continue;
-                // Back the target up by the row spacing so each follower steers
+                // Push the target out by the row spacing so each follower steers
                 // toward its own spot rather than piling onto the front animal.
-                float ahead = -(SlotRow(k) - SlotRow(0)) * (2f * h + 0.8f);
+                float ahead = (SlotRow(k) - SlotRow(0)) * (2f * h + 0.8f);
                 // In two-wide rows, slot 1 sits at 0.75 − (−0.75) = 1.5 m to the lead's right.
                 Vector3 goal = lead.transform.position + right * (SlotX(k) - SlotX(0)) + fwd * ahead;
                 // Far off its spot: put it there directly.
