@@ -225,12 +225,15 @@ namespace Yuletide
             // stays true after a run that named only groups. For example, { "krampus", "chains" }
             // runs krampus with the chain checks alone; { "cloth" } runs every set with the cloth
             // checks alone; an empty array runs everything.
+            _gFit = true;
+            _gChains = true;
+            _gCloth = true;
             if (Only != null)
             {
                 // "fit" "chains" "cloth" pick what to check; everything else is a set name.
                 var sets = Only.Where(o => Array.IndexOf(Groups, o) < 0).ToArray();
                 var groups = Only.Where(o => Array.IndexOf(Groups, o) >= 0).ToArray();
-                // When no group is named, the three flags keep the values they already had.
+                // When no group is named, the three flags stay on.
                 if (groups.Length > 0)
                 {
                     _gFit = groups.Contains("fit");
