@@ -65,9 +65,9 @@ namespace Yuletide
                 // A weapon that uses ammo gets some, taken from another item of the same ammo type.
                 if (shared != null && !string.IsNullOrEmpty(shared.m_ammoType))
                 {
-                    // Uses the first ObjectDB item with the same ammo type other than the weapon
-                    // itself.
-                    var ammo = ObjectDB.instance.m_items.FirstOrDefault(g => g.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_ammoType == shared.m_ammoType && g != go);
+                    // Uses the first ObjectDB ammo item with the same ammo type other than the
+                    // weapon itself.
+                    var ammo = ObjectDB.instance.m_items.FirstOrDefault(g => g.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_ammoType == shared.m_ammoType && g.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && g != go);
                     if (ammo != null)
                     {
                         p.GetInventory().AddItem(ammo, 20);
