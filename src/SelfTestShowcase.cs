@@ -1334,9 +1334,9 @@ namespace Yuletide
                 }
                 if (!string.IsNullOrEmpty(item.m_shared.m_ammoType))
                 {
-                    // Ammo is the first other item sharing the weapon's ammo type, 20 of it.
+                    // Ammo is the first other ammo item sharing the weapon's ammo type, 20 of it.
                     GameObject ammo = ObjectDB.instance.m_items
-                        .FirstOrDefault(g => g.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_ammoType == item.m_shared.m_ammoType && g != wgo);
+                        .FirstOrDefault(g => g.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_ammoType == item.m_shared.m_ammoType && g.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && g != wgo);
                     if (ammo != null)
                     {
                         p.GetInventory().AddItem(ammo, 20);
