@@ -75,7 +75,7 @@ internal class NutSpearArm : MonoBehaviour
         float a1 = Mathf.DeltaAngle(Ang(Upper), Ang(u)), a2 = Mathf.DeltaAngle(Ang(Fore), Ang(du * d - u));
         // The wrist turns against the forearm toward Level. All three scale by blend, so they
         // reach zero together.
-        return new Vector3(a1, Mathf.DeltaAngle(a1, a2), (Level - a2) * 1) * blend;
+        return new Vector3(a1, Mathf.DeltaAngle(a1, a2), (Level - a2)) * blend;
     }
 
     private void Awake()
