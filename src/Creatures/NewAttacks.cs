@@ -934,7 +934,7 @@ internal static class NewAttacks
                 new[] { Snd("yule_sfx_ratchet", 0.95f, 1.05f, 0.8f) },
                 null,
                 new[] { Snd("yule_sfx_blow", 1.1f, 1.25f, 0.9f), chips });
-            Move(prefab, thrust, DwarfMelee, "YuleNut_Thrust");
+            Move(prefab, thrust, DwarfMelee, NutSpearArm.Clip);
         }
 
         var snap = Item(

@@ -342,7 +342,7 @@ namespace Yuletide.Items
         internal static void AddGoldenTicket()
         {
             var config = new ItemConfig { Name = "$item_yule_goldenticket", Description = "$item_yule_goldenticket_desc" };
-            var item = new CustomItem("YuleGoldenTicket", "AmberPearl", config);
+            var item = new CustomItem(Presents.GoldenTicket, "AmberPearl", config);
 
             SharedData shared = item.ItemDrop.m_itemData.m_shared;
             shared.m_itemType = ItemType.Material;

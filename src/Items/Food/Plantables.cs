@@ -469,9 +469,8 @@ namespace Yuletide.Items.Food
                 // Colliders may sit on children, and the set makes a pile with several colliders
                 // count once.
                 var pick = c.GetComponentInParent<Pickable>();
-                // This is a prefix match because spawned instances carry a clone suffix. The
-                // literal must stay equal to ChestnutFallen.
-                if (pick != null && pick.name.StartsWith("YulePickable_ChestnutFallen") && seen.Add(pick)) { n++; }
+                // This is a prefix match because spawned instances carry a clone suffix.
+                if (pick != null && pick.name.StartsWith(Plantables.ChestnutFallen) && seen.Add(pick)) { n++; }
             }
             return n;
         }
