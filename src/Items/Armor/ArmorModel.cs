@@ -71,8 +71,7 @@ internal static class ArmorModel
             skin.name = "attach_skin";
             skin.SetActive(false);
 
-            var applied = ApplySkinned(prefab, item, "arm_" + key, emission);
-            if (!applied)
+            if (!ApplySkinned(prefab, item, "arm_" + key, emission))
             {
                 Object.DestroyImmediate(skin);
                 return false;
@@ -114,9 +113,8 @@ internal static class ArmorModel
             // Only non-trigger colliders keep a dropped item on the ground.
             if (!prefab.GetComponentsInChildren<Collider>(true).Any(c => !c.isTrigger))
                 Jotunn.Logger.LogWarning($"Yuletide: {prefab.name}: dropped helmet has no collider, it will fall through the ground");
-            if (applied)
-                Jotunn.Logger.LogInfo($"Yuletide: {prefab.name}: skinned to the head");
-            return applied;
+            Jotunn.Logger.LogInfo($"Yuletide: {prefab.name}: skinned to the head");
+            return true;
         }
         catch (Exception e)
         {
