@@ -1334,9 +1334,8 @@ namespace Yuletide
                 }
                 if (!string.IsNullOrEmpty(item.m_shared.m_ammoType))
                 {
-                    // Ammo is the first other ammo item sharing the weapon's ammo type, 20 of it.
-                    GameObject ammo = ObjectDB.instance.m_items
-                        .FirstOrDefault(g => g.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_ammoType == item.m_shared.m_ammoType && g.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && g != wgo);
+                    // 20 of the weapon's ammo.
+                    GameObject ammo = SelfTestWeapons.AmmoFor(wgo, item.m_shared.m_ammoType);
                     if (ammo != null)
                     {
                         p.GetInventory().AddItem(ammo, 20);

@@ -33,6 +33,11 @@ namespace Yuletide
             yield return "YuleFruitcakeBrick";
         }
 
+        // The first ObjectDB ammo item with the weapon's ammo type, other than the weapon itself.
+        internal static GameObject AmmoFor(GameObject weapon, string ammoType) =>
+            ObjectDB.instance.m_items.FirstOrDefault(g => g != weapon && g.GetComponent<ItemDrop>()?.m_itemData.m_shared is { } s
+                && s.m_ammoType == ammoType && s.m_itemType == ItemDrop.ItemData.ItemType.Ammo);
+
         private static void Log(string what, bool ok, string detail) => Jotunn.Logger.LogInfo($"YULE TEST {(ok ? "PASS" : "FAIL")} {what}: {detail}");
 
         public static IEnumerator Run(Player p)
@@ -65,9 +70,7 @@ namespace Yuletide
                 // A weapon that uses ammo gets some, taken from another item of the same ammo type.
                 if (shared != null && !string.IsNullOrEmpty(shared.m_ammoType))
                 {
-                    // Uses the first ObjectDB ammo item with the same ammo type other than the
-                    // weapon itself.
-                    var ammo = ObjectDB.instance.m_items.FirstOrDefault(g => g.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_ammoType == shared.m_ammoType && g.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && g != go);
+                    var ammo = AmmoFor(go, shared.m_ammoType);
                     if (ammo != null)
                     {
                         p.GetInventory().AddItem(ammo, 20);
