@@ -115,6 +115,42 @@ namespace Yuletide.Tests
         }
 
         [Fact]
+        public void KrampusHookReelsThePlayerToKrampusPastANearerDemon()
+        {
+            GameObject krampus = Spawn("YuleKrampus", 0f, 26f), demon = Spawn("YuleKrampusDemon", 6f, 0f);
+            try
+            {
+                krampus.GetComponent<MonsterAI>().enabled = false;
+                demon.GetComponent<MonsterAI>().enabled = false;
+                HitData hook = Blow(krampus.GetComponent<Character>(), 1f);
+                hook.m_statusEffectHash = "SE_YuleKrampusHooked".GetStableHashCode();
+                Me.Damage(hook);
+                Run(3f);
+                Vector3 gap = krampus.transform.position - Me.transform.position;
+                Assert.True(new Vector3(gap.x, 0f, gap.z).magnitude < 4f, $"{gap.magnitude:0.0} m from Krampus");
+            }
+            finally { Clean(krampus, demon); }
+        }
+
+        [Fact]
+        public void GrinchsBreathPoisonsAPlayerTwoMetresAhead()
+        {
+            GameObject go = Spawn("YuleGrinch", 0f, -2f);
+            int ticks = 0;
+            Character grinch = go.GetComponent<Character>();
+            System.Action<float, Character> count = (damage, attacker) => { if (attacker == grinch) ticks++; };
+            try
+            {
+                go.GetComponent<MonsterAI>().enabled = false;
+                grinch.Damage(Blow(Me, 1f));
+                Me.m_onDamaged += count;
+                Run(7.5f);
+                Assert.True(ticks > 0);
+            }
+            finally { Me.m_onDamaged -= count; Clean(go); }
+        }
+
+        [Fact]
         public void SantaSellsAWareForItsPriceNotOneCoinShortAndBuysAGoldenTicket()
         {
             GameObject santa = Spawn("YuleSanta", 0f, 3f);

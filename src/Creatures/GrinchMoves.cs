@@ -98,8 +98,8 @@ namespace Yuletide.Creatures
             var target = _ai == null ? null : _ai.GetTargetCreature();
             if (target == null || Time.time < _nextBreath || _h.InAttack()) return;
             var to = target.transform.position - transform.position;
-            // The trigger uses a 35° flat cone out to 7 m. Damage uses a narrower 25° cone
-            // measured from the mouth, so a victim at the trigger's edge can be missed.
+            // The trigger uses a 35° flat cone out to 7 m. Damage uses a narrower 25° flat cone,
+            // with its 7 m measured from the mouth, so a victim at the trigger's edge can be missed.
             if (to.magnitude > 7f || Vector3.Angle(transform.forward, new Vector3(to.x, 0f, to.z)) > 35f) return;
             // This must match GrinchFury's FuryKey.
             bool furious = zdo.GetBool("yule_grinch_fury", false);
@@ -130,7 +130,7 @@ namespace Yuletide.Creatures
                 // The aim point is 1 m above the victim's feet, not its position.
                 var to = (c.transform.position + Vector3.up) - Mouth;
                 if (to.magnitude > 7f) continue;
-                if (Vector3.Angle(transform.forward, to) > 25f) continue;
+                if (Vector3.Angle(transform.forward, new Vector3(to.x, 0f, to.z)) > 25f) continue;
                 var hit = new HitData();
                 hit.m_point = c.transform.position + Vector3.up;
                 hit.m_dir = to.normalized;

@@ -71,7 +71,7 @@ namespace Yuletide.Creatures
             {
                 // A hooked Krampus would find itself at distance 0 and be let go on the first
                 // update.
-                if (c == null || c.IsDead() || !c.name.StartsWith("YuleKrampus")) continue;
+                if (c == null || c.IsDead() || Utils.GetPrefabName(c.gameObject) != MoreMobs.Krampus) continue;
                 float d = Vector3.Distance(c.transform.position, character.transform.position);
                 if (d < best) { best = d; _krampus = c; }
             }
