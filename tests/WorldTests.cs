@@ -113,6 +113,15 @@ namespace Yuletide.Tests
                 Run(2f);
                 float ran = Ahead() - run0;
                 Assert.True(walked > 2f && ran > walked * 1.4f, $"walked {walked:0.0} m, ran {ran:0.0} m in 2 s");
+                // rolled onto its side, the sled puts its rider off beside it, not along its length
+                Input.SetKey(KeyCode.W, false);
+                Input.SetKey(KeyCode.LeftShift, false);
+                Run(1.5f);
+                sled.transform.rotation *= Quaternion.Euler(0f, 0f, 90f);
+                Run(0.1f);
+                Vector3 along = Vector3.ProjectOnPlane(sled.transform.forward, Vector3.up).normalized;
+                Assert.False(Me.IsAttached());
+                Assert.True(Mathf.Abs(Vector3.Dot(Me.transform.position - sled.transform.position, along)) < 0.5f);
             }
             finally
             {

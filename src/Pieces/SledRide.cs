@@ -243,7 +243,7 @@ internal class SledRide : MonoBehaviour
         // Horizontal footprint, so the check works for any heading.
         Vector3 pos = transform.position;
         Vector3 deckRight = Vector3.ProjectOnPlane(transform.right, Vector3.up);
-        if (deckRight.sqrMagnitude < 0.01f) deckRight = Vector3.Cross(Vector3.up, Vector3.ProjectOnPlane(transform.up, Vector3.up));
+        if (deckRight.sqrMagnitude < 0.01f) deckRight = Vector3.Cross(Vector3.up, Vector3.ProjectOnPlane(transform.forward, Vector3.up));
         if (deckRight.sqrMagnitude < 0.01f) deckRight = Vector3.right;
         deckRight.Normalize();
         Vector3 deckFwd = Vector3.Cross(deckRight, Vector3.up).normalized;
