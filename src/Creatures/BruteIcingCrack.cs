@@ -75,11 +75,11 @@ namespace Yuletide.Creatures
 
         /// <summary>
         /// Checks IsCracked at hit time, not the latch, so scaling stops if health climbs back over
-        /// Threshold; only the owner applies it.
+        /// Threshold.
         /// </summary>
         internal void ModifyHit(HitData hit)
         {
-            if (_nview != null && _nview.IsValid() && _nview.IsOwner() && IsCracked)
+            if (_nview != null && _nview.IsValid() && IsCracked)
             {
                 hit.ApplyModifier(DamageMultiplier);
             }
