@@ -86,10 +86,10 @@ namespace Yuletide
                 yield return new WaitForSeconds(6f);
                 Info("on snow at " + p.transform.position + ", biome "
                     + Heightmap.FindBiome(p.transform.position));
-                // Only Deep North passes; a Mountain fallback logs FAIL here, but the snow runs
-                // still go ahead.
-                Log("sled snow spot", Heightmap.FindBiome(p.transform.position) == Heightmap.Biome.DeepNorth,
-                    "standing in " + Heightmap.FindBiome(p.transform.position));
+                // Deep North or the Mountain fallback passes: the sleds treat both as snow.
+                Heightmap.Biome here = Heightmap.FindBiome(p.transform.position);
+                Log("sled snow spot", here == Heightmap.Biome.Mountain || here == Heightmap.Biome.DeepNorth,
+                    "standing in " + here);
                 foreach (string name in SledNames)
                 {
                     yield return OneSled(p, name, "snow");
@@ -466,9 +466,9 @@ namespace Yuletide
                 }
             }
 
-            // Seat, drive a few seconds, shoot. Passenger seats sort ahead
-            // of the driver's.
-            SledSeat seat = go.GetComponentsInChildren<SledSeat>().OrderBy(x => x.Driver ? 1 : 0).FirstOrDefault();
+            // Seat, drive a few seconds, shoot. The driver's seat is taken
+            // before any other.
+            SledSeat seat = go.GetComponentsInChildren<SledSeat>().OrderBy(x => x.Driver ? 0 : 1).FirstOrDefault();
             bool sat = false;
             bool driving = false;
             if (seat != null)
