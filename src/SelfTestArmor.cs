@@ -228,6 +228,7 @@ namespace Yuletide
             _gFit = true;
             _gChains = true;
             _gCloth = true;
+            _skipped0 = ClothWriteGuard.Skipped; _unity0 = ClothWriteGuard.UnityErrors;
             if (Only != null)
             {
                 // "fit" "chains" "cloth" pick what to check; everything else is a set name.
@@ -405,8 +406,7 @@ namespace Yuletide
 
                     int skip = ClothWriteGuard.Skipped, unity = ClothWriteGuard.UnityErrors;
                     // The guard counters only grow, so this compares against the count after the
-                    // previous set. Both baselines start at 0, so the first set also takes in
-                    // anything counted before the test.
+                    // previous set, or at the start of the run for the first set.
                     Log("cloth writes " + tag, skip == _skipped0 && unity == _unity0,
                         $"since the last set: {skip - _skipped0} cloth writes skipped by the guard, {unity - _unity0} refused by Unity (in all {skip} and {unity})");
                     _skipped0 = skip; _unity0 = unity;
@@ -764,9 +764,9 @@ namespace Yuletide
         private static float FootGap(Player p, Transform l, Transform r)
         {
             if (l == null || r == null) return 0f;
-            // Signed: positive when the right foot is ahead of the left along the facing. With a
-            // foot missing it is 0, so the spread stays 0 and the stride check fails.
-            return Vector3.Dot(r.position - l.position, p.transform.forward);
+            // Whichever foot is ahead. With a foot missing it is 0, so the spread stays 0 and the
+            // stride check fails.
+            return Mathf.Abs(Vector3.Dot(r.position - l.position, p.transform.forward));
         }
 
         /// <summary>Walks or runs, measures how far the feet open along the facing, and shoots
@@ -885,9 +885,9 @@ namespace Yuletide
                 else
                 {
                     slow = 0;
-                    // Shots are taken within 8 % of the spread from each end. Feet at −0.25..0.30
-                    // m give a spread of 0.55, so shot a is taken at 0.256 m or more and shot b at
-                    // −0.206 m or less.
+                    // Shots are taken within 8 % of the spread from each end. Feet 0.02..0.30 m
+                    // apart give a spread of 0.28, so shot a is taken at 0.278 m or more and shot b
+                    // at 0.042 m or less.
                     if (!a && g >= max - 0.08f * (max - min))
                     {
                         a = true; ga = g; sa = v;
