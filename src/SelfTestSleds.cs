@@ -84,10 +84,9 @@ namespace Yuletide
                     yield return new WaitForSeconds(0.5f);
                 }
                 yield return new WaitForSeconds(6f);
-                Info("on snow at " + p.transform.position + ", biome "
-                    + Heightmap.FindBiome(p.transform.position));
-                // Deep North or the Mountain fallback passes: the sleds treat both as snow.
                 Heightmap.Biome here = Heightmap.FindBiome(p.transform.position);
+                Info("on snow at " + p.transform.position + ", biome " + here);
+                // Deep North or the Mountain fallback passes: the sleds treat both as snow.
                 Log("sled snow spot", here == Heightmap.Biome.Mountain || here == Heightmap.Biome.DeepNorth,
                     "standing in " + here);
                 foreach (string name in SledNames)
