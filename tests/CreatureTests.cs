@@ -127,7 +127,8 @@ namespace Yuletide.Tests
                 Me.Damage(hook);
                 Run(3f);
                 Vector3 gap = krampus.transform.position - Me.transform.position;
-                Assert.True(new Vector3(gap.x, 0f, gap.z).magnitude < 4f, $"{gap.magnitude:0.0} m from Krampus");
+                gap.y = 0f;
+                Assert.True(gap.magnitude < 4f, $"{gap.magnitude:0.0} m from Krampus across the ground");
             }
             finally { Clean(krampus, demon); }
         }
