@@ -25,14 +25,16 @@ namespace Yuletide.Creatures
             if (visual == null) return false;
             try
             {
+                // The skin is loaded before the rigid renderer is removed, so a load failure keeps
+                // the rigid body.
+                Load("living_snowman_skin.ymsh.gz", prefab.name, out var mesh, out var parents, out var positions);
+
                 // The material is read before its renderer is removed so the skinned renderer can
                 // reuse it.
                 var material = visual.GetComponent<MeshRenderer>().sharedMaterial;
                 UnityEngine.Object.DestroyImmediate(visual.GetComponent<MeshRenderer>());
                 UnityEngine.Object.DestroyImmediate(visual.GetComponent<MeshFilter>());
                 visual.name = "SnowmanBody";
-
-                Load("living_snowman_skin.ymsh.gz", prefab.name, out var mesh, out var parents, out var positions);
 
                 // Bones are built in file order. Each parent index must be lower than its child's
                 // index, because bones[parents[i]] must already exist. A negative parent hangs the
